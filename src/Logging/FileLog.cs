@@ -53,7 +53,7 @@ public sealed class FileLog : IDisposable
     public void Error(string category, string message, Exception? exception = null)
         => Write(LogLevel.Error, category, message, exception);
 
-    public void Write(LogLevel level, string category, string message, Exception? exception)
+    public void Write(LogLevel level, string category, string message, Exception? exception = null)
     {
         if (level < MinimumLevel) return;
         WriteRaw(level, category, message, exception);

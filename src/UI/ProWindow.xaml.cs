@@ -47,7 +47,7 @@ public partial class ProWindow : System.Windows.Window
     {
         // The banner is hidden with no licence, since there is no status to show, and during beta,
         // where BetaNote replaces it.
-        StatusBanner.Visibility = _license.Status == LicenseStatus.None || _license.IsBeta
+        StatusBanner.Visibility = _license.Status == LicenseStatus.Free || _license.IsBeta
             ? System.Windows.Visibility.Collapsed
             : System.Windows.Visibility.Visible;
         StatusText.Text = _license.PlanLabel + " · " + _license.StatusText;
@@ -61,7 +61,7 @@ public partial class ProWindow : System.Windows.Window
         }
         BetaNote.Visibility = _license.IsBeta ? System.Windows.Visibility.Visible : System.Windows.Visibility.Collapsed;
         // The trial is only offered to users with no licence who have never used it.
-        TrialPanel.Visibility = _license.Status == LicenseStatus.None && !_license.TrialUsed
+        TrialPanel.Visibility = _license.Status == LicenseStatus.Free && !_license.TrialUsed
             ? System.Windows.Visibility.Visible : System.Windows.Visibility.Collapsed;
     }
 

@@ -62,7 +62,7 @@ public partial class RecordingsView : UserControl
     {
         LockOverlay.Visibility = System.Windows.Visibility.Collapsed;
         // Reload leaves the overlay hidden; the trial button is only shown with no licence.
-        TrialButton.Visibility = _license.Status == LicenseStatus.None
+        TrialButton.Visibility = _license.Status == LicenseStatus.Free
             ? System.Windows.Visibility.Visible : System.Windows.Visibility.Collapsed;
         try
         {

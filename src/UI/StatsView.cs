@@ -62,7 +62,7 @@ public partial class StatsView : System.Windows.Controls.UserControl, System.Win
     public void Reload()
     {
         LockOverlay.Visibility = _license.IsPro ? System.Windows.Visibility.Collapsed : System.Windows.Visibility.Visible;
-        TrialButton.Visibility = (_license.Status == TelephoneSip.Licensing.LicenseStatus.Absent)
+        TrialButton.Visibility = (_license.Status == TelephoneSip.Licensing.LicenseStatus.Free)
             ? System.Windows.Visibility.Visible : System.Windows.Visibility.Collapsed;
         ExportButton.IsEnabled = _license.IsPro;
         System.DateTimeOffset from = this.PeriodStart();

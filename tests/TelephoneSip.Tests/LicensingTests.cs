@@ -1,0 +1,66 @@
+using System.Text.Json;
+using TelephoneSip.Core;
+using TelephoneSip.Licensing;
+using TelephoneSip.Logging;
+using Xunit;
+
+namespace TelephoneSip.Tests;
+
+/// <summary>The licence's local trial. No licence server is reachable here: the code's offline path runs.</summary>
+[Collection("AppData")]
+public sealed class LicensingTests
+{
+    private static readonly string TrialFile = Path.Combine(AppPaths.DataDirectory, "licence-essai.json");
+
+    private static LicenseManager NewManager()
+    {
+        var manager = new LicenseManager(new FileLog(TestEnvironment.NewFolder()), "2026.1.0");
+        manager.Load();
+        return manager;
+    }
+
+    private static void Reset()
+    {
+        AppPaths.EnsureCreated();
+        File.Delete(TrialFile);
+        File.Delete(Path.Combine(AppPaths.DataDirectory, "licence.json"));
+    }
+
+    [Fact]
+    public async Task FirstRunStartsTheTrialOfflineAndKeepsItsStartDate()
+    {
+        Reset();
+        var manager = NewManager();
+        Assert.Equal(LicenseStatus.Free, manager.Status);
+
+        await manager.StartAutomaticTrialAsync();
+
+        Assert.Equal(LicenseStatus.Trial, manager.Status);
+        Assert.True(manager.IsPro);
+        Assert.True(manager.IsProvisionalTrial);
+        Assert.Equal(LicenseManager.TrialDays, manager.DaysLeft);
+        var started = manager.TrialStartedAt;
+        Assert.NotNull(started);
+
+        // A restart reads the same start date back; a second start does not move it.
+        var again = NewManager();
+        Assert.Equal(LicenseStatus.Trial, again.Status);
+        await again.StartAutomaticTrialAsync();
+        Assert.Equal(started, again.TrialStartedAt);
+    }
+
+    [Fact]
+    public void TrialEndsAfterFourteenDaysAndARefusalLeavesTheFreeStatus()
+    {
+        Reset();
+        File.WriteAllText(TrialFile, JsonSerializer.Serialize(new { LocalStartedAt = DateTimeOffset.Now.AddDays(-14).AddMinutes(-1) }));
+        var expired = NewManager();
+        Assert.Equal(LicenseStatus.Expired, expired.Status);
+        Assert.False(expired.IsPro);
+
+        File.WriteAllText(TrialFile, JsonSerializer.Serialize(new { LocalStartedAt = DateTimeOffset.Now, Refused = true }));
+        var refused = NewManager();
+        Assert.Equal(LicenseStatus.Free, refused.Status);
+        Assert.True(refused.TrialUsed);
+    }
+}
