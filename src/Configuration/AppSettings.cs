@@ -96,6 +96,8 @@ public sealed class AppSettings
     public bool FocusGoogle { get; set; }
     public bool FocusMicrosoft { get; set; }
     public string FocusAction { get; set; } = "dnd";
+    /// <summary>Pendant une réunion, l'heure de rappel des SMS est la fin de la réunion.</summary>
+    public bool FocusCallbackEnabled { get; set; } = true;
     public string? FocusPriorityNumbers { get; set; }
     public List<string>? FocusLines { get; set; }
     public int VoicemailDelaySeconds { get; set; } = 20;

@@ -34,7 +34,7 @@ public sealed class OvhClosure
     public DateTime End { get; set; }
 
     /// <summary>Announcement text read during the closure; a default text derived from <see cref="End"/> when empty.</summary>
-    public string Text { get; set; }
+    public string Text { get; set; } = "";
 
     /// <summary>
     /// Shallow copy; every field is a value type or an immutable string, so the copy shares nothing
