@@ -199,10 +199,10 @@ public partial class App : Application
         }
         try
         {
-            var (conversations, voicemails, transcribed) = _history!.CountMenuPages();
+            var (voicemails, recordings, transcribed) = _history!.CountMenuPages();
             // The transcriptions page appears only when transcripts exist, transcription is
             // enabled and the licence is Pro.
-            _mainWindow.SetMenuPages(conversations > 0, voicemails > 0, transcribed > 0 && _settings!.AiTranscription && _license!.IsPro);
+            _mainWindow.SetMenuPages(voicemails > 0, recordings > 0, transcribed > 0 && _settings!.AiTranscription && _license!.IsPro);
         }
         catch (Exception ex)
         {

@@ -1,7 +1,7 @@
 namespace TelephoneSip.Core;
 
 /// <summary>
-/// Règles de facturation des appels : tarif (€/min) et minutage arrondi au palier
+/// Règles de facturation des appels : taux horaire (€/h) et minutage arrondi au palier
 /// supérieur de RoundingMinutes minutes, avec un minimum facturé de MinimumMinutes.
 /// </summary>
 public sealed class BillingRules

@@ -25,7 +25,7 @@ public sealed class ReleaseEntry
 
 public static class ReleaseNotes
 {
-    private const string ResourceName = "AlloDesk.nouveautes.txt";
+    private const string ResourceName = "TelephoneSip.nouveautes.txt";
 
     public static List<ReleaseEntry> Load()
     {
