@@ -229,7 +229,7 @@ public partial class App : Application
             }
             if (string.IsNullOrWhiteSpace(record.RecordingPath) || !File.Exists(record.RecordingPath))
             {
-                MessageWindow.Info(_mainWindow!, "Enregistrement introuvable", "Le fichier de cet enregistrement n'existe plus.", destructive: true);
+                MessageWindow.Info(_mainWindow!, "Enregistrement introuvable", "Le fichier de cet enregistrement n'existe plus.", warning: true);
                 return;
             }
             // SoundPlayer plays asynchronously, so the field keeps it alive until the next click
@@ -240,7 +240,7 @@ public partial class App : Application
         }
         catch (Exception ex)
         {
-            MessageWindow.Info(_mainWindow!, "Lecture impossible", ex.Message, destructive: true);
+            MessageWindow.Info(_mainWindow!, "Lecture impossible", ex.Message, warning: true);
         }
     }
 

@@ -71,7 +71,7 @@ public partial class DictationButton : UserControl
             // doit pas faire parler pour rien.
             if (extrait.Length >= 16000)
                 MessageWindow.Info(Window.GetWindow(this), "Aucune parole entendue",
-                    "Le micro n'a capté que du silence. Vérifiez le micro choisi dans Paramètres, rubrique Audio (le bouton Tester le micro affiche le niveau capté).", erreur: false);
+                    "Le micro n'a capté que du silence. Vérifiez le micro choisi dans Paramètres, rubrique Audio (le bouton Tester le micro affiche le niveau capté).", warning: false);
             return;
         }
 
@@ -86,7 +86,7 @@ public partial class DictationButton : UserControl
         catch (Exception ex)
         {
             MessageWindow.Info(Window.GetWindow(this), "Dictée vocale impossible",
-                "Le texte n'a pas pu être obtenu à partir de votre voix.\n\nDétail : " + ex.Message, erreur: true);
+                "Le texte n'a pas pu être obtenu à partir de votre voix.\n\nDétail : " + ex.Message, warning: true);
         }
         finally
         {
@@ -153,7 +153,7 @@ public partial class DictationButton : UserControl
             if (!ReferenceEquals(_dictation, dictation)) return;
             Toggle.IsChecked = false;
             MessageWindow.Info(Window.GetWindow(this), "Dictée interrompue",
-                "Le micro s'est arrêté : " + error, erreur: true);
+                "Le micro s'est arrêté : " + error, warning: true);
         }));
         try
         {
@@ -167,7 +167,7 @@ public partial class DictationButton : UserControl
             Toggle.IsChecked = false;
             MessageWindow.Info(parent, "Dictée vocale impossible",
                 "Le micro n'a pas pu être ouvert. Vérifiez le micro choisi dans Paramètres, rubrique Audio, et l'accès au micro dans les paramètres de confidentialité de Windows." +
-                "\n\nDétail : " + ex.Message, erreur: true);
+                "\n\nDétail : " + ex.Message, warning: true);
             return;
         }
         // Set only after Start succeeded, which is what lets the event handlers above recognise

@@ -352,8 +352,8 @@ public partial class OvhWindow : Window
             if (!MessageWindow.Confirm(this,
                     "Nouveau mot de passe SIP",
                     "AlloDesk va changer le mot de passe SIP de " + string.Join(", ", regenerate.Select(r => r.Line.NumberText)) + ". Tout autre téléphone ou logiciel qui utilise cette ligne sera déconnecté. Continuer ?",
-                    confirmLabel: "Changer le mot de passe",
-                    cancelLabel: "Annuler"))
+                    yesLabel: "Changer le mot de passe",
+                    noLabel: "Annuler"))
                 return;
         }
 

@@ -45,7 +45,7 @@ public partial class SettingsWindow : Window, System.Windows.Markup.IComponentCo
         {
             if (MessageWindow.Confirm(this, "Plusieurs lignes SIP",
                 "Votre ligne principale est déjà configurée. Utiliser plusieurs lignes en même temps (le standard et la ligne directe, par exemple) est une fonction AlloDesk Pro.",
-                "Découvrir AlloDesk Pro", "Annuler", primaryIsDanger: false))
+                "Découvrir AlloDesk Pro", "Annuler", danger: false))
                 ProRequested?.Invoke();
             return;
         }
@@ -88,7 +88,7 @@ public partial class SettingsWindow : Window, System.Windows.Markup.IComponentCo
             string name = LineEditor.CurrentTitle.Length > 0 ? LineEditor.CurrentTitle : "cette ligne";
             if (!MessageWindow.Confirm(this, "Supprimer cette ligne ?",
                 $"La ligne « {name} » sera retirée d'AlloDesk. Ses appels restent dans l'historique.",
-                "Supprimer", "Annuler", primaryIsDanger: true)) return;
+                "Supprimer", "Annuler", danger: true)) return;
             // The page index is one more than the list index. IndexOf turns the line back into its
             // position in _lines.
             RemoveLineAt(_lines.IndexOf(line));
@@ -100,7 +100,7 @@ public partial class SettingsWindow : Window, System.Windows.Markup.IComponentCo
         string? promote = _lines.Count > 0 ? $" « {_lines[0].DisplayLabel} » devient la ligne principale." : "";
         if (!MessageWindow.Confirm(this, "Supprimer cette ligne ?",
             $"La ligne « {mainName} » sera retirée d'AlloDesk. Ses appels restent dans l'historique.{promote}",
-            "Supprimer", "Annuler", primaryIsDanger: true)) return;
+            "Supprimer", "Annuler", danger: true)) return;
         if (_lines.Count > 0)
         {
             // La première ligne supplémentaire prend la place de la principale.
