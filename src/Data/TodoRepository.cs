@@ -296,10 +296,10 @@ public sealed class TodoRepository
     public void AdvanceReminder(TodoTask task)
     {
         var now = DateTimeOffset.Now;
-        // The next reminder is computed from the scheduled time rather than from now, so a late
-        // firing does not shift the series; with no scheduled time, now is the base. A null result
-        // clears remind_at and ends the reminders.
-        DateTime? next = task.Reminder?.NextOccurrence(task.RemindAt?.LocalDateTime ?? now.LocalDateTime);
+        // The next reminder is the series' next ring after now (occurrences missed while the app
+        // was closed are skipped, a past one would never fire again). A null result clears
+        // remind_at and ends the reminders.
+        DateTime? next = task.Reminder?.NextOccurrence(now.LocalDateTime);
         using var connection = _database.Open();
         using var command = connection.CreateCommand();
         command.CommandText = "UPDATE todo_tasks SET reminded_at = $now, remind_at = $next WHERE id = $id;";

@@ -53,13 +53,15 @@ public sealed class TodoNotifier
         {
             var settings = Settings();
             var now = DateTimeOffset.Now;
-            foreach (var task in _repository.GetDueReminders(now))
+            var due = _repository.GetDueReminders(now);
+            foreach (var task in due)
             {
                 // The reminder is moved forward before notifying, so the next tick does not return
                 // the same task again.
                 _repository.AdvanceReminder(task);
                 Notify(settings, WithListName(task), overdue: false);
             }
+            if (due.Count > 0) Changed?.Invoke();
             CheckOverdue(settings, startup);
             CheckRecap(settings);
         }

@@ -1,0 +1,99 @@
+using TelephoneSip.Data;
+using TelephoneSip.Logging;
+using TelephoneSip.Todo;
+using Xunit;
+
+namespace TelephoneSip.Tests;
+
+/// <summary>To-dos: quick-add parsing, reminder recurrence and the notifier's reminder pass.</summary>
+public sealed class TodoTests
+{
+    // A Wednesday, 10:00.
+    private static readonly DateTime Now = new(2025, 3, 12, 10, 0, 0);
+
+    [Theory]
+    [InlineData("Appeler médecin demain 14h !haute @Pro", "Appeler médecin", "2025-03-13 14:00", 3, "none", true)]
+    [InlineData("Relancer devis 9h", "Relancer devis", "2025-03-13 09:00", 2, "none", false)]      // 9h is past: tomorrow
+    [InlineData("Facture 31/02 !1", "Facture 31/02", null, 1, "none", false)]                      // impossible date stays
+    [InlineData("Réunion tous les lundis", "Réunion", "2025-03-17 00:00", 2, "weekly", false)]
+    [InlineData("Soldes 05/01 !urgente", "Soldes", "2026-01-05 00:00", 4, "none", false)]         // passed: next year
+    [InlineData("Voir @Inconnu après-demain", "Voir @Inconnu", "2025-03-14 00:00", 2, "none", false)]
+    [InlineData("Point mercredi", "Point", "2025-03-19 00:00", 2, "none", false)]                  // same weekday: next week
+    public void QuickAddReadsTitleDuePriorityRecurrenceAndList(string input, string title, string? due, int priority, string recurrence, bool inList)
+    {
+        var lists = new List<TodoList> { new() { Id = 7, Name = "Pro" } };
+
+        var task = QuickAdd.Parse(input, lists, Now);
+
+        Assert.Equal(title, task.Title);
+        Assert.Equal(due, task.DueAt?.LocalDateTime.ToString("yyyy-MM-dd HH:mm"));
+        Assert.Equal(priority, task.Priority);
+        Assert.Equal(recurrence, task.Recurrence);
+        Assert.Equal(inList ? 7 : null, task.ListId);
+    }
+
+    [Theory]
+    [InlineData(TodoReminder.Once, "2025-03-12", null, "2025-03-12 08:00", "2025-03-12 07:00")]
+    [InlineData(TodoReminder.Once, "2025-03-12", null, null, "2025-03-12 08:00")]                  // strictly after
+    [InlineData(TodoReminder.Weekdays, "2025-03-14", null, "2025-03-17 08:00", "2025-03-14 09:00")] // Friday → Monday
+    [InlineData(TodoReminder.Monthly, "2025-01-15", null, "2025-02-19 08:00", "2025-01-15 09:00")]  // third Wednesday
+    [InlineData(TodoReminder.Monthly, "2025-01-29", null, "2025-02-26 08:00", "2025-01-29 09:00")]  // fifth → last
+    [InlineData(TodoReminder.Yearly, "2024-02-29", null, "2025-02-28 08:00", "2024-03-01 00:00")]
+    [InlineData(TodoReminder.Daily, "2025-03-10", "2025-03-12", null, "2025-03-12 09:00")]          // end date reached
+    public void ReminderNextOccurrenceFollowsItsFrequency(string frequency, string start, string? end, string? expected, string after)
+    {
+        var reminder = new TodoReminder
+        {
+            Frequency = frequency,
+            StartDate = DateTime.Parse(start),
+            EndDate = end is null ? null : DateTime.Parse(end),
+        };
+
+        Assert.Equal(expected, reminder.NextOccurrence(DateTime.Parse(after))?.ToString("yyyy-MM-dd HH:mm"));
+    }
+
+    [Fact]
+    public void ReminderEveryTwoWeeksSkipsTheWeekBetween()
+    {
+        var reminder = new TodoReminder { Frequency = TodoReminder.Custom, Every = 2, Unit = TodoReminder.UnitWeeks, StartDate = new DateTime(2025, 3, 3) };
+        Assert.Equal(new DateTime(2025, 3, 17, 8, 0, 0), reminder.NextOccurrence(new DateTime(2025, 3, 3, 9, 0, 0)));
+    }
+
+    /// <summary>The notifier's pass (TodoNotifier.Check): due reminders fire once, then move to the next ring after now.</summary>
+    [Fact]
+    public void DueReminderFiresOnceThenMovesToTheSeriesNextRing()
+    {
+        var folder = TestEnvironment.NewFolder();
+        var database = new Database(Path.Combine(folder, "todo.db"), new FileLog(folder));
+        database.Initialize();
+        var repository = new TodoRepository(database);
+        // Three days late (the app was closed): the series must go on, not stay on a past ring.
+        var missed = new DateTimeOffset(DateTime.Today.AddDays(-3).AddHours(8));
+        var daily = new TodoTask
+        {
+            Title = "Relever le courrier",
+            Reminder = new TodoReminder { Frequency = TodoReminder.Daily, StartDate = DateTime.Today.AddDays(-5) },
+            RemindAt = missed,
+        };
+        var once = new TodoTask
+        {
+            Title = "Rendre le dossier",
+            Reminder = new TodoReminder { Frequency = TodoReminder.Once, StartDate = missed.Date },
+            RemindAt = missed,
+        };
+        var later = new TodoTask { Title = "Plus tard", RemindAt = DateTimeOffset.Now.AddDays(2) };
+        repository.Save(daily);
+        repository.Save(once);
+        repository.Save(later);
+
+        var due = repository.GetDueReminders(DateTimeOffset.Now);
+        Assert.Equal(["Relever le courrier", "Rendre le dossier"], due.Select(t => t.Title).Order());
+        foreach (var task in due) repository.AdvanceReminder(task);
+
+        var next = DateTime.Today.AddHours(8) > DateTime.Now ? DateTime.Today.AddHours(8) : DateTime.Today.AddDays(1).AddHours(8);
+        Assert.Equal(new DateTimeOffset(next), repository.GetTask(daily.Id)!.RemindAt);
+        Assert.Null(repository.GetTask(once.Id)!.RemindAt);
+        Assert.Empty(repository.GetDueReminders(DateTimeOffset.Now));
+        Assert.Equal([daily.Id], repository.GetDueReminders(new DateTimeOffset(next)).Select(t => t.Id));
+    }
+}
