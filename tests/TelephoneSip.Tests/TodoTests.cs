@@ -1,13 +1,34 @@
 using TelephoneSip.Data;
-using TelephoneSip.Logging;
 using TelephoneSip.Todo;
 using Xunit;
 
 namespace TelephoneSip.Tests;
 
-/// <summary>To-dos: quick-add parsing, reminder recurrence and the notifier's reminder pass.</summary>
+/// <summary>To-dos: lists and tasks in the database, quick-add parsing, reminder recurrence and the notifier's reminder pass.</summary>
 public sealed class TodoTests
 {
+    [Fact]
+    public void TasksLiveInTheirListAndGoToTheTrashWithIt()
+    {
+        var todo = new TodoRepository(CallHistoryTests.NewDatabase());
+        var clients = todo.SaveList(new TodoList { Name = " Clients " });
+        var other = todo.SaveList(new TodoList { Name = "Bureau" });
+        var call = new TodoTask { Title = "Rappeler Mme Martin", ListId = clients };
+        todo.Save(call);
+        todo.Save(new TodoTask { Title = "Commander du papier", ListId = other });
+
+        Assert.Equal(["Clients", "Bureau"], todo.GetLists().Select(l => l.Name));
+        todo.SetStatus(call, TodoTask.StatusDone);
+        Assert.NotNull(todo.GetTask(call.Id)!.CompletedAt);
+
+        todo.DeleteList(other, moveTo: null);
+        var trashed = todo.GetTasks().Single(t => t.Title == "Commander du papier");
+        Assert.Equal((null, true), (trashed.ListId, trashed.DeletedAt is not null));
+        todo.Restore(trashed.Id);
+        Assert.Null(todo.GetTask(trashed.Id)!.DeletedAt);
+        Assert.Equal([clients], todo.GetLists().Select(l => l.Id));
+    }
+
     // A Wednesday, 10:00.
     private static readonly DateTime Now = new(2025, 3, 12, 10, 0, 0);
 
@@ -63,10 +84,7 @@ public sealed class TodoTests
     [Fact]
     public void DueReminderFiresOnceThenMovesToTheSeriesNextRing()
     {
-        var folder = TestEnvironment.NewFolder();
-        var database = new Database(Path.Combine(folder, "todo.db"), new FileLog(folder));
-        database.Initialize();
-        var repository = new TodoRepository(database);
+        var repository = new TodoRepository(CallHistoryTests.NewDatabase());
         // Three days late (the app was closed): the series must go on, not stay on a past ring.
         var missed = new DateTimeOffset(DateTime.Today.AddDays(-3).AddHours(8));
         var daily = new TodoTask
