@@ -234,7 +234,7 @@ public partial class SettingsWindow
                 {
                     var line = new SipLine
                     {
-                        Label = chosen.Line.Description.Length > 0 && chosen.Line.Description != chosen.Line.ServiceName ? chosen.Line.Description : chosen.Line.NumberText,
+                        Label = chosen.Line.Title,
                         SipUser = chosen.Line.ServiceName,
                         SipServer = chosen.Line.Domain,
                         SipPort = 5060,
