@@ -1444,7 +1444,7 @@ public sealed class CallManager
         var path = Path.Combine(directory, fileName);
         try
         {
-            await audio.StartRecordingAsync(path, mixExtraStreams: true, stereo).ConfigureAwait(false);
+            await audio.StartRecordingAsync(path, beep: true, stereo).ConfigureAwait(false);
             return path;
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
@@ -1458,7 +1458,7 @@ public sealed class CallManager
             var fallback = Path.Combine(fallbackDirectory, fileName);
             // Failure in the fallback folder propagates to the caller, which reports
             // RecordingFailed.
-            await audio.StartRecordingAsync(fallback, mixExtraStreams: true, stereo).ConfigureAwait(false);
+            await audio.StartRecordingAsync(fallback, beep: true, stereo).ConfigureAwait(false);
             RecordingRedirected?.Invoke(directory, fallbackDirectory);
             return fallback;
         }

@@ -1,0 +1,8 @@
+// Stand-in for SIPSorcery's SDPMediaTypesEnum (package SIPSorcery).
+namespace SIPSorcery.Net;
+
+public enum SDPMediaTypesEnum
+{
+    audio = 0,
+    video = 1,
+}
