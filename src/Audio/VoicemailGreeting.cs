@@ -1,7 +1,6 @@
 using System.Globalization;
 using System.Speech.AudioFormat;
 using System.Speech.Synthesis;
-using NAudio.Utils;
 using NAudio.Wave;
 using NAudio.Wave.SampleProviders;
 using TelephoneSip.Configuration;
@@ -46,7 +45,7 @@ public static class VoicemailGreeting
     public static byte[] ToWavBytes(short[] samples)
     {
         using var stream = new MemoryStream();
-        using (var writer = new WaveFileWriter(new IgnoreDisposeStream(stream), new WaveFormat(SampleRate, 16, 1)))
+        using (var writer = new WaveFileWriter(stream, new WaveFormat(SampleRate, 16, 1)))
             writer.WriteSamples(samples, 0, samples.Length);
         return stream.ToArray();
     }
@@ -62,7 +61,7 @@ public static class VoicemailGreeting
         var samples = new List<short>();
         var buffer = new float[SampleRate];
         int read;
-        while ((read = source.Read(buffer, 0, buffer.Length)) > 0)
+        while ((read = source.Read(buffer)) > 0)
             for (var i = 0; i < read; i++)
                 samples.Add((short)Math.Clamp(buffer[i] * 32767f, short.MinValue, short.MaxValue));
         return samples.ToArray();
