@@ -23,6 +23,10 @@ public partial class SettingsWindow : Window
     public SettingsWindow(AppSettings current, LicenseManager license)
     {
         InitializeComponent();
+        Title = "Paramètres";
+        // The text boxes built in .5 carry their label in Tag, which the HintBox style shows while
+        // a box is empty.
+        Resources.Add(typeof(TextBox), FindResource("HintBox"));
         var naturalHeight = Height;
         var work = SystemParameters.WorkArea;
         // Clamps the window to the work area minus a 20-pixel margin. With a 900-pixel design

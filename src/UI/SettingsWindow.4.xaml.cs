@@ -60,7 +60,7 @@ public partial class SettingsWindow : Window
         RecordingPlayer.OpenFolder(this, folder.Length == 0 ? AppPaths.DefaultRecordingsDirectory : folder);
     }
 
-    private void ShowMainError(string message, int page)
+    private void ShowMainError(string message, int page = 0)
     {
         // Selecting the first account before switching page keeps the shown page tied to that
         // account, so the error appears beside the field it concerns.

@@ -10,182 +10,182 @@ public partial class SettingsWindow : Window
     /// All element fields are internal and created eagerly, so they are never null, even before
     /// InitializeComponent runs.
     /// </summary>
-    internal ListBox CategoryList = new();
+    internal ListBox CategoryList = new() { Items = { "Général", "Opérateurs", "Comptes SIP", "Appels", "SMS", "Licence", "Audio", "Raccourcis", "Données" } };
     internal ScrollViewer ContentScroll = new();
 
     internal StackPanel Panel0 = new();
-    internal CheckBox StartupBox = new();
-    internal CheckBox MenuCompactBox = new();
+    internal CheckBox StartupBox = new() { Content = "Démarrer avec Windows" };
+    internal CheckBox MenuCompactBox = new() { Content = "Menu latéral compact (icônes seules)" };
     internal StackPanel StartupLinePanel = new();
     internal ComboBox StartupLineBox = new();
     internal StackPanel AutoUpdatePanel = new();
-    internal CheckBox AutoUpdateBox = new();
-    internal CheckBox CompanyLogosBox = new();
-    internal CheckBox AddressSuggestionsBox = new();
-    internal CheckBox NotifyPopupBox = new();
-    internal CheckBox NotifyWindowsBox = new();
-    internal CheckBox TimeTrackingBox = new();
+    internal CheckBox AutoUpdateBox = new() { Content = "Installer les mises à jour automatiquement" };
+    internal CheckBox CompanyLogosBox = new() { Content = "Afficher le logo des entreprises (lu sur leur site web)" };
+    internal CheckBox AddressSuggestionsBox = new() { Content = "Suggérer les adresses pendant la saisie" };
+    internal CheckBox NotifyPopupBox = new() { Content = "Notifications dans une fenêtre de l'application" };
+    internal CheckBox NotifyWindowsBox = new() { Content = "Notifications de Windows" };
+    internal CheckBox TimeTrackingBox = new() { Content = "Suivi du temps passé par dossier (facturation)" };
     internal Border GoogleFrame = new();
     internal Border ContactsSyncLock = new();
     internal StackPanel ContactsSyncPanel = new();
-    internal Button GoogleContactsButton = new();
-    internal Button GoogleSyncButton = new();
+    internal Button GoogleContactsButton = new() { Content = "Connecter Google" };
+    internal Button GoogleSyncButton = new() { Content = "Synchroniser maintenant" };
     internal TextBlock GoogleContactsStatus = new();
     internal Border GoogleCalendarRow = new();
-    internal Button GoogleCalendarButton = new();
+    internal Button GoogleCalendarButton = new() { Content = "Autoriser l'agenda Google" };
     internal TextBlock GoogleCalendarStatus = new();
-    internal Button MicrosoftContactsButton = new();
-    internal Button MicrosoftSyncButton = new();
+    internal Button MicrosoftContactsButton = new() { Content = "Connecter Microsoft" };
+    internal Button MicrosoftSyncButton = new() { Content = "Synchroniser maintenant" };
     internal TextBlock MicrosoftContactsStatus = new();
     internal Border MicrosoftCalendarRow = new();
-    internal Button MicrosoftCalendarButton = new();
+    internal Button MicrosoftCalendarButton = new() { Content = "Autoriser l'agenda Microsoft" };
     internal TextBlock MicrosoftCalendarStatus = new();
     internal Border FocusFrame = new();
-    internal CheckBox FocusBox = new();
+    internal CheckBox FocusBox = new() { Content = "Mode focus : pendant une réunion de l'agenda, les appels ne dérangent pas" };
     internal StackPanel FocusPanel = new();
-    internal RadioButton FocusDndRadio = new();
-    internal RadioButton FocusForwardRadio = new();
-    internal CheckBox FocusGoogleBox = new();
-    internal CheckBox FocusMicrosoftBox = new();
+    internal RadioButton FocusDndRadio = new() { Content = "Passer en « Ne pas déranger »" };
+    internal RadioButton FocusForwardRadio = new() { Content = "Renvoyer les appels vers le numéro de renvoi" };
+    internal CheckBox FocusGoogleBox = new() { Content = "Agenda Google" };
+    internal CheckBox FocusMicrosoftBox = new() { Content = "Agenda Microsoft" };
     internal TextBlock FocusCalendarHint = new();
     internal WrapPanel FocusLinesPanel = new();
-    internal TextBox FocusPriorityBox = new();
+    internal TextBox FocusPriorityBox = new() { Tag = "Numéros prioritaires, qui sonnent quand même (séparés par des virgules)" };
 
     internal StackPanel PanelOps = new();
     internal StackPanel SmsOvhFields = new();
     internal TextBlock SmsOvhStatus = new();
-    internal Button SmsOvhConnectButton = new();
+    internal Button SmsOvhConnectButton = new() { Content = "Connecter mon compte OVHcloud" };
     internal StackPanel SmsOvhAccount = new();
     internal ComboBox SmsOvhServiceBox = new();
     internal TextBlock SmsOvhCredits = new();
-    internal TextBox SmsOvhSenderBox = new();
-    internal RadioButton SmsOvhRadio = new();
+    internal TextBox SmsOvhSenderBox = new() { Tag = "Expéditeur des SMS (facultatif)" };
+    internal RadioButton SmsOvhRadio = new() { Content = "Envoyer les SMS par OVHcloud" };
     internal TextBlock OvhSyncText = new();
-    internal Button OvhSyncAddButton = new();
-    internal Button OvhSyncButton = new();
-    internal Button OvhDisconnectButton = new();
+    internal Button OvhSyncAddButton = new() { Content = "Ajouter les lignes manquantes" };
+    internal Button OvhSyncButton = new() { Content = "Relire mon compte OVHcloud" };
+    internal Button OvhDisconnectButton = new() { Content = "Déconnecter OVHcloud" };
     internal Border TwilioPanel = new();
     internal StackPanel SmsTwilioFields = new();
-    internal TextBox TwilioSidBox = new();
+    internal TextBox TwilioSidBox = new() { Tag = "Account SID Twilio" };
     internal PasswordBox TwilioTokenInput = new();
-    internal TextBox TwilioFromBox = new();
-    internal TextBlock TwilioTokenHint = new();
-    internal RadioButton SmsTwilioRadio = new();
-    internal RadioButton SmsNoneRadio = new();
+    internal TextBox TwilioFromBox = new() { Tag = "Numéro d'envoi Twilio (+33…)" };
+    internal TextBlock TwilioTokenHint = new() { Text = "Auth Token enregistré : laissez vide pour le conserver." };
+    internal RadioButton SmsTwilioRadio = new() { Content = "Envoyer les SMS par Twilio" };
+    internal RadioButton SmsNoneRadio = new() { Content = "Pas d'envoi de SMS" };
 
     internal StackPanel Panel1 = new();
     internal StackPanel NoAccountPanel = new();
-    internal Button NoAccountOvhButton = new();
+    internal Button NoAccountOvhButton = new() { Content = "Ajouter une ligne OVH" };
     internal StackPanel AccountsPanel = new();
-    internal Button AddAccountButton = new();
+    internal Button AddAccountButton = new() { Content = "Ajouter une ligne SIP" };
     internal ComboBox AccountBox = new();
-    internal Button MakeMainButton = new();
+    internal Button MakeMainButton = new() { Content = "Définir comme principale" };
     internal TextBlock ImportBannerText = new();
-    internal RadioButton AccountTab0 = new();
-    internal RadioButton AccountTab1 = new();
-    internal RadioButton AccountTab2 = new();
-    internal RadioButton AccountTab3 = new();
+    internal RadioButton AccountTab0 = new() { Content = "Configuration" };
+    internal RadioButton AccountTab1 = new() { Content = "Horaires" };
+    internal RadioButton AccountTab2 = new() { Content = "Renvoi et répondeur" };
+    internal RadioButton AccountTab3 = new() { Content = "Messages" };
     internal StackPanel MainAccountPanel = new();
     internal StackPanel MainPageConnexion = new();
-    internal TextBox UserBox = new();
+    internal TextBox UserBox = new() { Tag = "Identifiant SIP (numéro)" };
     internal PasswordBox PasswordInput = new();
-    internal TextBlock PasswordHint = new();
-    internal TextBox ServerBox = new();
-    internal TextBox PortBox = new();
-    internal ComboBox TransportBox = new();
-    internal TextBox DisplayNameBox = new();
-    internal TextBox SpokenNameBox = new();
-    internal TextBox PresentedNumberBox = new();
-    internal TextBox AuthUserBox = new();
-    internal TextBox ProxyBox = new();
-    internal CheckBox SrtpBox = new();
+    internal TextBlock PasswordHint = new() { Text = "Mot de passe enregistré : laissez vide pour le conserver." };
+    internal TextBox ServerBox = new() { Tag = "Serveur SIP (sip.operateur.fr)" };
+    internal TextBox PortBox = new() { Tag = "Port (5060)" };
+    internal ComboBox TransportBox = new() { Items = { "UDP", "TCP", "TLS" } };
+    internal TextBox DisplayNameBox = new() { Tag = "Nom affiché, annoncé dans le message d'accueil" };
+    internal TextBox SpokenNameBox = new() { Tag = "Nom prononcé par la voix (facultatif)" };
+    internal TextBox PresentedNumberBox = new() { Tag = "Numéro présenté (facultatif, +33…)" };
+    internal TextBox AuthUserBox = new() { Tag = "Identifiant d'authentification (facultatif)" };
+    internal TextBox ProxyBox = new() { Tag = "Proxy sortant (facultatif)" };
+    internal CheckBox SrtpBox = new() { Content = "Chiffrer le son (SRTP)" };
     internal StackPanel MainPageHoraires = new();
     internal Border ScheduleLock = new();
     internal StackPanel SchedulePanel = new();
-    internal CheckBox ScheduleBox = new();
+    internal CheckBox ScheduleBox = new() { Content = "Appliquer des horaires d'ouverture" };
     internal StackPanel ScheduleFields = new();
-    internal CheckBox Day0 = new();
-    internal CheckBox Day1 = new();
-    internal CheckBox Day2 = new();
-    internal CheckBox Day3 = new();
-    internal CheckBox Day4 = new();
-    internal CheckBox Day5 = new();
-    internal CheckBox Day6 = new();
-    internal TextBox ScheduleStartBox = new();
-    internal TextBox ScheduleEndBox = new();
-    internal CheckBox BreakBox = new();
-    internal TextBox BreakStartBox = new();
-    internal TextBox BreakEndBox = new();
-    internal ComboBox ScheduleActionBox = new();
+    internal CheckBox Day0 = new() { Content = "Lun" };
+    internal CheckBox Day1 = new() { Content = "Mar" };
+    internal CheckBox Day2 = new() { Content = "Mer" };
+    internal CheckBox Day3 = new() { Content = "Jeu" };
+    internal CheckBox Day4 = new() { Content = "Ven" };
+    internal CheckBox Day5 = new() { Content = "Sam" };
+    internal CheckBox Day6 = new() { Content = "Dim" };
+    internal TextBox ScheduleStartBox = new() { Tag = "Ouverture (09:00)" };
+    internal TextBox ScheduleEndBox = new() { Tag = "Fermeture (18:00)" };
+    internal CheckBox BreakBox = new() { Content = "Pause" };
+    internal TextBox BreakStartBox = new() { Tag = "Début de la pause (12:30)" };
+    internal TextBox BreakEndBox = new() { Tag = "Fin de la pause (14:00)" };
+    internal ComboBox ScheduleActionBox = new() { Items = { "Fermé", "Renvoi vers le numéro de renvoi" } };
     internal Border MainOfflineHint = new();
     internal TextBlock MainOfflineHintText = new();
     internal StackPanel MainOvhClosedPanel = new();
-    internal CheckBox MainOvhControlBox = new();
+    internal CheckBox MainOvhControlBox = new() { Content = "Laisser l'application régler les renvois et le répondeur chez OVH" };
     internal StackPanel MainOvhControlFields = new();
     internal StackPanel MainPageRepondeur = new();
-    internal TextBox ForwardNumberBox = new();
+    internal TextBox ForwardNumberBox = new() { Tag = "Numéro de renvoi" };
     internal Border VoicemailLock = new();
     internal StackPanel VoicemailPanel = new();
-    internal CheckBox VoicemailBox = new();
+    internal CheckBox VoicemailBox = new() { Content = "Activer le répondeur" };
     internal StackPanel VoicemailFields = new();
-    internal TextBox VoicemailDelayBox = new();
-    internal CheckBox VoicemailDndBox = new();
+    internal TextBox VoicemailDelayBox = new() { Tag = "Délai avant le répondeur (secondes)" };
+    internal CheckBox VoicemailDndBox = new() { Content = "Répondeur immédiat en mode « Ne pas déranger »" };
     internal StackPanel MainPageMessages = new();
     internal MessagesEditor MainMessages = new();
     internal StackPanel ExtraAccountPanel = new();
     internal Border LinesLock = new();
     internal LineEditor LineEditor = new();
     internal StackPanel AccountFooter = new();
-    internal Button DeleteAccountButton = new();
-    internal TextBlock AccountHint = new();
+    internal Button DeleteAccountButton = new() { Content = "Supprimer cette ligne" };
+    internal TextBlock AccountHint = new() { Text = "Les changements s'appliquent quand vous cliquez sur Enregistrer." };
 
     internal StackPanel Panel2 = new();
-    internal ComboBox PlusBox = new();
-    internal ComboBox DtmfBox = new();
-    internal CheckBox CallerMessagesBox = new();
-    internal CheckBox DeclineBox = new();
+    internal ComboBox PlusBox = new() { Items = { "Numéros internationaux composés en 00 (+33 devient 0033)", "Numéros internationaux composés avec le +" } };
+    internal ComboBox DtmfBox = new() { Items = { "Touches envoyées en RTP (RFC 2833)", "Touches envoyées en SIP INFO", "Touches envoyées dans le son" } };
+    internal CheckBox CallerMessagesBox = new() { Content = "Messages à l'appelant pendant l'attente et le transfert" };
+    internal CheckBox DeclineBox = new() { Content = "Refuser un appel le signale comme refusé (sinon : occupé)" };
     internal Border RecordLock = new();
     internal TextBlock RecordLockText = new();
     internal StackPanel RecordPanel = new();
-    internal CheckBox RecordAllBox = new();
-    internal TextBox RecordFolderBox = new();
-    internal TextBox VoicemailFolderBox = new();
+    internal CheckBox RecordAllBox = new() { Content = "Enregistrer tous les appels" };
+    internal TextBox RecordFolderBox = new() { Tag = "Dossier des enregistrements (dossier par défaut si vide)" };
+    internal TextBox VoicemailFolderBox = new() { Tag = "Dossier des messages du répondeur (dossier par défaut si vide)" };
     internal Border AiLock = new();
     internal TextBlock AiLockText = new();
     internal StackPanel AiPanel = new();
-    internal CheckBox AiTranscriptionBox = new();
-    internal CheckBox AiSummaryBox = new();
-    internal CheckBox AiIdleBox = new();
-    internal ComboBox AiRetentionBox = new();
+    internal CheckBox AiTranscriptionBox = new() { Content = "Transcrire les appels enregistrés" };
+    internal CheckBox AiSummaryBox = new() { Content = "Résumer les appels transcrits" };
+    internal CheckBox AiIdleBox = new() { Content = "Seulement quand aucun appel n'est en cours" };
+    internal ComboBox AiRetentionBox = new() { Items = { "Garder les transcriptions 30 jours", "Garder les transcriptions 90 jours", "Garder les transcriptions 1 an", "Garder les transcriptions sans limite" } };
     internal Border AiStatusCard = new();
     internal TextBlock AiSpeechStatus = new();
-    internal Button AiModelButton = new();
+    internal Button AiModelButton = new() { Content = "Télécharger le modèle de résumé" };
     internal TextBlock AiModelStatus = new();
     internal ProgressBar AiModelProgress = new();
 
     internal StackPanel Panel3 = new();
     internal ComboBox InputBox = new();
     internal ComboBox OutputBox = new();
-    internal Button MicTestButton = new();
+    internal Button MicTestButton = new() { Content = "Tester le micro" };
     internal ProgressBar MicLevelBar = new();
-    internal Button SpeakerTestButton = new();
+    internal Button SpeakerTestButton = new() { Content = "Tester le haut-parleur" };
     internal TextBlock VolumeText = new();
-    internal Slider VolumeSlider = new();
+    internal Slider VolumeSlider = new() { Maximum = 100 };
     internal TextBlock AudioTestText = new();
-    internal ComboBox AiSpeedBox = new();
-    internal ComboBox AiPauseBox = new();
-    internal Button AiVoiceTestButton = new();
+    internal ComboBox AiSpeedBox = new() { Items = { "Voix lente", "Voix normale", "Voix rapide" } };
+    internal ComboBox AiPauseBox = new() { Items = { "Pauses courtes", "Pauses normales", "Pauses longues" } };
+    internal Button AiVoiceTestButton = new() { Content = "Écouter la voix d'accueil" };
     internal TextBlock AiVoiceStatus = new();
     internal Border NoiseLock = new();
     internal StackPanel NoisePanel = new();
-    internal CheckBox NoiseBox = new();
-    internal TextBlock NoiseHint = new();
+    internal CheckBox NoiseBox = new() { Content = "Filtre anti-bruit du micro" };
+    internal TextBlock NoiseHint = new() { Text = "Atténue les bruits de fond captés par le micro pendant les appels." };
 
     internal StackPanel Panel4 = new();
-    internal CheckBox ShortcutsBox = new();
+    internal CheckBox ShortcutsBox = new() { Content = "Raccourcis clavier globaux (Ctrl+Maj), actifs dans les autres applications" };
 
     internal StackPanel Panel5 = new();
-    internal CheckBox VerboseBox = new();
+    internal CheckBox VerboseBox = new() { Content = "Journal SIP détaillé (diagnostic)" };
     internal TextBlock DataInfoText = new();
 
     internal StackPanel Panel6 = new();
@@ -195,19 +195,19 @@ public partial class SettingsWindow : Window
     internal TextBlock LicenceServerText = new();
     internal StackPanel ActivatePanel = new();
     internal StackPanel EmailStep = new();
-    internal Button SendCodeButton = new();
-    internal TextBox LicenceEmailBox = new();
+    internal Button SendCodeButton = new() { Content = "Recevoir un code" };
+    internal TextBox LicenceEmailBox = new() { Tag = "Adresse e-mail de l'achat" };
     internal StackPanel CodeStep = new();
     internal TextBlock CodeSentText = new();
-    internal Button VerifyCodeButton = new();
-    internal TextBox LicenceCodeBox = new();
+    internal Button VerifyCodeButton = new() { Content = "Valider le code" };
+    internal TextBox LicenceCodeBox = new() { Tag = "Code à 6 chiffres" };
     internal StackPanel KeyPanel = new();
-    internal Button ActivateButton = new();
-    internal TextBox LicenceKeyBox = new();
+    internal Button ActivateButton = new() { Content = "Activer la clé" };
+    internal TextBox LicenceKeyBox = new() { Tag = "Clé de licence" };
     internal TextBlock LicenceMessageText = new();
     internal StackPanel TrialPanel = new();
     internal StackPanel ReleasePanel = new();
-    internal Button ReleaseButton = new();
+    internal Button ReleaseButton = new() { Content = "Libérer ce poste" };
     internal StackPanel ProInfoPanel = new();
 
     internal StackPanel Panel7 = new();
@@ -215,17 +215,17 @@ public partial class SettingsWindow : Window
     internal StackPanel SmsPanel = new();
     internal DockPanel SmsProviderNotice = new();
     internal TextBlock SmsProviderText = new();
-    internal CheckBox SmsActiveBox = new();
+    internal CheckBox SmsActiveBox = new() { Content = "Envoyer des SMS automatiques" };
     internal StackPanel SmsActiveContent = new();
     internal StackPanel SmsRulesSection = new();
     internal WrapPanel SmsLineRow = new();
     internal ComboBox SmsLineBox = new();
     internal SmsRulesEditor MainSmsEditor = new();
-    internal TextBox SmsStartBox = new();
-    internal TextBox SmsEndBox = new();
-    internal TextBox SmsMaxBox = new();
-    internal CheckBox SmsInternationalBox = new();
-    internal TextBox SmsTestBox = new();
+    internal TextBox SmsStartBox = new() { Tag = "Envoi à partir de (08:30)" };
+    internal TextBox SmsEndBox = new() { Tag = "Envoi jusqu'à (20:00)" };
+    internal TextBox SmsMaxBox = new() { Tag = "Heures entre deux SMS au même numéro" };
+    internal CheckBox SmsInternationalBox = new() { Content = "Envoyer aussi vers les numéros étrangers" };
+    internal TextBox SmsTestBox = new() { Tag = "Numéro pour le SMS d'essai" };
     internal TextBlock SmsTestStatus = new();
 
     internal TextBlock ErrorText = new();
@@ -252,7 +252,7 @@ public partial class SettingsWindow : Window
         var footer = new StackPanel { Orientation = Orientation.Horizontal };
         DockPanel.SetDock(footer, Dock.Bottom);
         body.Children.Add(footer);
-        AddButton(footer, new Button(), OnSaveClick);
+        AddButton(footer, new Button { Content = "Enregistrer" }, OnSaveClick);
         footer.Children.Add(ErrorText);
 
         var pages = new StackPanel();
@@ -290,7 +290,7 @@ public partial class SettingsWindow : Window
         var google = Frame(Panel0, GoogleFrame);
         // The lock frame holds only its info button. ContactsSyncPanel is added as a sibling, not
         // inside the lock, so covering or hiding the lock does not hide the sync controls.
-        AddButton(Frame(google, ContactsSyncLock), new Button(), OnProInfoClick);
+        AddButton(Frame(google, ContactsSyncLock), new Button { Content = "Fonction Pro : en savoir plus" }, OnProInfoClick);
         google.Children.Add(ContactsSyncPanel);
         AddButton(ContactsSyncPanel, GoogleContactsButton, OnContactsSyncClick);
         AddButton(ContactsSyncPanel, GoogleSyncButton, OnContactsSyncNowClick);
@@ -374,8 +374,8 @@ public partial class SettingsWindow : Window
         // NoAccountPanel and AccountsPanel are both children of Panel1. Each offers its own way to
         // create an account.
         AddButton(NoAccountPanel, NoAccountOvhButton, OnOvhConnectClick);
-        AddButton(NoAccountPanel, new Button(), OnAddManualClick);
-        AddButton(NoAccountPanel, new Button(), OnImportClick);
+        AddButton(NoAccountPanel, new Button { Content = "Ajouter une ligne SIP manuellement" }, OnAddManualClick);
+        AddButton(NoAccountPanel, new Button { Content = "Importer un compte SIP (MicroSIP, Zoiper…)" }, OnImportClick);
 
         Panel1.Children.Add(AccountsPanel);
         AddButton(AccountsPanel, AddAccountButton, OnAddAccountClick);
@@ -412,7 +412,7 @@ public partial class SettingsWindow : Window
         MainAccountPanel.Children.Add(MainPageHoraires);
         // This pattern of a lock frame holding an info button next to the real panel is repeated
         // for the schedule, voicemail, lines, recording, AI, noise and SMS sections.
-        AddButton(Frame(MainPageHoraires, ScheduleLock), new Button(), OnProInfoClick);
+        AddButton(Frame(MainPageHoraires, ScheduleLock), new Button { Content = "Fonction Pro : en savoir plus" }, OnProInfoClick);
         MainPageHoraires.Children.Add(SchedulePanel);
         AddToggle(SchedulePanel, ScheduleBox, OnScheduleToggled);
         SchedulePanel.Children.Add(ScheduleFields);
@@ -437,7 +437,7 @@ public partial class SettingsWindow : Window
 
         MainAccountPanel.Children.Add(MainPageRepondeur);
         MainPageRepondeur.Children.Add(ForwardNumberBox);
-        AddButton(Frame(MainPageRepondeur, VoicemailLock), new Button(), OnProInfoClick);
+        AddButton(Frame(MainPageRepondeur, VoicemailLock), new Button { Content = "Fonction Pro : en savoir plus" }, OnProInfoClick);
         MainPageRepondeur.Children.Add(VoicemailPanel);
         AddToggle(VoicemailPanel, VoicemailBox, OnVoicemailToggled);
         VoicemailPanel.Children.Add(VoicemailFields);
@@ -449,7 +449,7 @@ public partial class SettingsWindow : Window
 
         AccountsPanel.Children.Add(ExtraAccountPanel);
         // The lines lock frame is placed above LineEditor, with the editor as its sibling.
-        AddButton(Frame(ExtraAccountPanel, LinesLock), new Button(), OnProInfoClick);
+        AddButton(Frame(ExtraAccountPanel, LinesLock), new Button { Content = "Fonction Pro : en savoir plus" }, OnProInfoClick);
         ExtraAccountPanel.Children.Add(LineEditor);
 
         AccountsPanel.Children.Add(AccountFooter);
@@ -468,19 +468,19 @@ public partial class SettingsWindow : Window
         // The recording lock holds both the info button and RecordLockText. RecordPanel stays a
         // sibling of the lock, not a child of it.
         var recordLock = Frame(Panel2, RecordLock);
-        AddButton(recordLock, new Button(), OnProInfoClick);
+        AddButton(recordLock, new Button { Content = "Fonction Pro : en savoir plus" }, OnProInfoClick);
         recordLock.Children.Add(RecordLockText);
         Panel2.Children.Add(RecordPanel);
         RecordPanel.Children.Add(RecordAllBox);
         RecordPanel.Children.Add(RecordFolderBox);
-        AddButton(RecordPanel, new Button(), OnBrowseRecordFolderClick);
-        AddButton(RecordPanel, new Button(), OnOpenRecordFolderClick);
+        AddButton(RecordPanel, new Button { Content = "Choisir le dossier des enregistrements…" }, OnBrowseRecordFolderClick);
+        AddButton(RecordPanel, new Button { Content = "Ouvrir le dossier des enregistrements" }, OnOpenRecordFolderClick);
         RecordPanel.Children.Add(VoicemailFolderBox);
-        AddButton(RecordPanel, new Button(), OnBrowseVoicemailFolderClick);
-        AddButton(RecordPanel, new Button(), OnOpenVoicemailFolderClick);
+        AddButton(RecordPanel, new Button { Content = "Choisir le dossier du répondeur…" }, OnBrowseVoicemailFolderClick);
+        AddButton(RecordPanel, new Button { Content = "Ouvrir le dossier du répondeur" }, OnOpenVoicemailFolderClick);
 
         var aiLock = Frame(Panel2, AiLock);
-        AddButton(aiLock, new Button(), OnProInfoClick);
+        AddButton(aiLock, new Button { Content = "Fonction Pro : en savoir plus" }, OnProInfoClick);
         aiLock.Children.Add(AiLockText);
         Panel2.Children.Add(AiPanel);
         // Transcription and summary share OnAiToggled, and each fires on both check and uncheck.
@@ -509,13 +509,13 @@ public partial class SettingsWindow : Window
         // when it is released.
         VolumeSlider.ValueChanged += OnVolumeSliderChanged;
         Panel3.Children.Add(VolumeSlider);
-        AddButton(Panel3, new Button(), OnTestRingtoneClick);
+        AddButton(Panel3, new Button { Content = "Tester la sonnerie" }, OnTestRingtoneClick);
         Panel3.Children.Add(AudioTestText);
         Panel3.Children.Add(AiSpeedBox);
         Panel3.Children.Add(AiPauseBox);
         AddButton(Panel3, AiVoiceTestButton, OnTestAiVoiceClick);
         Panel3.Children.Add(AiVoiceStatus);
-        AddButton(Frame(Panel3, NoiseLock), new Button(), OnProInfoClick);
+        AddButton(Frame(Panel3, NoiseLock), new Button { Content = "Fonction Pro : en savoir plus" }, OnProInfoClick);
         Panel3.Children.Add(NoisePanel);
         NoisePanel.Children.Add(NoiseBox);
         NoisePanel.Children.Add(NoiseHint);
@@ -525,8 +525,8 @@ public partial class SettingsWindow : Window
     {
         pages.Children.Add(Panel5);
         Panel5.Children.Add(VerboseBox);
-        AddButton(Panel5, new Button(), OnClearHistoryClick);
-        AddButton(Panel5, new Button(), OnClearLogsClick);
+        AddButton(Panel5, new Button { Content = "Effacer l'historique des appels" }, OnClearHistoryClick);
+        AddButton(Panel5, new Button { Content = "Effacer les journaux" }, OnClearLogsClick);
         Panel5.Children.Add(DataInfoText);
     }
 
@@ -548,33 +548,33 @@ public partial class SettingsWindow : Window
         CodeStep.Children.Add(LicenceCodeBox);
         // The resend button in the code step reuses OnSendCodeClick, so a resend follows the same
         // path as the first send from the email step.
-        AddButton(CodeStep, new Button(), OnSendCodeClick);
-        AddButton(CodeStep, new Button(), OnChangeEmailClick);
+        AddButton(CodeStep, new Button { Content = "Renvoyer le code" }, OnSendCodeClick);
+        AddButton(CodeStep, new Button { Content = "Changer d'adresse e-mail" }, OnChangeEmailClick);
         ActivatePanel.Children.Add(KeyPanel);
         AddButton(KeyPanel, ActivateButton, OnActivateLicenceClick);
         KeyPanel.Children.Add(LicenceKeyBox);
         ActivatePanel.Children.Add(LicenceMessageText);
 
         Panel6.Children.Add(TrialPanel);
-        AddButton(TrialPanel, new Button(), OnProInfoClick);
+        AddButton(TrialPanel, new Button { Content = "Essai gratuit de 14 jours…" }, OnProInfoClick);
         Panel6.Children.Add(ReleasePanel);
-        AddButton(ReleasePanel, new Button(), OnManageOnlineClick);
+        AddButton(ReleasePanel, new Button { Content = "Gérer ma licence en ligne" }, OnManageOnlineClick);
         AddButton(ReleasePanel, ReleaseButton, OnReleaseClick);
         Panel6.Children.Add(ProInfoPanel);
-        AddButton(ProInfoPanel, new Button(), OnProInfoClick);
+        AddButton(ProInfoPanel, new Button { Content = "Découvrir les fonctions Pro" }, OnProInfoClick);
     }
 
     private void BuildSmsPage(Panel pages)
     {
         pages.Children.Add(Panel7);
-        AddButton(Frame(Panel7, SmsLock), new Button(), OnProInfoClick);
+        AddButton(Frame(Panel7, SmsLock), new Button { Content = "Fonction Pro : en savoir plus" }, OnProInfoClick);
         Panel7.Children.Add(SmsPanel);
 
         SmsPanel.Children.Add(SmsProviderNotice);
         // The docked button must be added before SmsProviderText. A DockPanel gives its remaining
         // space to its last child, so reversing the order would make the text stop filling the
         // row.
-        var operatorsButton = AddButton(SmsProviderNotice, new Button(), OnOpenOperatorsClick);
+        var operatorsButton = AddButton(SmsProviderNotice, new Button { Content = "Ouvrir la rubrique Opérateurs" }, OnOpenOperatorsClick);
         DockPanel.SetDock(operatorsButton, Dock.Right);
         SmsProviderNotice.Children.Add(SmsProviderText);
 
@@ -595,7 +595,7 @@ public partial class SettingsWindow : Window
         SmsRulesSection.Children.Add(SmsEndBox);
         SmsRulesSection.Children.Add(SmsMaxBox);
         SmsRulesSection.Children.Add(SmsInternationalBox);
-        AddButton(SmsActiveContent, new Button(), OnSmsTestClick);
+        AddButton(SmsActiveContent, new Button { Content = "Envoyer un SMS d'essai" }, OnSmsTestClick);
         SmsActiveContent.Children.Add(SmsTestBox);
         SmsActiveContent.Children.Add(SmsTestStatus);
     }

@@ -5,6 +5,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Media;
+using TelephoneSip.Ai;
 using TelephoneSip.Audio;
 using TelephoneSip.Configuration;
 using TelephoneSip.Contacts;
@@ -13,11 +14,6 @@ namespace TelephoneSip.UI;
 
 public partial class SettingsWindow : Window
 {
-    internal static string Clean(string text)
-    {
-        return text.Trim();
-    }
-
     private MenuItem MakeMenuItem(string header, string icon,
         RoutedEventHandler click)
     {
@@ -70,9 +66,11 @@ public partial class SettingsWindow : Window
         ProRequested?.Invoke();
     }
 
-    private void RefreshAccounts()
+    /// <summary>Redraws every list of lines: the accounts (with the startup line) and the SMS lines.</summary>
+    private void RefreshLines()
     {
         FillAccounts();
+        FillSmsLines();
     }
 
     private void OnOvhAccountTextChanged(object s, TextChangedEventArgs e)
@@ -103,12 +101,10 @@ public partial class SettingsWindow : Window
     /// cancels it. If the source is connected, it disconnects after the user confirms. Otherwise it
     /// connects.
     /// </summary>
-    private async void OnContactsConnectClick(object sender, RoutedEventArgs e)
+    private async void OnContactsSyncClick(object sender, RoutedEventArgs e)
     {
         var sync = _contactSync;
-        // The button's CommandParameter names the source. A button without one is treated as
-        // "google".
-        var source = (sender as Button)?.CommandParameter as string ?? "google";
+        var source = SourceOf(sender);
         if (sync == null)
             return;
         // _contactsConnecting holds the one source being connected, so a click on any other source
@@ -161,5 +157,237 @@ public partial class SettingsWindow : Window
             _contactsConnecting = null;
             RefreshContactsSyncStatus();
         }
+    }
+
+    /// <summary>
+    /// Service des comptes Google et Microsoft, donné par l'application une fois la fenêtre
+    /// construite : l'état des comptes et des agendas est relu à ce moment.
+    /// </summary>
+    public ContactSyncService? ContactSync
+    {
+        get => _contactSync;
+        set
+        {
+            _contactSync = value;
+            // The constructor ran without the service, so its calendar boxes are read again.
+            FocusGoogleBox.IsChecked = _original.FocusGoogle && CalendarGranted("google");
+            FocusMicrosoftBox.IsChecked = _original.FocusMicrosoft && CalendarGranted("microsoft");
+            RefreshContactsSyncStatus();
+            RefreshFocusPanel();
+        }
+    }
+
+    private bool CalendarGranted(string key) => _contactSync?.CalendarGranted(key) == true;
+
+    /// <summary>The Microsoft buttons name the Microsoft account; the others name Google's.</summary>
+    private string SourceOf(object sender) =>
+        sender == MicrosoftContactsButton || sender == MicrosoftSyncButton || sender == MicrosoftCalendarButton
+            ? "microsoft" : "google";
+
+    /// <summary>
+    /// Without Pro, the contacts and focus frames hold disabled controls: a click there (which
+    /// WPF hands to the enabled frame) asks for the Pro offer.
+    /// </summary>
+    private void HookProFrames()
+    {
+        foreach (var frame in new[] { GoogleFrame, FocusFrame })
+            frame.MouseLeftButtonUp += (_, _) =>
+            {
+                if (!_license.IsPro) RaiseProRequested();
+            };
+    }
+
+    private void OnProInfoClick(object sender, RoutedEventArgs e)
+    {
+        RaiseProRequested();
+        // The Pro window is modal and may have started the trial: the licence page shows it.
+        RefreshLicence();
+    }
+
+    private void RefreshContactsSyncStatus()
+    {
+        RefreshContactsSource("google", GoogleContactsButton, GoogleSyncButton, GoogleContactsStatus,
+            GoogleCalendarRow, GoogleCalendarButton, GoogleCalendarStatus);
+        RefreshContactsSource("microsoft", MicrosoftContactsButton, MicrosoftSyncButton, MicrosoftContactsStatus,
+            MicrosoftCalendarRow, MicrosoftCalendarButton, MicrosoftCalendarStatus);
+    }
+
+    private void RefreshContactsSource(string key, Button connect, Button syncNow, TextBlock status,
+        Border calendarRow, Button calendar, TextBlock calendarStatus)
+    {
+        var sync = _contactSync;
+        var connected = sync?.IsConnected(key) == true;
+        var connecting = _contactsConnecting == key;
+        var label = sync?.Source(key).Label ?? (key == "microsoft" ? "Microsoft" : "Google");
+        connect.IsEnabled = sync != null;
+        connect.Content = connecting ? "Annuler" : connected ? "Déconnecter " + label : "Connecter " + label;
+        syncNow.Visibility = connected && !connecting ? Visibility.Visible : Visibility.Collapsed;
+        calendarRow.Visibility = connected ? Visibility.Visible : Visibility.Collapsed;
+        var error = sync?.LastErrorOf(key);
+        status.Foreground = connected && error != null ? Palette.Red : Palette.Muted;
+        status.Text = sync == null ? "La synchronisation n'est pas disponible pour le moment."
+            : connecting ? "Connexion en cours : validez l'accès dans votre navigateur (cliquez sur Annuler pour renoncer)."
+            : !connected ? "Non connecté : vos contacts " + label + " peuvent s'ajouter à ceux de l'application."
+            : error ?? "Connecté" + (sync.AccountOf(key) is { } account ? " (" + account + ")" : "")
+                + (sync.LastSyncOf(key) is { } at ? ", synchronisé le " + at.LocalDateTime.ToString("dd/MM/yyyy à HH:mm") : "") + ".";
+        var granted = connected && sync!.CalendarGranted(key);
+        calendar.Visibility = granted ? Visibility.Collapsed : Visibility.Visible;
+        calendar.IsEnabled = !_focusGranting;
+        calendarStatus.Text = granted ? "Agenda autorisé : le mode focus peut le suivre."
+            : _focusGranting ? "Autorisation en cours : validez l'accès dans votre navigateur."
+            : "Agenda non autorisé.";
+    }
+
+    private async void OnContactsSyncNowClick(object sender, RoutedEventArgs e)
+    {
+        var sync = _contactSync;
+        var source = SourceOf(sender);
+        if (sync == null || !sync.IsConnected(source))
+            return;
+        var button = (Button)sender;
+        button.IsEnabled = false;
+        try
+        {
+            await sync.SyncAsync(source, CancellationToken.None);
+        }
+        catch (Exception)
+        {
+            // The service keeps the error for the account; the status below shows it.
+        }
+        finally
+        {
+            button.IsEnabled = true;
+            RefreshContactsSyncStatus();
+        }
+    }
+
+    /// <summary>Demande l'accès à l'agenda d'un compte connecté, pour le mode focus.</summary>
+    private async void OnCalendarGrantClick(object sender, RoutedEventArgs e)
+    {
+        var sync = _contactSync;
+        var source = SourceOf(sender);
+        if (sync == null || _focusGranting)
+            return;
+        _focusGranting = true;
+        RefreshContactsSyncStatus();
+        try
+        {
+            await sync.GrantCalendarAsync(source);
+            // The calendar just granted is the one the focus follows, if the user had none yet.
+            if (FocusGoogleBox.IsChecked != true && FocusMicrosoftBox.IsChecked != true)
+                (source == "microsoft" ? FocusMicrosoftBox : FocusGoogleBox).IsChecked = true;
+        }
+        catch (OperationCanceledException)
+        {
+        }
+        catch (Exception ex)
+        {
+            MessageWindow.Info(this, "Agenda " + sync.Source(source).Label, ex.Message, warning: true);
+        }
+        finally
+        {
+            _focusGranting = false;
+            RefreshContactsSyncStatus();
+            RefreshFocusPanel();
+        }
+    }
+
+    /// <summary>Les lignes que le mode focus bascule : la ligne principale (clé vide) et chaque ligne supplémentaire.</summary>
+    private void FillFocusLines(AppSettings current)
+    {
+        FocusLinesPanel.Children.Clear();
+        if (!string.IsNullOrWhiteSpace(current.SipUser))
+            AddFocusLineBox("", string.IsNullOrWhiteSpace(current.CallerDisplayName) ? "Ligne principale" : current.CallerDisplayName, current);
+        foreach (var line in current.ExtraLines)
+            AddFocusLineBox(line.Id, line.DisplayLabel, current);
+    }
+
+    private void RefreshFocusPanel()
+    {
+        FocusPanel.Visibility = FocusBox.IsChecked == true ? Visibility.Visible : Visibility.Collapsed;
+        var google = CalendarGranted("google");
+        var microsoft = CalendarGranted("microsoft");
+        FocusGoogleBox.IsEnabled = google;
+        FocusMicrosoftBox.IsEnabled = microsoft;
+        FocusCalendarHint.Text = !google && !microsoft
+            ? "Autorisez d'abord l'accès à l'agenda d'un compte Google ou Microsoft connecté, ci-dessus."
+            : FocusGoogleBox.IsChecked != true && FocusMicrosoftBox.IsChecked != true
+                ? "Cochez l'agenda à suivre."
+                : "Pendant une réunion de l'agenda, les lignes cochées ci-dessous basculent.";
+    }
+
+    private void OnFocusToggled(object sender, RoutedEventArgs e) => RefreshFocusPanel();
+
+    private void OnFocusCalendarToggled(object sender, RoutedEventArgs e) => RefreshFocusPanel();
+
+    /// <summary>
+    /// Turning transcription on offers the speech module when it is missing (not while the
+    /// constructor loads the boxes); either box shows the AI status card.
+    /// </summary>
+    private void OnAiToggled(object sender, RoutedEventArgs e)
+    {
+        if (IsLoaded && sender == AiTranscriptionBox && AiTranscriptionBox.IsChecked == true)
+            SpeechSetupWindow.EnsureInstalled(this);
+        RefreshAiStatus();
+    }
+
+    private void RefreshAiStatus()
+    {
+        AiStatusCard.Visibility = AiTranscriptionBox.IsChecked == true || AiSummaryBox.IsChecked == true
+            ? Visibility.Visible : Visibility.Collapsed;
+        AiSpeechStatus.Text = SpeechModel.IsInstalled
+            ? "Module de reconnaissance de la parole installé : les appels sont transcrits sur cet ordinateur."
+            : "Le module de reconnaissance de la parole (" + SpeechModel.SizeText + ") se télécharge à la première transcription.";
+        var downloading = _aiDownload != null;
+        var summaryWanted = AiSummaryBox.IsChecked == true;
+        AiModelButton.Visibility = downloading || (summaryWanted && !SummaryModel.IsInstalled) ? Visibility.Visible : Visibility.Collapsed;
+        AiModelButton.Content = downloading ? "Annuler le téléchargement" : "Télécharger le modèle de résumé";
+        AiModelProgress.Visibility = downloading ? Visibility.Visible : Visibility.Collapsed;
+        AiModelStatus.Visibility = summaryWanted || downloading ? Visibility.Visible : Visibility.Collapsed;
+        if (!downloading)
+            AiModelStatus.Text = SummaryModel.IsInstalled
+                ? "Modèle de résumé installé : les résumés sont écrits sur cet ordinateur."
+                : "Le résumé demande un modèle de langue (" + SummaryModel.SizeText + "), téléchargé une seule fois.";
+    }
+
+    /// <summary>Télécharge le modèle de résumé ; un second clic annule.</summary>
+    private async void OnAiModelClick(object sender, RoutedEventArgs e)
+    {
+        if (_aiDownload != null)
+        {
+            _aiDownload.Cancel();
+            return;
+        }
+        _aiDownload = new CancellationTokenSource();
+        EventHandler stop = (_, _) => _aiDownload?.Cancel();
+        Closed += stop;
+        AiModelProgress.Value = 0;
+        AiModelStatus.Text = "Téléchargement…";
+        RefreshAiStatus();
+        var progress = new Progress<double>(p =>
+        {
+            AiModelProgress.Value = p * 100;
+            AiModelStatus.Text = "Téléchargement… " + (int)(p * 100) + " %";
+        });
+        string? failure = null;
+        try
+        {
+            await SummaryModel.DownloadAsync(progress, _aiDownload.Token);
+        }
+        catch (OperationCanceledException)
+        {
+        }
+        catch (Exception ex)
+        {
+            failure = "Le téléchargement n'a pas abouti. Vérifiez la connexion Internet, puis réessayez. " + ex.Message;
+        }
+        finally
+        {
+            Closed -= stop;
+            _aiDownload?.Dispose();
+            _aiDownload = null;
+            RefreshAiStatus();
+        }
+        if (failure != null) AiModelStatus.Text = failure;
     }
 }

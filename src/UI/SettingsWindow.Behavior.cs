@@ -1,6 +1,7 @@
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
+using TelephoneSip.Configuration;
 
 namespace TelephoneSip.UI;
 
@@ -80,5 +81,37 @@ public partial class SettingsWindow
             BreakStartBox.IsEnabled = BreakBox.IsChecked == true;
             BreakEndBox.IsEnabled = BreakBox.IsChecked == true;
         }
+    }
+
+    /// <summary>
+    /// Greys the voicemail fields out when voicemail is off; the messages page then offers an
+    /// announcement only (as LineEditor does for the other lines).
+    /// </summary>
+    private void OnVoicemailToggled(object sender, RoutedEventArgs e)
+    {
+        if (VoicemailFields == null) return;
+        VoicemailFields.IsEnabled = VoicemailBox.IsChecked == true;
+        VoicemailFields.Opacity = VoicemailBox.IsChecked == true ? 1 : 0.6;
+        MainMessages.VoicemailEnabled = VoicemailBox.IsChecked == true;
+        MainMessages.AnnouncementOnly = VoicemailBox.IsChecked != true;
+    }
+
+    /// <summary>
+    /// The main line's hours as typed, for the default closing text (as LineEditor does): always
+    /// enabled, and a time that does not parse keeps the schedule's own default.
+    /// </summary>
+    private AvailabilitySchedule ScheduleFromForm()
+    {
+        var schedule = new AvailabilitySchedule { Enabled = true };
+        var days = new[] { Day0, Day1, Day2, Day3, Day4, Day5, Day6 };
+        for (var d = 0; d < 7; d++) schedule.Days[d] = days[d].IsChecked == true;
+        schedule.Start = AvailabilitySchedule.ParseTime(ScheduleStartBox.Text) ?? schedule.Start;
+        schedule.End = AvailabilitySchedule.ParseTime(ScheduleEndBox.Text) ?? schedule.End;
+        if (BreakBox.IsChecked == true)
+        {
+            schedule.BreakStart = AvailabilitySchedule.ParseTime(BreakStartBox.Text);
+            schedule.BreakEnd = AvailabilitySchedule.ParseTime(BreakEndBox.Text);
+        }
+        return schedule;
     }
 }

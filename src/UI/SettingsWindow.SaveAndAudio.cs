@@ -164,7 +164,7 @@ public partial class SettingsWindow
             return;
         result.MenuCompact = MenuCompactBox.IsChecked == true;
         // The startup line: remembered only when it is one the list still offers.
-        result.StartupLine = StartupChoices().Any(c => c.Value == _startupChoice) ? _startupChoice : null;
+        result.StartupLine = StartupChoices().Any(c => c.Id == _startupChoice) ? _startupChoice : null;
         result.VerboseSipLog = VerboseBox.IsChecked == true;
         result.GlobalShortcuts = ShortcutsBox.IsChecked == true;
         result.DeclineOnReject = DeclineBox.IsChecked == true;

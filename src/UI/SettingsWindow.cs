@@ -8,7 +8,7 @@ using TelephoneSip.Configuration;
 
 namespace TelephoneSip.UI;
 
-public partial class SettingsWindow : Window, System.Windows.Markup.IComponentConnector
+public partial class SettingsWindow : Window
 {
     private void OnAddAccountClick(object sender, RoutedEventArgs e)
     {
@@ -16,12 +16,12 @@ public partial class SettingsWindow : Window, System.Windows.Markup.IComponentCo
         var menu = new ContextMenu { PlacementTarget = (UIElement)sender, Placement = System.Windows.Controls.Primitives.PlacementMode.Bottom };
         // An account counts as connected when a protected key is stored.
         bool ovhConnected = !string.IsNullOrEmpty(_ovhKeyProtected);
-        menu.Items.Add(MenuItem(
+        menu.Items.Add(MakeMenuItem(
             ovhConnected ? "Ajouter une ligne OVH" : "Ajouter une ligne OVH (connexion à votre compte OVHcloud)",
             "Icon.Globe",
             OnOvhConnectClick));
-        menu.Items.Add(MenuItem("Ajouter une ligne SIP manuellement", "Icon.Server", OnAddManualClick));
-        menu.Items.Add(MenuItem("Importer un compte SIP (MicroSIP, Zoiper…)", "Icon.Download", OnImportClick));
+        menu.Items.Add(MakeMenuItem("Ajouter une ligne SIP manuellement", "Icon.Server", OnAddManualClick));
+        menu.Items.Add(MakeMenuItem("Importer un compte SIP (MicroSIP, Zoiper…)", "Icon.Download", OnImportClick));
         menu.IsOpen = true;
     }
 
@@ -522,7 +522,7 @@ public partial class SettingsWindow : Window, System.Windows.Markup.IComponentCo
     /// <summary>Connexion OVH depuis la rubrique SMS : la clé seule suffit.</summary>
     private void OnSmsOvhConnectClick(object sender, RoutedEventArgs e)
     {
-        var authorize = new OvhWindow(null, 0, _license.IsPro, smsOnly: true, ovhServiceName: null)
+        var authorize = new OvhWindow(null, 0, _license.IsPro, smsOnly: true, existingUsers: null)
         {
             Owner = this
         };

@@ -1,7 +1,6 @@
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Threading;
-using TelephoneSip.Accounts;
 using TelephoneSip.Audio;
 using TelephoneSip.Contacts;
 using TelephoneSip.Configuration;
@@ -16,7 +15,7 @@ namespace TelephoneSip.UI;
 public partial class SettingsWindow : Window
 {
     private readonly AppSettings _original;
-    private readonly AudioTester _audioTester;
+    private readonly AudioTester _audioTester = new();
     private readonly LicenseManager _license;
     private List<ImportSource>? _offeredImport;
 

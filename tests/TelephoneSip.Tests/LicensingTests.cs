@@ -63,4 +63,33 @@ public sealed class LicensingTests
         Assert.Equal(LicenseStatus.Free, refused.Status);
         Assert.True(refused.TrialUsed);
     }
+
+    [Fact]
+    public async Task ActivationStepsRefuseIncompleteInputAndReportAnUnreachableServer()
+    {
+        Reset();
+        var manager = NewManager();
+
+        // Refused before any request: an address, a code or a key that cannot be right.
+        Assert.False((await manager.RequestCodeAsync("pas-une-adresse")).Ok);
+        Assert.Contains("6 chiffres", (await manager.VerifyCodeAsync("achat@example.com", "12 34")).Message);
+        Assert.Contains("clé complète", (await manager.ActivateAsync("ALLO-1234")).Message);
+
+        // Well-formed input goes to the licence server, which cannot be reached here.
+        var code = await manager.RequestCodeAsync("achat@example.com");
+        var verified = await manager.VerifyCodeAsync("achat@example.com", "123 456");
+        var key = await manager.ActivateAsync("allo-abcd-efgh-ijkl-mnop");
+        foreach (var (ok, message) in new[] { (code.Ok, code.Message), (verified.Ok, verified.Message), (key.Ok, key.Message) })
+        {
+            Assert.False(ok);
+            Assert.Contains("pas joignable", message);
+        }
+        Assert.False(verified.DeviceLimitReached);
+        Assert.Equal((LicenseStatus.Free, false), (manager.Status, manager.HasKey));
+
+        // Releasing a computer that holds no key needs no server: it stays on the free version.
+        var release = await manager.DeactivateAsync();
+        Assert.True(release.Ok);
+        Assert.Equal(LicenseStatus.Free, manager.Status);
+    }
 }
