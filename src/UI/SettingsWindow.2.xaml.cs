@@ -186,9 +186,12 @@ public partial class SettingsWindow : Window
         DisplayNameBox.TextChanged += (_, _) => FillAccounts();
         UserBox.TextChanged += (_, _) => FillAccounts();
         RefreshLines();
-        // An incomplete configuration opens directly on the third category, index 2.
+        // An incomplete configuration opens directly on the third category, index 2; any other
+        // opens on the first, so that one page shows rather than all of them.
         if (!current.IsComplete)
             CategoryList.SelectedIndex = 2;
+        else
+            CategoryList.SelectedIndex = 0;
         VolumeSlider.Value = current.OutputVolume;
         VolumeText.Text = $"{current.OutputVolume} %";
         // Level events may arrive off the UI thread, so the bar update is marshalled through the
