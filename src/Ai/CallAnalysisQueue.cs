@@ -149,10 +149,10 @@ public sealed class CallAnalysisQueue : IDisposable
             _done.Add(callId);
         }
         CurrentCallId = callId;
+        string? status = null;
         try
         {
-            var status = await ProcessAsync(callId, cancel.Token).ConfigureAwait(false);
-            Completed?.Invoke(callId, status);
+            status = await ProcessAsync(callId, cancel.Token).ConfigureAwait(false);
         }
         catch (OperationCanceledException)
         {
@@ -163,20 +163,22 @@ public sealed class CallAnalysisQueue : IDisposable
                 _done.Remove(callId);
                 if (!_stop.IsCancellationRequested) _requested.Insert(0, callId);
             }
-            Progress?.Invoke(callId, "", null);
         }
         catch (Exception ex)
         {
             _log.Error(Category, $"Analyse de l'appel {callId} impossible.", ex);
             Save(callId, CallRecord.AiFailed, null, null);
-            Completed?.Invoke(callId, CallRecord.AiFailed);
+            status = CallRecord.AiFailed;
         }
         finally
         {
+            // Cleared before the events, so a new request is accepted as soon as this one ends.
             CurrentCallId = null;
             lock (_lock) _current = null;
             cancel.Dispose();
         }
+        if (status != null) Completed?.Invoke(callId, status);
+        else Progress?.Invoke(callId, "", null);
     }
 
     private async Task<string> ProcessAsync(long callId, CancellationToken cancel)

@@ -1,5 +1,7 @@
 using TelephoneSip.Ai;
 using TelephoneSip.Audio;
+using TelephoneSip.Data;
+using TelephoneSip.Logging;
 using Xunit;
 
 namespace TelephoneSip.Tests;
@@ -31,18 +33,59 @@ public sealed class AiTests
         return path;
     }
 
+    private static long RecordedCall(CallHistoryRepository history, string? recording)
+    {
+        var id = history.InsertIncoming(null, "0612345678", null, null, DateTimeOffset.Now, null);
+        history.Close(id, DateTimeOffset.Now, 1, CallRecord.StatusAnswered);
+        history.SetRecording(id, recording);
+        return id;
+    }
+
+    [Fact]
+    public async Task QueueWaitsForTheCallThenEndsEachRequestWithTheStatusTheNoteShows()
+    {
+        var history = new CallHistoryRepository(CallHistoryTests.NewDatabase());
+        var missing = RecordedCall(history, Path.Combine(TestEnvironment.NewFolder(), "parti.wav"));
+        var recorded = RecordedCall(history, StereoCall());
+        var busy = true;
+        var done = new List<(long, string)>();
+        var finished = new TaskCompletionSource();
+        using var queue = new CallAnalysisQueue(history, new FileLog(TestEnvironment.NewFolder()), () => busy,
+            () => (true, true, false), _ => "Appel entrant.");
+        queue.Completed += (id, status) => { lock (done) { done.Add((id, status)); if (done.Count == 2) finished.TrySetResult(); } };
+
+        queue.Request(missing);
+        queue.Request(recorded);
+        await Task.Delay(300);
+        Assert.Empty(done);
+
+        busy = false;
+        queue.Poke();
+        await finished.Task.WaitAsync(TimeSpan.FromSeconds(20));
+        // No recording left to read is skipped; no speech model installed here is an error.
+        Assert.Equal(new[] { (missing, CallRecord.AiSkipped), (recorded, CallRecord.AiFailed) }, done);
+        Assert.Equal(CallRecord.AiFailed, history.Get(recorded)!.AiStatus);
+        Assert.Null(queue.CurrentCallId);
+    }
+
     [Fact]
     public void StereoRecordingGivesEachPassageToTheLouderVoice()
     {
-        var audio = RecordingAudio.Load(StereoCall());
+        var history = new CallHistoryRepository(CallHistoryTests.NewDatabase());
+        var id = RecordedCall(history, StereoCall());
+        var audio = RecordingAudio.Load(history.Get(id)!.RecordingPath!);
         Assert.True(audio.IsStereo);
         var transcript = CallTranscript.FromSegments([
             (TimeSpan.Zero, TimeSpan.FromSeconds(0.45), "Bonjour, ici Paul."),
             (TimeSpan.FromSeconds(0.55), TimeSpan.FromSeconds(0.8), "Bonjour Paul,"),
             (TimeSpan.FromSeconds(0.8), TimeSpan.FromSeconds(1), "je vous rappelle.")], audio);
+        history.SetAi(id, CallRecord.AiTranscribed, transcript.ToJson(), null);
+        history.SetAi(id, CallRecord.AiSummarized, null, new CallSummary { Text = "Paul rappelle." }.ToJson());
 
-        // Saved and read back as the conversation window does.
-        var read = CallTranscript.FromJson(transcript.ToJson())!;
+        // Read back as the conversations page does.
+        var record = Assert.Single(history.GetTranscribed(10));
+        Assert.Equal("Paul rappelle.", CallSummary.FromJson(record.SummaryJson)!.Text);
+        var read = CallTranscript.FromJson(record.TranscriptJson)!;
         Assert.True(read.Attributed);
         Assert.Equal(new[] { ("vous", "Bonjour, ici Paul."), ("interlocuteur", "Bonjour Paul, je vous rappelle.") },
             read.Lines.Select(l => (l.Speaker, l.Text)));
