@@ -19,7 +19,8 @@ public static class SpeechToText
     public static async Task<string> TranscribeAsync(float[] samples, CancellationToken cancel)
     {
         var text = new StringBuilder();
-        foreach (var segment in await SegmentsAsync(samples, null, cancel).ConfigureAwait(false))
+        // Off the UI thread: the first dictation also loads the model.
+        foreach (var segment in await Task.Run(() => SegmentsAsync(samples, null, cancel), cancel).ConfigureAwait(false))
             text.Append(' ').Append(segment.Text);
         return text.ToString().Trim();
     }
