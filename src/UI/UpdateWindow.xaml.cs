@@ -1,5 +1,6 @@
 using System.ComponentModel;
 using System.Windows;
+using TelephoneSip.Core;
 
 namespace TelephoneSip.UI;
 
