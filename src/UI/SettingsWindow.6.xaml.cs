@@ -66,7 +66,7 @@ public partial class SettingsWindow : Window
         ProRequested?.Invoke();
     }
 
-    /// <summary>Redraws every list of lines: the accounts (with the startup line) and the SMS lines.</summary>
+    /// <summary>Redessine toutes les listes de lignes : les comptes (avec la ligne de démarrage) et les lignes SMS.</summary>
     private void RefreshLines()
     {
         FillAccounts();
@@ -179,14 +179,14 @@ public partial class SettingsWindow : Window
 
     private bool CalendarGranted(string key) => _contactSync?.CalendarGranted(key) == true;
 
-    /// <summary>The Microsoft buttons name the Microsoft account; the others name Google's.</summary>
+    /// <summary>Les boutons Microsoft désignent le compte Microsoft ; les autres, le compte Google.</summary>
     private string SourceOf(object sender) =>
         sender == MicrosoftContactsButton || sender == MicrosoftSyncButton || sender == MicrosoftCalendarButton
             ? "microsoft" : "google";
 
     /// <summary>
-    /// Without Pro, the contacts and focus frames hold disabled controls: a click there (which
-    /// WPF hands to the enabled frame) asks for the Pro offer.
+    /// Sans Pro, les cadres des contacts et du focus portent des contrôles désactivés : un clic
+    /// dessus (que WPF remet au cadre, lui actif) demande l'offre Pro.
     /// </summary>
     private void HookProFrames()
     {
@@ -321,8 +321,8 @@ public partial class SettingsWindow : Window
     private void OnFocusCalendarToggled(object sender, RoutedEventArgs e) => RefreshFocusPanel();
 
     /// <summary>
-    /// Turning transcription on offers the speech module when it is missing (not while the
-    /// constructor loads the boxes); either box shows the AI status card.
+    /// Cocher la transcription propose le module de reconnaissance s'il manque (pas pendant que le
+    /// constructeur remplit les cases) ; l'une ou l'autre case affiche l'état de l'IA.
     /// </summary>
     private void OnAiToggled(object sender, RoutedEventArgs e)
     {

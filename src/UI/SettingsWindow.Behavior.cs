@@ -84,8 +84,8 @@ public partial class SettingsWindow
     }
 
     /// <summary>
-    /// Greys the voicemail fields out when voicemail is off; the messages page then offers an
-    /// announcement only (as LineEditor does for the other lines).
+    /// Grise les champs du répondeur quand il est coupé ; la page des messages ne propose alors
+    /// qu'une annonce (comme LineEditor pour les autres lignes).
     /// </summary>
     private void OnVoicemailToggled(object sender, RoutedEventArgs e)
     {
@@ -97,8 +97,8 @@ public partial class SettingsWindow
     }
 
     /// <summary>
-    /// The main line's hours as typed, for the default closing text (as LineEditor does): always
-    /// enabled, and a time that does not parse keeps the schedule's own default.
+    /// Les horaires de la ligne principale tels qu'ils sont saisis, pour le texte de fermeture par
+    /// défaut (comme LineEditor) : toujours actifs, une heure illisible garde celle par défaut.
     /// </summary>
     private AvailabilitySchedule ScheduleFromForm()
     {

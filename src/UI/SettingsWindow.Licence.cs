@@ -4,8 +4,8 @@ using TelephoneSip.Licensing;
 namespace TelephoneSip.UI;
 
 /// <summary>
-/// The licence page: its state, activation by e-mail code or by key, and the release of this
-/// computer. Every step goes through LicenseManager, which holds the checks.
+/// La rubrique Licence : son état, l'activation par code reçu par e-mail ou par clé, et la
+/// libération de ce poste. Chaque étape passe par LicenseManager, qui tient les contrôles.
 /// </summary>
 public partial class SettingsWindow
 {
@@ -33,8 +33,8 @@ public partial class SettingsWindow
     }
 
     /// <summary>
-    /// The answer shows under the activation steps while they are on screen; once a key is
-    /// installed they are hidden, and the answer comes as a message.
+    /// La réponse s'affiche sous les étapes d'activation tant qu'elles sont visibles ; une fois
+    /// une clé installée, elles sont masquées et la réponse vient en message.
     /// </summary>
     private void ShowLicenceMessage(string message, bool ok)
     {
@@ -52,7 +52,7 @@ public partial class SettingsWindow
         }
     }
 
-    /// <summary>No second request starts while one waits for the licence server.</summary>
+    /// <summary>Aucune autre demande ne part tant qu'une réponse du serveur de licence est attendue.</summary>
     private void SetLicenceBusy(bool busy)
     {
         ActivatePanel.IsEnabled = !busy;
