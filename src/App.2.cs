@@ -463,6 +463,7 @@ public partial class App : Application
         ApplyShortcuts();
         ApplyVolume();
         ApplyAiVoice();
+        ApplyCallSettings();
         // The password is registered as a secret so the log hides it.
         _log!.SetSecrets(new[] { password });
         _log.MinimumLevel = _settings.VerboseSipLog ? LogLevel.Debug : LogLevel.Information;
@@ -689,9 +690,9 @@ public partial class App : Application
                 // A failure on one line is logged and the other lines are still prepared.
                 try
                 {
-                    _calls.HoldMessages[item.Id] = BuildMessageTrack(item.HoldMode, item.HoldText, item.HoldFile, item.Voice,
+                    _calls.HoldMessages[item.Id] = BuildOvhHoldGreeting(item.HoldMode, item.HoldText, item.HoldFile, item.Voice,
                         "Nous vous remercions de votre appel. Afin de vous offrir le meilleur service, nous vous prions de bien vouloir patienter. Un conseiller va vous répondre dans quelques instants.", item.TtsVoice);
-                    _calls.TransferMessages[item.Id] = BuildMessageTrack(item.XferMode, item.XferText, item.XferFile, item.Voice,
+                    _calls.TransferMessages[item.Id] = BuildOvhHoldGreeting(item.XferMode, item.XferText, item.XferFile, item.Voice,
                         "Nous vous remercions de votre patience. Votre appel est en cours de transfert vers un conseiller. Nous vous prions de bien vouloir rester en ligne, il va vous répondre dans quelques instants.", item.TtsVoice);
                 }
                 catch (Exception ex)
@@ -729,5 +730,228 @@ public partial class App : Application
         {
             Audio.AiVoiceSetup.Request(line.AiVoice);
         }
+    }
+
+    /// <summary>
+    /// Identité de la ligne principale (nom et numéro présentés, format des numéros envoyés) et
+    /// son accueil : réglages du répondeur et annonces, préparées comme celles des autres lignes.
+    /// </summary>
+    private void ApplyCallerIdentity()
+    {
+        _sip!.SetCallerIdentity(_settings!.CallerDisplayName, string.IsNullOrWhiteSpace(_settings.PresentedNumber)
+            ? null : PhoneNumberFormatter.ToDialString(_settings.PresentedNumber, out _));
+        _sip.SetDialFormat(_settings.KeepPlusPrefix);
+        var policy = _calls!.MainPolicy;
+        policy.VoicemailDelaySeconds = _settings.VoicemailDelaySeconds;
+        policy.VoicemailOnDoNotDisturb = _settings.VoicemailOnDoNotDisturb;
+        policy.VoicemailDirectory = _settings.VoicemailFolder ?? "";
+        // Voicemail on the device, or left to OVH when it manages the line.
+        ApplyOvhLocalPolicies();
+        UpdateDoNotDisturbLabel();
+        // The greetings are built from the main line's rules copied onto a line with no label, so
+        // a blank display name gives no name, as in OvhMessagesOf.
+        var main = new SipLine { CallerDisplayName = _settings.CallerDisplayName };
+        main.CopyRulesFrom(_settings);
+        PrepareLineGreetings(new LineRule { Line = main, Policy = policy, Schedule = AvailabilitySchedule.FromSettings(_settings) });
+    }
+
+    /// <summary>Réglages des appels remis au gestionnaire d'appels, à l'écran principal, aux messages et au focus.</summary>
+    private void ApplyCallSettings()
+    {
+        _calls!.DtmfMode = Enum.TryParse<DtmfMode>(_settings!.DtmfMode, true, out var dtmf) ? dtmf : DtmfMode.RtpEvent;
+        _calls.RejectWithDecline = _settings.DeclineOnReject;
+        _calls.RecordingsDirectory = _settings.RecordingsFolder ?? "";
+        _calls.RecordAllCalls = _settings.RecordAllCalls;
+        _mainViewModel!.SetForwardNumber(_settings.ForwardNumber ?? "");
+        ApplyCallerMessages();
+        ApplyFocusSettings();
+        ApplySchedule();
+    }
+
+    /// <summary>Raccourcis globaux Ctrl+Maj : décrocher (D), raccrocher (R), mettre en attente (A), couper le micro (M).</summary>
+    private void ApplyShortcuts()
+    {
+        if (_hotkeys is null)
+        {
+            return;
+        }
+        _hotkeys.UnregisterAll();
+        if (!_settings!.GlobalShortcuts)
+        {
+            return;
+        }
+        var taken = new List<string>();
+        foreach (var (key, action) in new (System.Windows.Input.Key, Func<Task>)[]
+        {
+            (System.Windows.Input.Key.D, _calls!.AnswerNextAsync), (System.Windows.Input.Key.R, _calls.HangupCurrentAsync),
+            (System.Windows.Input.Key.A, _calls.ToggleHoldAsync), (System.Windows.Input.Key.M, _calls.ToggleMuteCurrentAsync),
+        })
+        {
+            // A combination another application already owns is left to it.
+            if (!_hotkeys.Register(key, () => _ = action()))
+            {
+                taken.Add("Ctrl+Maj+" + key);
+            }
+        }
+        if (taken.Count > 0)
+        {
+            _log!.Warn(Category, "Raccourcis déjà pris par une autre application : " + string.Join(", ", taken) + ".");
+        }
+    }
+
+    /// <summary>Le volume choisi, réglé sur le haut-parleur des appels.</summary>
+    private void ApplyVolume()
+    {
+        try
+        {
+            Audio.AudioDevices.SetOutputVolume(
+                Audio.AudioDevices.ResolveIndex(_settings!.AudioOutputDevice, Audio.AudioDevices.GetOutputs()), _settings.OutputVolume);
+        }
+        catch (Exception ex)
+        {
+            _log!.Warn(Category, "Réglage du volume impossible.", ex);
+        }
+    }
+
+    /// <summary>Le curseur de volume : appliqué tout de suite, enregistré une seconde après le dernier mouvement.</summary>
+    private void OnVolumeChanged(int volume)
+    {
+        _settings!.OutputVolume = volume;
+        ApplyVolume();
+        if (_volumeSaveTimer is null)
+        {
+            _volumeSaveTimer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(1) };
+            _volumeSaveTimer.Tick += (_, _) =>
+            {
+                _volumeSaveTimer.Stop();
+                try { _settingsStore!.Save(_settings); }
+                catch (Exception ex) { _log!.Warn(Category, "Volume non enregistré.", ex); }
+            };
+        }
+        // Each move restarts the wait, so a drag of the slider is saved once.
+        _volumeSaveTimer.Stop();
+        _volumeSaveTimer.Start();
+    }
+
+    /// <summary>
+    /// L'horaire de la ligne principale (Pro) : hors horaires, la ligne disponible passe en renvoi
+    /// ou en bureaux fermés ; à la réouverture, ce que l'horaire a posé est levé, sans toucher à un
+    /// statut choisi à la main. Puis les horaires des autres lignes. Vérifié toutes les 30 s.
+    /// </summary>
+    private void ApplySchedule()
+    {
+        _schedule = AvailabilitySchedule.FromSettings(_settings!);
+        // Without Pro or an enabled schedule, availability is unknown (null), which withdraws
+        // what the schedule applied.
+        bool? available = _license!.IsPro && _schedule.Enabled ? _schedule.IsAvailableAt(DateTime.Now) : null;
+        // Acts only when availability changes, so a manual change made later is not overwritten
+        // on every tick.
+        if (available != _scheduleAvailable)
+        {
+            _scheduleAvailable = available;
+            if (available == false)
+            {
+                // Out of hours, a status chosen by hand is kept.
+                if (_mainViewModel!.IsAvailable)
+                {
+                    // Scheduled forwarding needs a forward number; otherwise the offices close.
+                    _scheduleApplied = _schedule.Action == "forward" && _mainViewModel.CanForward ? "forward" : "closed";
+                    if (_scheduleApplied == "forward")
+                        _mainViewModel.IsForwarding = true;
+                    else
+                        _mainViewModel.IsClosed = true;
+                    _log!.Info(Category, $"Ligne principale : hors horaires, statut {LineStatus.Label(_scheduleApplied, "Ne pas déranger")}.");
+                }
+            }
+            else if (_scheduleApplied != null)
+            {
+                // Only the switch the schedule set is turned off, and only if it is still on.
+                if (_scheduleApplied == "forward" && _mainViewModel!.IsForwarding)
+                    _mainViewModel.IsForwarding = false;
+                else if (_scheduleApplied == "closed" && _mainViewModel!.IsClosed)
+                    _mainViewModel.IsClosed = false;
+                _scheduleApplied = null;
+                _log!.Info(Category, "Ligne principale : retour dans les horaires, statut Disponible.");
+            }
+            else if (available == true && _mainViewModel!.IsClosed)
+            {
+                // Offices closed by hand reopen when the hours start again, as the other lines do.
+                _mainViewModel.IsClosed = false;
+            }
+        }
+        ApplyLineSchedules();
+    }
+
+    /// <summary>Fait entendre la sonnerie quelques secondes (bouton des paramètres).</summary>
+    private void TestRingtone()
+    {
+        _ringtone!.StartRinging();
+        var stop = new DispatcherTimer { Interval = TimeSpan.FromSeconds(4) };
+        stop.Tick += (_, _) =>
+        {
+            stop.Stop();
+            // A call that started ringing meanwhile keeps the ringtone.
+            if (!_calls!.Snapshot().Exists(c => c.State == Calls.CallState.Incoming))
+            {
+                _ringtone.Stop();
+            }
+        };
+        stop.Start();
+    }
+
+    /// <summary>Le son d'un appel : micro et haut-parleur choisis, SRTP si le réglage le demande, réduction de bruit (Pro).</summary>
+    private Audio.CallAudio CreateCallAudio(bool secure)
+    {
+        var (capture, playback) = _calls!.AudioDeviceResolver();
+        return new Audio.CallAudio(capture, playback, secure && _settings!.UseSrtp, _settings!.NoiseSuppression && _license!.IsPro);
+    }
+
+    /// <summary>Un enregistrement n'a pas démarré : la raison, et les paramètres pour choisir un autre dossier.</summary>
+    private void ExplainRecordingFailure(string folder, string detail) => Notify(
+        "Enregistrements", "ENREGISTREMENT IMPOSSIBLE", NotificationTone.Red, "Icon.Alert", "Appel non enregistré",
+        $"Le dossier « {folder} » n'est pas utilisable : {detail}", null,
+        () => ShowSettings(), "Paramètres", "Icon.Settings");
+
+    /// <summary>
+    /// Un dossier choisi (enregistrements, messages) est inaccessible et les fichiers vont au
+    /// dossier de secours : signalé une fois par session.
+    /// </summary>
+    private void NotifyRecordingRedirected(string blocked, string used)
+    {
+        if (_redirectionNotified)
+        {
+            return;
+        }
+        _redirectionNotified = true;
+        Notify("Enregistrements", "DOSSIER INACCESSIBLE", NotificationTone.Amber, "Icon.Alert", "Dossier inaccessible",
+            $"« {blocked} » est inaccessible (disque, carte SD ou droits) : les fichiers sont enregistrés dans « {used} ».",
+            null, () => RecordingPlayer.OpenFolder(_mainWindow, used), "Ouvrir", "Icon.ExternalLink");
+    }
+
+    /// <summary>Déconnexion demandée depuis le voyant : les lignes se désenregistrent, OVH apprend que le poste est fermé.</summary>
+    private void DisconnectLine()
+    {
+        OvhGoOffline();
+        var lines = _lines.Values.ToList();
+        // Off the UI thread, like the start; each line reports its state through StateChanged.
+        _ = Task.Run(() =>
+        {
+            _sip!.Stop();
+            foreach (var line in lines)
+            {
+                line.Stop();
+            }
+        });
+    }
+
+    /// <summary>Renvoi d'appels de la ligne principale : bascule, ou les paramètres du renvoi quand il n'a pas de numéro.</summary>
+    private void ToggleForwarding()
+    {
+        if (!_mainViewModel!.IsForwarding && !_mainViewModel.CanForward)
+        {
+            ShowSettings(forward: true);
+            return;
+        }
+        _mainViewModel.IsForwarding = !_mainViewModel.IsForwarding;
     }
 }

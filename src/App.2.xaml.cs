@@ -104,16 +104,13 @@ public partial class App : Application
                             var blocked = folder;
                             // Posted without waiting, so the download loop does not block on the
                             // UI.
-                            _ = Dispatcher.BeginInvoke(() => ActivityLog.Recorder.Add(ActivityKind.Error,
-                                $"Import des messages OVH impossible dans « {blocked} » : fichiers enregistrés dans « {fallback} ».",
-                                blocked: blocked));
+                            _ = Dispatcher.BeginInvoke(() => NotifyRecordingRedirected(blocked, fallback));
                         }
 
-                        string? label = null;
-                        // The activity log is updated on the UI thread. The code waits for it so
-                        // the message counts as imported only once it is recorded.
-                        await Dispatcher.InvokeAsync(() => ActivityLog.Recorder.Add(
-                            ActivityKind.Voicemail, name, number, path: target, line: label));
+                        // The history is written on the UI thread. The code waits for it so the
+                        // message counts as imported only once it is recorded.
+                        var lineKey = pair.Key;
+                        await Dispatcher.InvokeAsync(() => ImportOvhVoicemail(lineKey, id, number, date, duration, target));
                         known.Add(id);
                         added++;
                         lastCaller = number;
@@ -130,7 +127,7 @@ public partial class App : Application
             // Shows one notice for the whole run, with the total count and the caller of the last
             // imported message.
             if (added > 0)
-                await Dispatcher.InvokeAsync(() => VoicemailIndicator.ShowNew(added, lastCaller));
+                await Dispatcher.InvokeAsync(() => FinishOvhVoicemailImport(added, lastCaller));
         }
         finally { _ovhImporting = false; }
     }
@@ -292,33 +289,9 @@ public partial class App : Application
         var ovh = new OvhClient(ck);
         foreach (var (lineKey, ovhLine) in managed)
         {
-            var records = new List<OvhSoundRecord>();
-            var sources = new List<OvhMessageSource>();
-            var announcementOnly = false;
-            // Defaults in case the dispatcher callback sets nothing. In practice OvhMessagesOf
-            // overwrites records, sources, announcementOnly and delay.
-            var delay = 25;
-            var welcomeMode = null as string;
-            var holdMode = null as string;
-            var voicemail = true;
             // Settings are read on the UI thread. The uploads below run off it.
-            await Dispatcher.InvokeAsync(() =>
-            {
-                (records, sources, announcementOnly, delay) = OvhMessagesOf(lineKey);
-                if (lineKey == MainLineKey)
-                {
-                    welcomeMode = _settings.OvhWelcomeMode;
-                    holdMode = _settings.OvhHoldMode;
-                    voicemail = _settings.VoicemailEnabled;
-                }
-                else
-                {
-                    var line = _settings.ExtraLines.FirstOrDefault(l => l.Id == lineKey);
-                    welcomeMode = line?.OvhWelcomeMode;
-                    holdMode = line?.OvhHoldMode;
-                    voicemail = line?.VoicemailEnabled ?? true;
-                }
-            });
+            var (records, sources, announcementOnly, delay, welcomeMode, holdMode, voicemail) =
+                await Dispatcher.InvokeAsync(() => OvhLineSetupOf(lineKey));
 
             var ids = new Dictionary<string, long>();
             var obsolete = new List<long>();
@@ -330,7 +303,7 @@ public partial class App : Application
                     // result tells whether a sound was uploaded and which older sound id it
                     // replaces.
                     var (record, replaced, uploaded) =
-                        await EnsureSoundAsync(ovh, ovhLine, source, records.FirstOrDefault(r => r.Kind == source.Kind))
+                        await PublishMessageAsync(source, records.FirstOrDefault(r => r.Kind == source.Kind), ovh, ovhLine)
                             .ConfigureAwait(false);
                     ids[source.Kind] = record.SoundId;
                     // Keeps exactly one record per kind.
@@ -349,8 +322,7 @@ public partial class App : Application
                 }
 
             // Congés retirés : leurs messages sont supprimés chez OVH.
-            foreach (var extra in records.Where(r => r.Kind.StartsWith("conge-", StringComparison.Ordinal)
-                         && sources.All(s => s.Kind != r.Kind)).ToList())
+            foreach (var extra in records.Where(r => IsUnusedHolidayRecord(r, sources)).ToList())
             {
                 obsolete.Add(extra.SoundId);
                 records.Remove(extra);
@@ -365,17 +337,17 @@ public partial class App : Application
             try
             {
                 await client.SetSettingsAsync(ovhLine.ServiceName,
-                    announcementOnly: announcementOnly, voicemailDelaySeconds: delay,
-                    ringbackWav: ids.GetValueOrDefault("indispo"),
-                    closedWav: ids.GetValueOrDefault("messagerie"),
-                    closedVoicemailWav: ids.GetValueOrDefault("ferme"),
-                    welcomeMessage: welcomeMode,
-                    waitingMusicWav: null,
-                    holdMusicMode: holdMode == "fichier" && sources.All(s => s.Kind != "attente") ? null : holdMode,
-                    multipleClosures: closures,
-                    keepsClosed: KeepsOvhClosed(lineKey),
-                    keepsGreeting: KeepsOvhGreeting(lineKey), voicemail: voicemail,
-                    vacationMode: ids.GetValueOrDefault("conge")).ConfigureAwait(false);
+                    announcementOnly: announcementOnly, noReplyDelay: delay,
+                    unavailable: ids.GetValueOrDefault("indispo"),
+                    closedVoicemail: ids.GetValueOrDefault("messagerie"),
+                    closedAnnouncement: ids.GetValueOrDefault("ferme"),
+                    welcomeMode: welcomeMode,
+                    welcome: null,
+                    holdMode: holdMode == "fichier" && sources.All(s => s.Kind != "attente") ? null : holdMode,
+                    closures: closures,
+                    keepOvhClosed: KeepsOvhClosed(lineKey),
+                    keepOvhGreeting: KeepsOvhGreeting(lineKey), voicemail: voicemail,
+                    vacation: ids.GetValueOrDefault("conge")).ConfigureAwait(false);
             }
             catch (OvhException ex)
             {
@@ -398,27 +370,8 @@ public partial class App : Application
 
             try
             {
-                // Read on the UI thread like the other settings. An extra line falls back to the
-                // main voice when it has none of its own.
-                string? busyMode = null, busyText = null, busyFile = null, busyVoice = null;
-                await Dispatcher.InvokeAsync(() =>
-                {
-                    if (lineKey == MainLineKey)
-                    {
-                        busyMode = _settings.OvhBusyMode;
-                        busyText = _settings.OvhBusyText;
-                        busyFile = _settings.OvhBusyFile;
-                        busyVoice = _settings.AiVoice;
-                    }
-                    else
-                    {
-                        var line = _settings.ExtraLines.FirstOrDefault(l => l.Id == lineKey);
-                        busyMode = line?.OvhBusyMode;
-                        busyText = line?.OvhBusyText;
-                        busyFile = line?.OvhBusyFile;
-                        busyVoice = line?.AiVoice ?? _settings.AiVoice;
-                    }
-                });
+                // Read on the UI thread like the other settings.
+                var (busyMode, busyText, busyFile, busyVoice) = await Dispatcher.InvokeAsync(() => OvhBusySettingsOf(lineKey));
                 changed |= await EnsureBusyGreetingAsync(ovh, ovhLine, records, busyMode,
                     busyText ?? "Tous nos conseillers sont actuellement en ligne. Nous vous invitons à renouveler votre appel dans quelques instants. Nous vous remercions de votre compréhension.",
                     ExistingFile(busyFile), busyVoice).ConfigureAwait(false);
@@ -433,12 +386,7 @@ public partial class App : Application
                 // Passes the list to the UI thread in a local. It replaces the stored sounds only
                 // when something was uploaded, replaced or removed.
                 var final = records;
-                await Dispatcher.InvokeAsync(() => {
-                    if (lineKey == MainLineKey)
-                        _settings.OvhSounds = final;
-                    else
-                        _settings.ExtraLines.FirstOrDefault(l => l.Id == lineKey)?.OvhSounds = final;
-                    _settingsStore.Save(_settings); });
+                await Dispatcher.InvokeAsync(() => StoreOvhSounds(lineKey, final));
             }
         }
     }
@@ -469,6 +417,8 @@ public partial class App : Application
                     _settings.OvhHoldMode, _settings.OvhHoldFile))
                 .Also(s => AddVacationSource(s, name, _settings.OvhClosureMode, _settings.OvhClosureText, _settings.OvhClosureFile,
                     _settings.VoicemailEnabled, _settings.VoicemailGreetingMode, _settings.VoicemailGreetingText, _settings.VoicemailGreetingFile))
+                .Also(s => AddClosureSources(s, name, _settings.OvhClosures, AnnouncementOnly(_settings.VoicemailEnabled),
+                    _settings.OvhClosureMode ?? "", _settings.OvhClosureText, _settings.OvhClosureFile))
                 .Also(s => KeepOvhClosed(s, _settings.VoicemailClosedMode, _settings.VoicemailClosedFile, name))
                 .Also(s => KeepOvhGreeting(s, _settings.VoicemailGreetingMode))
                 .Also(s => BusyAsGreeting(s, _settings.VoicemailEnabled, _settings.OvhBusyMode, _settings.OvhBusyText, _settings.OvhBusyFile, name))
@@ -497,6 +447,8 @@ public partial class App : Application
                 line.OvhHoldMode, line.OvhHoldFile))
             .Also(s => AddVacationSource(s, lineName, line.OvhClosureMode, line.OvhClosureText, line.OvhClosureFile,
                 line.VoicemailEnabled, line.VoicemailGreetingMode, line.VoicemailGreetingText, line.VoicemailGreetingFile))
+            .Also(s => AddClosureSources(s, lineName, line.OvhClosures, AnnouncementOnly(line.VoicemailEnabled),
+                line.OvhClosureMode ?? "", line.OvhClosureText, line.OvhClosureFile))
             .Also(s => KeepOvhClosed(s, line.VoicemailClosedMode, line.VoicemailClosedFile, lineName))
             .Also(s => KeepOvhGreeting(s, line.VoicemailGreetingMode))
             .Also(s => BusyAsGreeting(s, line.VoicemailEnabled, line.OvhBusyMode, line.OvhBusyText, line.OvhBusyFile, lineName))

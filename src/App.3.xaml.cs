@@ -579,6 +579,9 @@ public partial class App : Application
             try { _settingsStore.Save(_settings); }
             catch (Exception ex) { _log.Warn(Category, "Statut Fermeture exceptionnelle non enregistré.", ex); }
         };
+        // Et repris au démarrage ; la fermeture exceptionnelle est une fonction Pro.
+        if (_settings.VacationMain && _license.IsPro)
+            _mainViewModel.IsOnVacation = true;
         // Le statut OVH du standard se recalcule aussi quand ne pas déranger ou le
         // renvoi bascule.
         _mainViewModel.DoNotDisturbChanged += _ => OnOvhMainStatusChanged();

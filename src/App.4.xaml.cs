@@ -372,6 +372,8 @@ public partial class App : System.Windows.Application
         // be the same.
         string? previousStartup = _settings.StartupLine;
         _settings = updated;
+        // The sync service writes its tokens and cursors into the settings the app now saves.
+        _contactSync?.UseSettings(_settings);
         ApplyAiVoice();
         _mainWindow.SetMenuCompact(updated.MenuCompact);
         ApplyTimeTracking();
@@ -391,6 +393,7 @@ public partial class App : System.Windows.Application
             ApplyLineRules();
             ApplyShortcuts();
             ApplyVolume();
+            ApplyCallSettings();
             StartOvhModes();
             try
             {
@@ -402,6 +405,311 @@ public partial class App : System.Windows.Application
                 _log.Warn(Category, "Réglage du démarrage automatique impossible.", ex);
             }
         }
+    }
+
+    private void ShowHistory()
+    {
+        _mainWindow.ShowAndActivate();
+        _mainWindow.ShowPage(MainPage.History);
+    }
+
+    /// <summary>Fenêtre « À propos », une seule à la fois ; la recherche de mise à jour n'y est offerte qu'hors Store.</summary>
+    private void ShowAbout()
+    {
+        if (_aboutWindow is not null)
+        {
+            _aboutWindow.Activate();
+            return;
+        }
+        _aboutWindow = new AboutWindow(PackageInfo.IsPackaged ? null : CheckForUpdateFromAboutAsync);
+        _aboutWindow.ReleaseNotesRequested += () => ShowHelpTopic(HelpWindow.ReleaseNotesTopic);
+        _aboutWindow.Closed += (_, _) => _aboutWindow = null;
+        if (_mainWindow.IsVisible)
+            _aboutWindow.Owner = _mainWindow;
+        _aboutWindow.ShowDialog();
+    }
+
+    private void ShowHelp() => ShowHelpTopic(null);
+
+    /// <summary>L'aide, dans une seule fenêtre, ouverte sur une rubrique au besoin.</summary>
+    private void ShowHelpTopic(int? topic)
+    {
+        if (_helpWindow is null)
+        {
+            _helpWindow = new HelpWindow();
+            _helpWindow.Closed += (_, _) => _helpWindow = null;
+        }
+        if (topic is { } index)
+            _helpWindow.ShowTopic(index);
+        _helpWindow.Show();
+        _helpWindow.Activate();
+    }
+
+    /// <summary>
+    /// Premier démarrage d'une nouvelle version : ses nouveautés s'ouvrent dans l'aide. Rien à la
+    /// première installation.
+    /// </summary>
+    private void ShowReleaseNotesAfterUpdate()
+    {
+        var current = CurrentVersion.ToString(3);
+        var previous = _settings.LastRunVersion;
+        if (previous == current)
+            return;
+        _settings.LastRunVersion = current;
+        try { _settingsStore.Save(_settings); }
+        catch (Exception ex) { _log.Warn(Category, "Version lancée non enregistrée.", ex); }
+        if (previous is not null && ReleaseNotes.Load().Count > 0)
+            ShowHelpTopic(HelpWindow.ReleaseNotesTopic);
+    }
+
+    /// <summary>
+    /// « Signaler un problème » : la description et le journal du jour sont réunis dans un fichier
+    /// à joindre au courriel que la messagerie ouvre pour le support.
+    /// </summary>
+    private void ShowBugReport()
+    {
+        var window = new BugReportWindow();
+        if (_mainWindow.IsVisible)
+            window.Owner = _mainWindow;
+        if (window.ShowDialog() != true)
+            return;
+        _log.Info(Category, "Signalement d'un problème : " + window.Description);
+        try
+        {
+            var log = new DirectoryInfo(AppPaths.LogsDirectory).GetFiles("*.log").MaxBy(f => f.Name);
+            var text = "";
+            if (log is not null)
+            {
+                // The log is open for writing: it is read with shared access.
+                using var reader = new StreamReader(new FileStream(log.FullName, FileMode.Open, FileAccess.Read, FileShare.ReadWrite));
+                text = reader.ReadToEnd();
+            }
+            var report = Path.Combine(AppPaths.DataDirectory, "signalement.txt");
+            File.WriteAllText(report, $"Version {CurrentVersion.ToString(3)}\n\n{window.Description}\n\n{text}");
+            Process.Start(new ProcessStartInfo("mailto:support@assistance.example?subject=" + Uri.EscapeDataString("Signalement d'un problème")
+                + "&body=" + Uri.EscapeDataString(window.Description + "\n\nJournal joint : " + report)) { UseShellExecute = true });
+            Process.Start(new ProcessStartInfo("explorer.exe", $"/select,\"{report}\"") { UseShellExecute = true });
+        }
+        catch (Exception ex)
+        {
+            _log.Warn(Category, "Signalement non préparé.", ex);
+            MessageWindow.Info(_mainWindow, "Signalement impossible", ex.Message, warning: true);
+        }
+    }
+
+    /// <summary>
+    /// Transfert d'un appel : vers le numéro saisi (transfert direct), ou, laissé vide, vers l'autre
+    /// appel établi (transfert assisté).
+    /// </summary>
+    private async void ShowTransfer(CallViewModel source)
+    {
+        var call = source.Call;
+        var other = _calls.Snapshot().Find(c => !ReferenceEquals(c, call) && c.State is CallState.Active or CallState.Held);
+        var number = InputWindow.Ask(_mainWindow, "Transférer l'appel", "Numéro du destinataire",
+            other is null ? "Le correspondant est transféré vers ce numéro."
+                : $"Laissez vide pour mettre le correspondant en relation avec {ContactDirectory.FindName(other.CallerNumber) ?? PhoneNumberFormatter.Format(other.CallerNumber)}.",
+            "06 12 34 56 78")?.Trim();
+        if (string.IsNullOrEmpty(number) && other is null)
+            return;
+        string? error;
+        if (string.IsNullOrEmpty(number))
+            error = await _calls.AttendedTransferAsync(call, other!);
+        else if (PhoneNumberFormatter.ToDialString(number, out var problem) is { } dial)
+            error = await _calls.TransferAsync(call, dial);
+        else
+            error = problem ?? "Numéro invalide.";
+        if (error is not null)
+            MessageWindow.Info(_mainWindow, "Transfert impossible", error, warning: true);
+    }
+
+    private void ShowContacts(string? number, string? name)
+    {
+        _mainWindow.ShowAndActivate();
+        _mainWindow.ShowPage(MainPage.Contacts);
+        _contactsView.StartNew(number, name);
+    }
+
+    private void ShowCompanies(string number, string? name)
+    {
+        _mainWindow.ShowAndActivate();
+        _mainWindow.ShowPage(MainPage.Companies);
+        _contactsView.StartNewCompany(number, name ?? "");
+    }
+
+    /// <summary>Le clavier ouvert avec le numéro prêt à composer (lien tel:).</summary>
+    private void OpenDialPadWith(string number)
+    {
+        _mainWindow.ShowAndActivate();
+        _mainViewModel.DialNumber = number;
+        _mainWindow.FocusDialField();
+    }
+
+    /// <summary>Une seconde instance a été lancée : la fenêtre revient, avec le numéro du lien tel: qu'elle a laissé.</summary>
+    private void OnActivationRequested()
+    {
+        _mainWindow.ShowAndActivate();
+        string? number = null;
+        try
+        {
+            if (File.Exists(AppPaths.PendingDialFile))
+            {
+                number = File.ReadAllText(AppPaths.PendingDialFile).Trim();
+                File.Delete(AppPaths.PendingDialFile);
+            }
+        }
+        catch (Exception ex)
+        {
+            _log.Warn(Category, "Numéro à composer illisible.", ex);
+        }
+        // As at a start from a link: the dial pad opens with the number.
+        if (!string.IsNullOrEmpty(number))
+            OpenDialPadWith(number);
+    }
+
+    /// <summary>Note d'un appel, avec son dossier et sa durée facturable quand le suivi du temps est actif.</summary>
+    private void EditNote(CallRecord record)
+    {
+        SortedSet<string>? cases = null;
+        if (_settings.TimeTracking)
+        {
+            // Les dossiers du carnet et ceux qui ont un taux.
+            cases = new SortedSet<string>(StringComparer.CurrentCultureIgnoreCase);
+            foreach (var contact in ContactDirectory.GetAll())
+                if (!string.IsNullOrWhiteSpace(contact.CaseName))
+                    cases.Add(contact.CaseName.Trim());
+            try { cases.UnionWith(_history.GetCaseRates().Keys); }
+            catch (Exception ex) { _log.Warn(Category, "Taux des dossiers illisibles.", ex); }
+        }
+        var window = new NoteWindow(record, cases);
+        if (_mainWindow.IsVisible)
+            window.Owner = _mainWindow;
+        if (window.ShowDialog() != true)
+            return;
+        try
+        {
+            _history.SaveNote(record.Id, window.Note, window.Pinned, window.Level);
+            if (window.HasBilling)
+                _history.SaveBilling(record.Id, window.CaseName, window.AdjustedSeconds, window.Billable);
+        }
+        catch (Exception ex)
+        {
+            _log.Warn(Category, "Note non enregistrée.", ex);
+            MessageWindow.Info(_mainWindow, "Note non enregistrée", ex.Message, warning: true);
+            return;
+        }
+        RefreshNotes();
+    }
+
+    private void DeleteNote(CallRecord record)
+    {
+        if (!MessageWindow.Confirm(_mainWindow, "Supprimer cette note ?",
+            $"La note de l'appel avec {record.DisplayText} du {record.DateTimeText} sera supprimée.", "Supprimer", "Annuler", danger: true))
+            return;
+        try { _history.SaveNote(record.Id, null, false, null); }
+        catch (Exception ex) { MessageWindow.Info(_mainWindow, "Suppression impossible", ex.Message, warning: true); }
+        RefreshNotes();
+    }
+
+    /// <summary>Une note a changé : les listes qui la montrent sont relues.</summary>
+    private void RefreshNotes()
+    {
+        _mainViewModel.RefreshRecentCalls();
+        _notesView.Reload();
+        if (_mainWindow.CurrentPage == MainPage.History) _historyView.Reload();
+        else if (_mainWindow.CurrentPage == MainPage.Time) _timeView.Reload();
+        else if (_mainWindow.CurrentPage == MainPage.Conversations) _conversationsView.Reload();
+    }
+
+    /// <summary>Effacement de l'historique (paramètres, page Historique) ; null si l'utilisateur renonce.</summary>
+    private string? ClearHistory(Window owner)
+    {
+        if (!MessageWindow.Confirm(owner, "Effacer l'historique ?",
+            "Tous les appels de l'historique seront effacés, avec leurs notes. Les fichiers des enregistrements et des messages restent sur le disque.",
+            "Effacer", "Annuler", danger: true))
+            return null;
+        int count;
+        try { count = _history.Clear(); }
+        catch (Exception ex)
+        {
+            _log.Warn(Category, "Effacement de l'historique impossible.", ex);
+            return "Effacement impossible : " + ex.Message;
+        }
+        _log.Info(Category, $"Historique effacé ({count} appel(s)).");
+        _mainViewModel.RefreshRecentCalls();
+        _historyView.Reload();
+        _notesView.Reload();
+        RefreshVoicemailBadge();
+        return count == 0 ? "L'historique était déjà vide." : $"{count} appel{(count > 1 ? "s" : "")} effacé{(count > 1 ? "s" : "")}.";
+    }
+
+    /// <summary>Effacement des journaux techniques (paramètres).</summary>
+    private string? ClearLogs(Window owner)
+    {
+        var count = _log.Clear();
+        _log.Info(Category, "Journaux effacés.");
+        return count == 0 ? "Aucun journal à effacer." : $"{count} fichier{(count > 1 ? "s" : "")} de journal effacé{(count > 1 ? "s" : "")}.";
+    }
+
+    /// <summary>Blocage d'un numéro depuis une liste (historique, contacts, fenêtre principale), après confirmation.</summary>
+    private void BlockNumber(string number, string? name)
+    {
+        var shown = name ?? ContactDirectory.FindName(number) ?? PhoneNumberFormatter.Format(number);
+        if (MessageWindow.Confirm(_mainWindow, "Bloquer ce numéro ?",
+            $"Les appels de {shown} seront refusés sans sonner. Vous pourrez le débloquer depuis la page Numéros bloqués.",
+            "Bloquer", "Annuler", danger: true))
+            AddBlocked(number, name);
+    }
+
+    /// <summary>Blocage d'un numéro saisi (page Numéros bloqués).</summary>
+    private void BlockTypedNumber()
+    {
+        var number = InputWindow.Ask(_mainWindow, "Bloquer un numéro", "Numéro à bloquer",
+            "Ses appels seront refusés sans sonner.", "06 12 34 56 78");
+        if (!string.IsNullOrWhiteSpace(number))
+            AddBlocked(number, null);
+    }
+
+    private void AddBlocked(string number, string? name)
+    {
+        try
+        {
+            if (!_blocked.Add(number, name))
+            {
+                MessageWindow.Info(_mainWindow, "Numéro non bloqué", PhoneNumberFormatter.ToKey(number).Length == 0
+                    ? "Ce numéro n'est pas valide." : "Ce numéro est déjà bloqué.");
+                return;
+            }
+        }
+        catch (Exception ex)
+        {
+            _log.Warn(Category, "Blocage impossible.", ex);
+            MessageWindow.Info(_mainWindow, "Blocage impossible", ex.Message, warning: true);
+            return;
+        }
+        _log.Info(Category, $"Numéro bloqué : {PhoneNumberFormatter.Format(number)}.");
+        ReloadBlocked();
+    }
+
+    private void UnblockNumber(BlockedNumber number)
+    {
+        try { _blocked.Remove(number.Id); }
+        catch (Exception ex) { _log.Warn(Category, "Déblocage impossible.", ex); }
+        _log.Info(Category, $"Numéro débloqué : {number.NumberText}.");
+        ReloadBlocked();
+    }
+
+    /// <summary>La liste des numéros bloqués relue : la page et le filtre des appels entrants.</summary>
+    private void ReloadBlocked()
+    {
+        List<BlockedNumber> all;
+        try { all = _blocked.GetAll(); }
+        catch (Exception ex)
+        {
+            _log.Warn(Category, "Lecture des numéros bloqués impossible.", ex);
+            return;
+        }
+        BlockList.Load(all);
+        _blockedView.Show(all);
     }
 
     private void ReconnectAll(string reason)
@@ -650,6 +958,7 @@ public partial class App : System.Windows.Application
         if (window.ShowDialog() == true && window.Result is not null)
         {
             _settings = window.Result;
+            _contactSync?.UseSettings(_settings);
             _settingsStore.Save(_settings);
             _todoNotifier?.Check(false);
         }

@@ -166,10 +166,9 @@ namespace TelephoneSip
             // Priority numbers bypass do-not-disturb only while a focus meeting is applied, not
             // during do-not-disturb set by hand.
             _calls.DoNotDisturbException = number => _focusApplied != null && IsFocusPriority(number);
-            // When enabled, the SMS callback time is the end of the next busy period converted to
+            // When enabled, the SMS callback time is the end of the meeting the focus applied, in
             // local time; otherwise null.
-            SmsEngine.CallbackOverride = () => _settings.FocusCallbackEnabled
-                ? _focus?.NextBusyEnd?.ToLocalTime() : null;
+            SmsEngine.CallbackOverride = () => _settings.FocusCallbackEnabled ? FocusReturnAt() : null;
             // Reprendre la main pendant la réunion l'écarte du focus
             // jusqu'à sa fin, comme pour un statut de ligne principale rétabli à la main (note 2.23).
             _mainViewModel.DoNotDisturbChanged += enabled =>

@@ -134,7 +134,7 @@ public partial class App : Application
                 {
                     if (offline)
                     {
-                        await client.OfflineAsync().ConfigureAwait(false);
+                        await client.OfflineAsync(null).ConfigureAwait(false);
                     }
                     if (forget)
                     {
@@ -328,17 +328,18 @@ public partial class App : Application
             {
                 if (closedBySchedule)
                 {
-                    // Fermé selon l'horaire enregistré : on signale le mode, pas la connexion,
-                    // pour ne pas activer le renvoi chez OVH juste parce que la ligne ouvre.
-                    await client.UpdateModeAsync(service, "ferme");
                     // Same "mode|number" key as OnOvhLocalStatus, so that mode is not sent again
                     // by the next local status.
                     _ovhSentMode[service] = "ferme|";
+                    // Fermé selon l'horaire enregistré : on signale le mode, pas la connexion,
+                    // pour ne pas activer le renvoi chez OVH juste parce que la ligne ouvre.
+                    await ApplyOvhModeAsync(client, service, "ferme", null, "ferme|");
                 }
                 else
                 {
-                    await client.OnlineAsync(service);
-                    _ovhSentMode["" + service] = "disponible|"; // reflété par OnlineAsync
+                    // Set first: the mode OVH answers with is reflected, and replaces it.
+                    _ovhSentMode[service] = "disponible|";
+                    await SignalOvhLineOpenAsync(client, service, false, lineKey);
                 }
             }
             catch (Exception ex) { _log.Warn(Category, $"Ligne OVH {service} : connexion non signalée ({ex.Message})."); }
@@ -444,7 +445,7 @@ public partial class App : Application
         var client = _ovhModes;
         _ = Task.Run(async () =>
         {
-            try { await client.UpdateModeAsync(service, mode, forwardNumber); }
+            try { await ApplyOvhModeAsync(client, service, mode, forwardNumber, key); }
             catch (Exception ex) { _log.Warn(Category, $"Ligne OVH {service} : statut non envoyé ({ex.Message})."); }
         });
     }
@@ -517,7 +518,7 @@ public partial class App : Application
         try
         {
             // Avant la fermeture de l'application : on attend brièvement l'accusé du service.
-            Task.Run(() => client.OfflineAsync()).Wait(TimeSpan.FromSeconds(3));
+            Task.Run(() => client.OfflineAsync(null)).Wait(TimeSpan.FromSeconds(3));
             _log.Info(Category, "Lignes OVH : fermeture signalée (Bureaux fermés si aucun autre poste n'est ouvert).");
         }
         catch (Exception ex)
@@ -537,7 +538,7 @@ public partial class App : Application
         _ovhOnline.Clear();
         _ = Task.Run(async () =>
         {
-            try { await client.OfflineAsync().ConfigureAwait(false); }
+            try { await client.OfflineAsync(null).ConfigureAwait(false); }
             catch (Exception ex) { _log.Warn(Category, $"Lignes OVH : déconnexion non signalée ({ex.Message})."); }
         });
     }

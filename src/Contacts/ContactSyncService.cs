@@ -19,7 +19,7 @@ public sealed class ContactSyncService : IDisposable
     public IContactSource Source(string key) => Sources[key == "microsoft" ? 1 : 0];
 
     readonly ContactRepository _contacts;
-    readonly AppSettings _settings;
+    AppSettings _settings;
     readonly SettingsStore _store;
     readonly FileLog _log;
     readonly Func<bool> _allowed;
@@ -54,6 +54,9 @@ public sealed class ContactSyncService : IDisposable
         _timer = new Timer(_ => _ = SyncAllAsync(), null, TimeSpan.FromSeconds(20), Interval);
         GoogleContactsSource.Diagnostic = message => _log.Info(Category, message);
     }
+
+    /// <summary>Réglages remplacés par l'application (paramètres enregistrés) : jetons et curseurs s'y écrivent désormais.</summary>
+    public void UseSettings(AppSettings settings) => _settings = settings;
 
     public bool IsConnected(string key) => !string.IsNullOrEmpty(RefreshTokenOf(key));
     public string? AccountOf(string key) => key == "microsoft" ? _settings.ContactsMicrosoftAccount : _settings.ContactsGoogleAccount;
