@@ -141,19 +141,12 @@ namespace TelephoneSip
             _mainViewModel.ForwardingChanged += changed;
         }
 
-        private string CurrentStatusLabel()
-        {
-            if (_mainViewModel.IsOnVacation)
-            {
-                return "Fermeture exceptionnelle";
-            }
-            if (_mainViewModel.IsClosed)
-            {
-                return "Bureaux fermés";
-            }
-            return _mainViewModel.IsDoNotDisturb ? _mainViewModel.DoNotDisturbLabel
-                : _mainViewModel.IsForwarding ? "Renvoi d'appels" : "Disponible";
-        }
+        private string CurrentStatusLabel() => LineStatus.Label(
+            _mainViewModel.IsOnVacation ? "vacation"
+            : _mainViewModel.IsClosed ? "closed"
+            : _mainViewModel.IsDoNotDisturb ? "dnd"
+            : _mainViewModel.IsForwarding ? "forward" : "available",
+            _mainViewModel.DoNotDisturbLabel);
 
         private void InitializeFocus()
         {

@@ -12,7 +12,7 @@ namespace TelephoneSip.UI;
 public sealed class NotificationAction
 {
     /// <param name="closes">Fermer la notification après l'avoir déclenchée ?</param>
-    public NotificationAction(string label, string icon, NotificationTone tone, Action action, bool closes = true)
+    public NotificationAction(string label, string icon, NotificationTone tone, Action? action = null, bool closes = true)
     {
         // closes defaults to true: triggering the action dismisses the notification unless false
         // is passed.
@@ -26,6 +26,6 @@ public sealed class NotificationAction
     public string Label { get; }
     public string Icon { get; }
     public NotificationTone Tone { get; }
-    public Action Action { get; }
+    public Action? Action { get; }
     public bool Closes { get; }
 }
