@@ -1314,7 +1314,7 @@ public sealed class MainViewModel : ObservableObject
         CallShown?.Invoke(viewModel);
 
         // un appel déjà avancé à son arrivée : on rattrape son état
-        if (call.State != CallState.Ringing && call.State != CallState.Dialing)
+        if (call.State != CallState.Incoming && call.State != CallState.Dialing)
         {
             UpdateCall(call);
         }
