@@ -1,10 +1,13 @@
+using TelephoneSip.Calls;
+using TelephoneSip.Core;
 using TelephoneSip.Data;
+using TelephoneSip.Logging;
 using TelephoneSip.UI;
 using Xunit;
 
 namespace TelephoneSip.Tests;
 
-/// <summary>What the main window shows below its WPF types: line status labels and the recent calls.</summary>
+/// <summary>What the main window shows below its WPF types: line status labels, the recent calls, the dial.</summary>
 public sealed class MainWindowTests
 {
     [Theory]
@@ -38,5 +41,24 @@ public sealed class MainWindowTests
             recent.Where(r => r.IsMissed).Select(r => r.Status));
         Assert.Equal([CallRecord.StatusForwarded, CallRecord.StatusRejected, CallRecord.StatusAnswered],
             recent.Where(r => r.CallType == CallRecord.TypeIncoming && !r.IsMissed).Select(r => r.Status));
+    }
+
+    [Fact]
+    public async Task KeypadNumberReachesTheLineNormalisedAndEachRefusalExplainsItself()
+    {
+        string? dialled = null;
+        using var log = new FileLog(TestEnvironment.NewFolder());
+        var manager = new CallManager(new CallHistoryRepository(CallHistoryTests.NewDatabase()),
+            _ => throw new InvalidOperationException(), (number, _) => { dialled = number; return null; },
+            (_, _) => null, log);
+
+        Assert.Null(PhoneNumberFormatter.ToDialString(" ", out var empty));
+        Assert.NotNull(empty);
+        var dialString = PhoneNumberFormatter.ToDialString("+33 6 12 34 56 78", out _)!;
+        Assert.Contains("pas connectée", await manager.DialAsync(dialString));
+        Assert.Equal("0033612345678", dialled);
+
+        manager.SeatGuard = () => Task.FromResult<string?>("Poste déjà utilisé.");
+        Assert.Equal("Poste déjà utilisé.", await manager.DialAsync(dialString));
     }
 }
