@@ -151,6 +151,45 @@ public sealed class CallTests : IDisposable
         await Until(() => Sms.SequenceEqual([SmsTrigger.Missed]));
     }
 
+    // The settings App hands to CallManager (DeclineOnReject, RecordAllCalls, VoicemailOnDoNotDisturb).
+    [Fact]
+    public async Task WithoutDeclineARejectedCallIsRefusedAsBusy()
+    {
+        _manager.RejectWithDecline = false;
+        var (party, call) = Ring();
+
+        await _manager.RejectAsync(call);
+
+        Assert.Equal((SIPResponseStatusCodesEnum.BusyHere, "refuse"), (party.LastStatus, _history.Get(call.HistoryId)!.Status));
+    }
+
+    [Fact]
+    public async Task RecordAllCallsRecordsEachAnsweredCall()
+    {
+        _manager.RecordingAllowed = true;
+        _manager.RecordAllCalls = true;
+
+        var (_, call) = await Answered();
+
+        await Until(() => call.IsRecording);
+        Assert.StartsWith(Path.Combine(_folder, "enregistrements"), call.RecordingPath);
+    }
+
+    [Fact]
+    public async Task VoicemailOnDoNotDisturbTakesTheCallAtOnce()
+    {
+        _manager.VoicemailAllowed = true;
+        _manager.VoicemailEnabled = true;
+        _manager.VoicemailOnDoNotDisturb = true;
+        _manager.DoNotDisturb = true;
+
+        var (party, call) = Ring();
+
+        await Until(() => call.RecordingPath is not null, 1500);
+        Assert.Equal((true, SIPResponseStatusCodesEnum.Ok), (call.IsVoicemail, party.LastStatus));
+        Assert.StartsWith(Path.Combine(_folder, "messages"), call.RecordingPath);
+    }
+
     [Fact]
     public async Task PlacedCallRingsIsAnsweredAndLogged()
     {
