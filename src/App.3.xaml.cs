@@ -441,7 +441,8 @@ public partial class App : Application
             _calls.NoiseSuppressionAllowed = _license.IsPro;
             _calls.VoicemailAllowed = _license.IsPro;
             _calls.ConferenceAllowed = _license.IsPro;
-            UpdateDoNotDisturbLabel();
+            // The main line's greetings, its closed-hours message and its status label follow Pro.
+            ApplyCallerIdentity();
             // Retour au gratuit : la fermeture exceptionnelle et les bureaux fermés
             // sont levés.
             if (!_license.IsPro)
