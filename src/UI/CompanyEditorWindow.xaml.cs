@@ -374,7 +374,7 @@ public partial class CompanyEditorWindow : Window
         if (!MessageWindow.Confirm(this,
                 "Supprimer l'entreprise",
                 $"La fiche « {_company.Name} » sera supprimée.{also}",
-                "Supprimer", "Annuler", destructive: true)) return;
+                "Supprimer", "Annuler", danger: true)) return;
 
         try
         {

@@ -731,7 +731,7 @@ public partial class ContactEditorWindow : Window
             {
                 if (!MessageWindow.Confirm(this, "Détacher la fiche de " + _editing.SourceLabel,
                         "Vous modifiez le nom, le numéro principal, l'entreprise ou l'e-mail principal d'une fiche lue dans votre compte " + _editing.SourceLabel + ".\n\nElle deviendra une fiche AlloDesk et ne sera plus mise à jour depuis ce compte. Le contact dans " + _editing.SourceLabel + " n'est pas modifié.",
-                        "Détacher et enregistrer", "Annuler", dangerous: false))
+                        "Détacher et enregistrer", "Annuler", danger: false))
                     return;
                 // Clearing both fields is what turns the record into a local one when it is saved.
                 // If the user cancels, nothing is saved and the link to the account is kept.
@@ -783,7 +783,7 @@ public partial class ContactEditorWindow : Window
         if (_editing == null) return;
         if (!MessageWindow.Confirm(this, "Supprimer le contact",
                 "Le contact « " + _editing.Name + " » sera supprimé du carnet.",
-                "Supprimer", "Annuler", dangerous: true)) return;
+                "Supprimer", "Annuler", danger: true)) return;
         try
         {
             _repository.Delete(_editing.Id);

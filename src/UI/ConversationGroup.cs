@@ -91,8 +91,7 @@ public sealed class ConversationGroup : INotifyPropertyChanged
         }
     }
 
-    public Geometry ChevronIcon => (Geometry)Application.Current.FindResource(
-        _isExpanded ? "Icon.ChevronUp" : "Icon.ChevronDown");
+    public Geometry ChevronIcon => ExpanderChevronConverter.Chevron(_isExpanded);
 
     public event PropertyChangedEventHandler? PropertyChanged;
 }

@@ -328,8 +328,16 @@ public partial class HistoryView : System.Windows.Controls.UserControl
 
     private void OnRowNoteClick(object sender, RoutedEventArgs e)
     {
-        if (RecordOf(sender) is { } record)
-            NoteRequested?.Invoke(record);
+        if (RecordOf(sender) is not { } record)
+            return;
+        var before = (record.Notes, record.NotePinned, record.NoteLevel);
+        NoteRequested?.Invoke(record);
+        // La fenêtre de note est modale : à son retour, la note enregistrée a pu changer.
+        if (_history.Get(record.Id) is { } saved && (saved.Notes, saved.NotePinned, saved.NoteLevel) != before)
+        {
+            Reload();
+            NotesChanged?.Invoke();
+        }
     }
 
     private void OnRowBlockClick(object sender, RoutedEventArgs e)
@@ -375,51 +383,15 @@ public partial class HistoryView : System.Windows.Controls.UserControl
 
         try
         {
-            var sb = new StringBuilder();
-            sb.AppendLine("N°;Date;Début;Réponse;Fin;Durée;Nom;Numéro;Numéro appelé;Type;Statut;Note");
-            foreach (var r in _shown)
-            {
-                sb.AppendLine(string.Join(";",
-                    r.Id.ToString(),
-                    r.DateText,
-                    r.StartText,
-                    r.AnswerText,
-                    r.EndText,
-                    r.DurationText,
-                    Csv(r.ContactName, freeText: true),
-                    Csv(r.NumberText, freeText: false),
-                    Csv(r.CalledLabel, freeText: true),
-                    Csv(r.TypeText, freeText: false),
-                    Csv(r.StatusText, freeText: false),
-                    Csv(r.Notes, freeText: true)));
-            }
-
             // The UTF-8 byte-order mark lets a spreadsheet detect the encoding, so accented
             // headers such as Durée are read correctly.
-            File.WriteAllText(dialog.FileName, sb.ToString(), new UTF8Encoding(encoderShouldEmitUTF8Identifier: true));
+            File.WriteAllText(dialog.FileName, CallHistoryCsv.Export(_shown), new UTF8Encoding(encoderShouldEmitUTF8Identifier: true));
             CountText.Text = $"{Plural(_shown.Count, "appel")} {(_shown.Count > 1 ? "exportés" : "exporté")} vers {Path.GetFileName(dialog.FileName)}";
         }
         catch (Exception ex)
         {
             CountText.Text = "Export impossible : " + ex.Message;
         }
-    }
-
-    /// <summary>
-    /// CSV Excel FR : valeurs toujours entre guillemets, `"` doublé, retours à
-    /// la ligne → espace. Dans les textes libres, une formule en tête
-    /// (=, +, -, @) est neutralisée par une apostrophe.
-    /// </summary>
-    private static string Csv(string? value, bool freeText)
-    {
-        string s = (value ?? "").Replace("\r", " ").Replace("\n", " ");
-        // Only free-text columns get the apostrophe guard, so a number such as -5 keeps its form
-        // in the number and label columns. For example, =SUM(A1) becomes '=SUM(A1) before quoting.
-        if (freeText && s.Length > 0 && s[0] is '=' or '+' or '-' or '@')
-            s = "'" + s;
-        // Doubling quotes keeps a value inside one field. a"b is written as "a""b", and an empty
-        // or null value is written as "".
-        return "\"" + s.Replace("\"", "\"\"") + "\"";
     }
 
     private void OnClearClick(object sender, RoutedEventArgs e)

@@ -62,4 +62,11 @@ public sealed class IconView : Control
         get => (Brush?)GetValue(FillProperty);
         set => SetValue(FillProperty, value);
     }
+
+    /// <summary>Côté de l'icône : fixe à la fois la largeur et la hauteur.</summary>
+    public double Size
+    {
+        get => Width;
+        set { Width = value; Height = value; }
+    }
 }

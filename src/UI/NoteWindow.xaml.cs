@@ -58,6 +58,8 @@ public partial class NoteWindow : Window
         if (transcript is { IsEmpty: false })
         {
             TranscriptHint.Visibility = Visibility.Visible;
+            TranscriptPanel.Visibility = Visibility.Visible;
+            TranscriptBox.Text = transcript.ToText(withTimes: true);
         }
         else if (record.AiStatus == "erreur")
         {

@@ -528,7 +528,7 @@ public partial class TodoView : UserControl
             menu.Items.Add(Item("Supprimer définitivement", "Icon.Trash", () =>
             {
                 if (MessageWindow.Confirm(Owner, "Supprimer définitivement", "La tâche « " + task.Title + " » sera supprimée pour de bon.",
-                        "Supprimer", "Annuler", destructive: true))
+                        "Supprimer", "Annuler", danger: true))
                 {
                     _repository.Purge(task.Id);
                     Reload();
@@ -617,7 +617,7 @@ public partial class TodoView : UserControl
         var count = _tasks.Count(t => t.IsDeleted);
         if (count == 0) { CountText.Text = "La corbeille est déjà vide."; return; }
         if (!MessageWindow.Confirm(Owner, "Vider la corbeille", count + " tâche(s) seront supprimées pour de bon.",
-                "Vider", "Annuler", destructive: true)) return;
+                "Vider", "Annuler", danger: true)) return;
         _repository.EmptyTrash();
         Reload();
     }
@@ -652,7 +652,7 @@ public partial class TodoView : UserControl
     private void OnRenameListClick(object sender, RoutedEventArgs e)
     {
         if (ListOf(sender) is not { } list) return;
-        var name = InputWindow.Ask(Owner, "Renommer la liste", "Nouveau nom", initial: list.Name);
+        var name = InputWindow.Ask(Owner, "Renommer la liste", "Nouveau nom", "", placeholder: list.Name);
         if (string.IsNullOrWhiteSpace(name)) return;
         list.Name = name.Trim();
         _repository.SaveList(list);
@@ -684,8 +684,8 @@ public partial class TodoView : UserControl
         var warning = count == 0
             ? "La liste « " + list.Name + " » sera supprimée."
             : "La liste « " + list.Name + " » sera supprimée et ses " + count + " tâche(s) iront dans la corbeille.";
-        if (!MessageWindow.Confirm(Owner, "Supprimer la liste", warning, "Supprimer", "Annuler", destructive: true)) return;
-        _repository.DeleteList(list.Id);
+        if (!MessageWindow.Confirm(Owner, "Supprimer la liste", warning, "Supprimer", "Annuler", danger: true)) return;
+        _repository.DeleteList(list.Id, moveTo: null);
         // Leave the deleted list's tab so the view does not filter on a removed id.
         if (_tabListId == list.Id) _tabListId = null;
         Reload();
