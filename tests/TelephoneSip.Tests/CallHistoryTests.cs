@@ -1,3 +1,4 @@
+using TelephoneSip.Core;
 using TelephoneSip.Data;
 using TelephoneSip.Logging;
 using Xunit;
@@ -183,6 +184,35 @@ public sealed class CallHistoryTests
 
         Assert.Equal(4, history.Clear());
         Assert.Empty(history.GetRecent(10));
+    }
+
+    [Fact]
+    public void TheHistoryPageExportsOneQuotedCsvLinePerCallShown()
+    {
+        var history = new CallHistoryRepository(NewDatabase());
+        var id = Closed(history, "0698765401", T0, seconds: 65);
+        history.UpdateNotes(id, "=SOMME(A1)\nligne 2 \"ok\"");
+
+        var lines = CallHistoryCsv.Export(history.GetRecent(10)).Split(Environment.NewLine, StringSplitOptions.RemoveEmptyEntries);
+
+        Assert.Equal("N°;Date;Début;Réponse;Fin;Durée;Nom;Numéro;Numéro appelé;Type;Statut;Note", lines[0]);
+        var fields = Assert.Single(lines.Skip(1)).Split(';');
+        Assert.Equal(id.ToString(), fields[0]);
+        Assert.Equal(["00:01:05", "\"\"", "\"06 98 76 54 01\"", "\"\"", "\"Entrant\"", "\"Répondu\"", "\"'=SOMME(A1) ligne 2 \"\"ok\"\"\""], fields[5..]);
+    }
+
+    [Theory]
+    [InlineData(CallRecord.StatusAnswered, false)]
+    [InlineData(CallRecord.StatusVoicemail, true)]
+    [InlineData(CallRecord.StatusRejected, false)]
+    public void StatisticsReadThePeriodFromItsFirstDayAndCountMissedCalls(string status, bool missed)
+    {
+        var history = new CallHistoryRepository(NewDatabase());
+        Closed(history, "0698765402", T0.AddDays(-1), status);
+        var inPeriod = Closed(history, "0698765402", T0, status);
+
+        var record = Assert.Single(history.GetSince(T0, 100));
+        Assert.Equal((inPeriod, missed), (record.Id, record.IsMissed));
     }
 
     internal static long Closed(CallHistoryRepository history, string number, DateTimeOffset at,

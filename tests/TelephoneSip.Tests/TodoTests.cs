@@ -29,6 +29,34 @@ public sealed class TodoTests
         Assert.Equal([clients], todo.GetLists().Select(l => l.Id));
     }
 
+    [Fact]
+    public void FinishingARecurringTaskQueuesTheNextOnceThenArchiveAndTrashSortTheFinished()
+    {
+        var todo = new TodoRepository(CallHistoryTests.NewDatabase());
+        var due = DateTimeOffset.Now.AddDays(1);
+        var weekly = new TodoTask { Title = "Relevé hebdomadaire", DueAt = due, Recurrence = TodoTask.RecurWeekly,
+            Checklist = [new TodoCheckItem { Text = "Compteur", Done = true }] };
+        todo.Save(weekly);
+        var cancelled = new TodoTask { Title = "Salon annulé" };
+        todo.Save(cancelled);
+
+        var next = todo.SetStatus(weekly, TodoTask.StatusDone)!;
+        Assert.Null(todo.SetStatus(weekly, TodoTask.StatusDone));
+        todo.SetStatus(cancelled, TodoTask.StatusCancelled);
+        var saved = todo.GetTask(next.Id)!;
+        Assert.Equal((TodoTask.StatusTodo, due.AddDays(7), false), (saved.Status, saved.DueAt, saved.Checklist.Single().Done));
+        Assert.Equal(2, todo.GetTasks().Count(t => t.Title == weekly.Title));
+
+        // Archiving takes the done and the cancelled task, not the open occurrence.
+        Assert.Equal(2, todo.ArchiveFinished(null));
+        Assert.Equal([next.Id], todo.GetTasks().Where(t => !t.IsArchived).Select(t => t.Id));
+        todo.Trash(next.Id);
+        todo.Trash(cancelled.Id);
+        todo.Restore(next.Id);
+        Assert.Equal(1, todo.EmptyTrash());
+        Assert.Equal([weekly.Id, next.Id], todo.GetTasks().Select(t => t.Id));
+    }
+
     // A Wednesday, 10:00.
     private static readonly DateTime Now = new(2025, 3, 12, 10, 0, 0);
 
