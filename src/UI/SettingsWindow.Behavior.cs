@@ -1,6 +1,7 @@
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
+using TelephoneSip.Configuration;
 
 namespace TelephoneSip.UI;
 
@@ -80,5 +81,37 @@ public partial class SettingsWindow
             BreakStartBox.IsEnabled = BreakBox.IsChecked == true;
             BreakEndBox.IsEnabled = BreakBox.IsChecked == true;
         }
+    }
+
+    /// <summary>
+    /// Grise les champs du répondeur quand il est coupé ; la page des messages ne propose alors
+    /// qu'une annonce (comme LineEditor pour les autres lignes).
+    /// </summary>
+    private void OnVoicemailToggled(object sender, RoutedEventArgs e)
+    {
+        if (VoicemailFields == null) return;
+        VoicemailFields.IsEnabled = VoicemailBox.IsChecked == true;
+        VoicemailFields.Opacity = VoicemailBox.IsChecked == true ? 1 : 0.6;
+        MainMessages.VoicemailEnabled = VoicemailBox.IsChecked == true;
+        MainMessages.AnnouncementOnly = VoicemailBox.IsChecked != true;
+    }
+
+    /// <summary>
+    /// Les horaires de la ligne principale tels qu'ils sont saisis, pour le texte de fermeture par
+    /// défaut (comme LineEditor) : toujours actifs, une heure illisible garde celle par défaut.
+    /// </summary>
+    private AvailabilitySchedule ScheduleFromForm()
+    {
+        var schedule = new AvailabilitySchedule { Enabled = true };
+        var days = new[] { Day0, Day1, Day2, Day3, Day4, Day5, Day6 };
+        for (var d = 0; d < 7; d++) schedule.Days[d] = days[d].IsChecked == true;
+        schedule.Start = AvailabilitySchedule.ParseTime(ScheduleStartBox.Text) ?? schedule.Start;
+        schedule.End = AvailabilitySchedule.ParseTime(ScheduleEndBox.Text) ?? schedule.End;
+        if (BreakBox.IsChecked == true)
+        {
+            schedule.BreakStart = AvailabilitySchedule.ParseTime(BreakStartBox.Text);
+            schedule.BreakEnd = AvailabilitySchedule.ParseTime(BreakEndBox.Text);
+        }
+        return schedule;
     }
 }

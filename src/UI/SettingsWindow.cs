@@ -8,7 +8,7 @@ using TelephoneSip.Configuration;
 
 namespace TelephoneSip.UI;
 
-public partial class SettingsWindow : Window, System.Windows.Markup.IComponentConnector
+public partial class SettingsWindow : Window
 {
     private void OnAddAccountClick(object sender, RoutedEventArgs e)
     {
@@ -16,12 +16,12 @@ public partial class SettingsWindow : Window, System.Windows.Markup.IComponentCo
         var menu = new ContextMenu { PlacementTarget = (UIElement)sender, Placement = System.Windows.Controls.Primitives.PlacementMode.Bottom };
         // An account counts as connected when a protected key is stored.
         bool ovhConnected = !string.IsNullOrEmpty(_ovhKeyProtected);
-        menu.Items.Add(MenuItem(
+        menu.Items.Add(MakeMenuItem(
             ovhConnected ? "Ajouter une ligne OVH" : "Ajouter une ligne OVH (connexion à votre compte OVHcloud)",
             "Icon.Globe",
             OnOvhConnectClick));
-        menu.Items.Add(MenuItem("Ajouter une ligne SIP manuellement", "Icon.Server", OnAddManualClick));
-        menu.Items.Add(MenuItem("Importer un compte SIP (MicroSIP, Zoiper…)", "Icon.Download", OnImportClick));
+        menu.Items.Add(MakeMenuItem("Ajouter une ligne SIP manuellement", "Icon.Server", OnAddManualClick));
+        menu.Items.Add(MakeMenuItem("Importer un compte SIP (MicroSIP, Zoiper…)", "Icon.Download", OnImportClick));
         menu.IsOpen = true;
     }
 
@@ -45,7 +45,7 @@ public partial class SettingsWindow : Window, System.Windows.Markup.IComponentCo
         {
             if (MessageWindow.Confirm(this, "Plusieurs lignes SIP",
                 "Votre ligne principale est déjà configurée. Utiliser plusieurs lignes en même temps (le standard et la ligne directe, par exemple) est une fonction AlloDesk Pro.",
-                "Découvrir AlloDesk Pro", "Annuler", primaryIsDanger: false))
+                "Découvrir AlloDesk Pro", "Annuler", danger: false))
                 ProRequested?.Invoke();
             return;
         }
@@ -88,7 +88,7 @@ public partial class SettingsWindow : Window, System.Windows.Markup.IComponentCo
             string name = LineEditor.CurrentTitle.Length > 0 ? LineEditor.CurrentTitle : "cette ligne";
             if (!MessageWindow.Confirm(this, "Supprimer cette ligne ?",
                 $"La ligne « {name} » sera retirée d'AlloDesk. Ses appels restent dans l'historique.",
-                "Supprimer", "Annuler", primaryIsDanger: true)) return;
+                "Supprimer", "Annuler", danger: true)) return;
             // The page index is one more than the list index. IndexOf turns the line back into its
             // position in _lines.
             RemoveLineAt(_lines.IndexOf(line));
@@ -100,7 +100,7 @@ public partial class SettingsWindow : Window, System.Windows.Markup.IComponentCo
         string? promote = _lines.Count > 0 ? $" « {_lines[0].DisplayLabel} » devient la ligne principale." : "";
         if (!MessageWindow.Confirm(this, "Supprimer cette ligne ?",
             $"La ligne « {mainName} » sera retirée d'AlloDesk. Ses appels restent dans l'historique.{promote}",
-            "Supprimer", "Annuler", primaryIsDanger: true)) return;
+            "Supprimer", "Annuler", danger: true)) return;
         if (_lines.Count > 0)
         {
             // La première ligne supplémentaire prend la place de la principale.
@@ -522,7 +522,7 @@ public partial class SettingsWindow : Window, System.Windows.Markup.IComponentCo
     /// <summary>Connexion OVH depuis la rubrique SMS : la clé seule suffit.</summary>
     private void OnSmsOvhConnectClick(object sender, RoutedEventArgs e)
     {
-        var authorize = new OvhWindow(null, 0, _license.IsPro, smsOnly: true, ovhServiceName: null)
+        var authorize = new OvhWindow(null, 0, _license.IsPro, smsOnly: true, existingUsers: null)
         {
             Owner = this
         };
