@@ -652,7 +652,7 @@ public partial class TodoView : UserControl
     private void OnRenameListClick(object sender, RoutedEventArgs e)
     {
         if (ListOf(sender) is not { } list) return;
-        var name = InputWindow.Ask(Owner, "Renommer la liste", "Nouveau nom", initial: list.Name);
+        var name = InputWindow.Ask(Owner, "Renommer la liste", "Nouveau nom", "", placeholder: list.Name);
         if (string.IsNullOrWhiteSpace(name)) return;
         list.Name = name.Trim();
         _repository.SaveList(list);
@@ -685,7 +685,7 @@ public partial class TodoView : UserControl
             ? "La liste « " + list.Name + " » sera supprimée."
             : "La liste « " + list.Name + " » sera supprimée et ses " + count + " tâche(s) iront dans la corbeille.";
         if (!MessageWindow.Confirm(Owner, "Supprimer la liste", warning, "Supprimer", "Annuler", danger: true)) return;
-        _repository.DeleteList(list.Id);
+        _repository.DeleteList(list.Id, moveTo: null);
         // Leave the deleted list's tab so the view does not filter on a removed id.
         if (_tabListId == list.Id) _tabListId = null;
         Reload();
