@@ -643,7 +643,7 @@ public partial class App : System.Windows.Application
     }
 
     /// <summary>Effacement des journaux techniques (paramètres).</summary>
-    private string? ClearLogs(Window owner)
+    private string ClearLogs(Window owner)
     {
         var count = _log.Clear();
         _log.Info(Category, "Journaux effacés.");
