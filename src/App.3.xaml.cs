@@ -441,7 +441,8 @@ public partial class App : Application
             _calls.NoiseSuppressionAllowed = _license.IsPro;
             _calls.VoicemailAllowed = _license.IsPro;
             _calls.ConferenceAllowed = _license.IsPro;
-            UpdateDoNotDisturbLabel();
+            // The main line's greetings, its closed-hours message and its status label follow Pro.
+            ApplyCallerIdentity();
             // Retour au gratuit : la fermeture exceptionnelle et les bureaux fermés
             // sont levés.
             if (!_license.IsPro)
@@ -579,6 +580,9 @@ public partial class App : Application
             try { _settingsStore.Save(_settings); }
             catch (Exception ex) { _log.Warn(Category, "Statut Fermeture exceptionnelle non enregistré.", ex); }
         };
+        // Et repris au démarrage ; la fermeture exceptionnelle est une fonction Pro.
+        if (_settings.VacationMain && _license.IsPro)
+            _mainViewModel.IsOnVacation = true;
         // Le statut OVH du standard se recalcule aussi quand ne pas déranger ou le
         // renvoi bascule.
         _mainViewModel.DoNotDisturbChanged += _ => OnOvhMainStatusChanged();
