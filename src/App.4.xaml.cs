@@ -544,7 +544,7 @@ public partial class App : System.Windows.Application
         _mainWindow.FocusDialField();
     }
 
-    /// <summary>Une seconde instance a été lancée : la fenêtre revient, avec le numéro du lien tel: qu'elle a laissé.</summary>
+    /// <summary>Une seconde instance a été lancée : la fenêtre revient et compose le numéro du lien tel: qu'elle a laissé.</summary>
     private void OnActivationRequested()
     {
         _mainWindow.ShowAndActivate();
@@ -561,9 +561,8 @@ public partial class App : System.Windows.Application
         {
             _log.Warn(Category, "Numéro à composer illisible.", ex);
         }
-        // As at a start from a link: the dial pad opens with the number.
         if (!string.IsNullOrEmpty(number))
-            OpenDialPadWith(number);
+            _mainViewModel.Dial(number);
     }
 
     /// <summary>Note d'un appel, avec son dossier et sa durée facturable quand le suivi du temps est actif.</summary>
