@@ -46,7 +46,12 @@ public partial class App : Application
         NotifyWindowsOnly(
             "Enregistrements gratuits utilisés",
             $"Les {_license!.RecordingQuotaLimit} enregistrements gratuits du mois sont utilisés : cet appel n'est pas enregistré. ValdaRa Pro : enregistrements illimités. Cliquez pour voir les offres.",
-            () => new ProOffersWindow(_license) { Owner = _mainWindow }.ShowDialog());
+            () =>
+            {
+                var offers = new ProOffersWindow(_license) { Owner = _mainWindow };
+                offers.ShowDialog();
+                if (offers.KeyRequested) ShowSettings(licence: true);
+            });
     }
 
     private void AnalyzeCall(Data.CallRecord record)
@@ -910,7 +915,7 @@ public partial class App : Application
     private void ExplainRecordingFailure(string folder, string detail) => Notify(
         "Enregistrements", "ENREGISTREMENT IMPOSSIBLE", NotificationTone.Red, "Icon.Alert", "Appel non enregistré",
         $"Le dossier « {folder} » n'est pas utilisable : {detail}", null,
-        () => ShowSettings(), "Paramètres", "Icon.Settings");
+        () => ShowSettings(calls: true), "Paramètres", "Icon.Settings");
 
     /// <summary>
     /// Un dossier choisi (enregistrements, messages) est inaccessible et les fichiers vont au

@@ -193,7 +193,11 @@ public partial class App : Application
         _contactsView = new ContactsView(_contacts,
             new CompanyRepository(database), new RelationTypeRepository(database));
         // Filtre entreprise : passe par la recherche globale.
-        _contactsView.CompanyFilterRequested += name => _mainWindow.SetSearchText(name);
+        _contactsView.CompanyFilterRequested += name =>
+        {
+            _mainWindow.ShowPage(MainPage.Contacts);
+            _mainWindow.SetSearchText(name);
+        };
         // Contacts and Companies share one view; only its mode changes.
         _mainWindow.PageChanged += page =>
         {

@@ -127,7 +127,7 @@ public partial class App : System.Windows.Application
             {
                 // Sixteen hours back from the check covers the previous evening and night; the
                 // hours 8 to 19 and weekends define out-of-hours below.
-                var lastNight = _history.GetSince(DateTimeOffset.Now.AddHours(-16), 50000);
+                var lastNight = _history.GetSince(DateTimeOffset.Now.AddHours(-16), 50000, allLines: true);
                 int missed = lastNight.Count(c =>
                 {
                     var start = c.StartedAt.LocalDateTime;
@@ -156,7 +156,7 @@ public partial class App : System.Windows.Application
             if (today.Day <= 7 && _nudges.SummaryMonth != monthKey && _nudges.CanShow("bilan_mensuel"))
             {
                 // Calendaire, en heure locale : tout le mois de l'utilisateur, sans déborder sur le suivant.
-                var since = _history.GetSince(new DateTimeOffset(lastMonth), 50000);
+                var since = _history.GetSince(new DateTimeOffset(lastMonth), 50000, allLines: true);
                 var monthEnd = lastMonth.AddMonths(1);
                 // GetSince returns everything from the month start onward, so calls of the current
                 // month are cut off here to keep the summary to the previous calendar month.
@@ -283,8 +283,14 @@ public partial class App : System.Windows.Application
 
     private void ShowPro(System.Windows.Window? owner = null)
     {
-        var pro = new ProWindow(_license);
         Window? proOwner = owner ?? (_mainWindow.IsVisible ? _mainWindow : null);
+        // Pendant la bêta, les fonctions Pro sont offertes : la fenêtre de la phase de test.
+        if (_license.IsBeta)
+        {
+            new BetaWindow(_license) { Owner = proOwner, WindowStartupLocation = proOwner is null ? WindowStartupLocation.CenterScreen : WindowStartupLocation.CenterOwner }.ShowDialog();
+            return;
+        }
+        var pro = new ProWindow(_license);
         if (proOwner is not null)
             pro.Owner = proOwner;
         else
@@ -509,7 +515,7 @@ public partial class App : System.Windows.Application
             other is null ? "Le correspondant est transféré vers ce numéro."
                 : $"Laissez vide pour mettre le correspondant en relation avec {ContactDirectory.FindName(other.CallerNumber) ?? PhoneNumberFormatter.Format(other.CallerNumber)}.",
             "06 12 34 56 78")?.Trim();
-        if (string.IsNullOrEmpty(number) && other is null)
+        if (number is null || number.Length == 0 && other is null)
             return;
         string? error;
         if (string.IsNullOrEmpty(number))
@@ -587,7 +593,7 @@ public partial class App : System.Windows.Application
         try
         {
             _history.SaveNote(record.Id, window.Note, window.Pinned, window.Level);
-            if (window.HasBilling)
+            if (window.HasBilling && !window.Deleted)
                 _history.SaveBilling(record.Id, window.CaseName, window.AdjustedSeconds, window.Billable);
         }
         catch (Exception ex)

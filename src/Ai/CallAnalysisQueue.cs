@@ -133,7 +133,7 @@ public sealed class CallAnalysisQueue : IDisposable
         }
         // Calls are picked up on their own only once the model is there and, if asked, the computer idle.
         if (!SpeechModel.IsInstalled || (settings.IdleOnly && !UserIdle())) return null;
-        var recent = _history.GetSince(DateTimeOffset.Now - AutomaticWindow, 200)
+        var recent = _history.GetSince(DateTimeOffset.Now - AutomaticWindow, 200, allLines: true)
             .Where(r => r.HasRecording && r.AiStatus == null && r.EndedAt != null)
             .OrderBy(r => r.StartedAt);
         lock (_lock)

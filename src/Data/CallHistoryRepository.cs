@@ -199,8 +199,9 @@ public sealed class CallHistoryRepository
     public List<CallRecord> GetTranscribed(int max) =>
         Query("transcript IS NOT NULL OR summary IS NOT NULL", max, false, Newest);
 
-    public List<CallRecord> GetSince(DateTimeOffset since, int max) =>
-        Query("started_at >= $since", max, true, Newest, ("$since", Format(since)));
+    /// <summary>Appels depuis une date ; <paramref name="allLines"/> ignore le filtre de ligne de l'écran.</summary>
+    public List<CallRecord> GetSince(DateTimeOffset since, int max, bool allLines = false) =>
+        Query("started_at >= $since", max, !allLines, Newest, ("$since", Format(since)));
 
     /// <summary>Appels répondus entre deux dates locales (la seconde exclue), du plus ancien au plus récent.</summary>
     public List<CallRecord> GetTalkedBetween(DateTime from, DateTime toExclusive) =>

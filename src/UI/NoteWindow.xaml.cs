@@ -81,6 +81,9 @@ public partial class NoteWindow : Window
     /// <summary>Texte saisi, ou null si la note doit être effacée.</summary>
     public string? Note { get; private set; }
 
+    /// <summary>Le bouton « Supprimer » a été utilisé.</summary>
+    public bool Deleted { get; private set; }
+
     /// <summary>Épingler sur l'écran d'accueil.</summary>
     public bool Pinned => Note != null && PinBox.IsChecked == true;
 
@@ -161,8 +164,10 @@ public partial class NoteWindow : Window
 
     private void OnDeleteClick(object sender, RoutedEventArgs e)
     {
-        // Deletion skips billing validation and leaves CaseName and AdjustedSeconds unset.
+        // Deletion skips billing validation and leaves CaseName and AdjustedSeconds unset: the
+        // caller keeps the call's billing as it was.
         Note = null;
+        Deleted = true;
         DialogResult = true;
     }
 }

@@ -20,7 +20,7 @@ public partial class TrialEndWindow : Window
         var window = new TrialEndWindow();
         if (owner != null) window.Owner = owner;
         else window.WindowStartupLocation = WindowStartupLocation.CenterScreen;
-        var calls = history.GetSince(start, 50000).Where(c => c.StartedAt < end).ToList();
+        var calls = history.GetSince(start, 50000, allLines: true).Where(c => c.StartedAt < end).ToList();
         int answered = calls.Count(c => c.Status == CallRecord.StatusAnswered);
         int messages = calls.Count(c => c.HasVoicemailMessage);
         int recordings = calls.Count(c => c.HasRecording && !c.IsVoicemail);

@@ -150,7 +150,8 @@ public sealed class CallHistoryTests
         using (var connection = database.Open())
         using (var command = connection.CreateCommand())
         {
-            command.CommandText = "UPDATE calls SET ai_at = '2020-01-01T00:00:00.0000000+00:00';";
+            command.CommandText = "UPDATE calls SET ai_at = $at;";
+            command.Parameters.AddWithValue("$at", "2020-01-01T00:00:00.0000000+00:00");
             command.ExecuteNonQuery();
         }
         history.PurgeAi(30);

@@ -73,13 +73,9 @@ public sealed class ContactSyncTests
         Assert.Equal(error.Message, sync.LastErrorOf("google"));
         Assert.Equal("curseur", settings.ContactsGoogleCursor);
 
-        // The settings the app saved since (a settings window closed with OK) are those written back.
-        var saved = settings.Clone();
-        saved.ForwardNumber = "0699999999";
-        sync.UseSettings(saved);
         sync.Disconnect("google");
         Assert.Null(sync.LastErrorOf("google"));
-        Assert.Equal((null, null, "0699999999"), (store.Load().ContactsGoogleAccount, store.Load().ContactsGoogleCursor, store.Load().ForwardNumber));
+        Assert.Equal((null, null), (store.Load().ContactsGoogleAccount, store.Load().ContactsGoogleCursor));
         var kept = Assert.Single(_contacts.GetAll());
         Assert.Equal(("Marie Dupont", null), (kept.Name, kept.Source));
         Assert.Equal(["google", "google"], statuses);

@@ -5,7 +5,7 @@ using Xunit;
 namespace TelephoneSip.Tests;
 
 /// <summary>Contacts, companies and blocked numbers: saved, then found by number however it is written.</summary>
-[Collection("ContactDirectory")]
+[Collection("AppData")]
 public sealed class ContactsTests
 {
     [Fact]

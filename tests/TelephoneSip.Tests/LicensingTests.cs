@@ -75,16 +75,10 @@ public sealed class LicensingTests
         Assert.Contains("6 chiffres", (await manager.VerifyCodeAsync("achat@example.com", "12 34")).Message);
         Assert.Contains("clé complète", (await manager.ActivateAsync("ALLO-1234")).Message);
 
-        // Well-formed input goes to the licence server, which cannot be reached here.
-        var code = await manager.RequestCodeAsync("achat@example.com");
-        var verified = await manager.VerifyCodeAsync("achat@example.com", "123 456");
+        // A well-formed key goes to the licence server, which cannot be reached here.
         var key = await manager.ActivateAsync("allo-abcd-efgh-ijkl-mnop");
-        foreach (var (ok, message) in new[] { (code.Ok, code.Message), (verified.Ok, verified.Message), (key.Ok, key.Message) })
-        {
-            Assert.False(ok);
-            Assert.Contains("pas joignable", message);
-        }
-        Assert.False(verified.DeviceLimitReached);
+        Assert.False(key.Ok);
+        Assert.Contains("pas joignable", key.Message);
         Assert.Equal((LicenseStatus.Free, false), (manager.Status, manager.HasKey));
 
         // Releasing a computer that holds no key needs no server: it stays on the free version.

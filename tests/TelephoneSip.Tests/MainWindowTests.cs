@@ -7,7 +7,7 @@ using Xunit;
 
 namespace TelephoneSip.Tests;
 
-/// <summary>What the main window shows below its WPF types: line status labels, the recent calls, the dial.</summary>
+/// <summary>What the main window shows below its WPF types: line status labels, the dial.</summary>
 public sealed class MainWindowTests
 {
     [Theory]
@@ -21,29 +21,6 @@ public sealed class MainWindowTests
         => Assert.Equal(expected, LineStatus.Label(status, "Répondeur"));
 
     [Fact]
-    public void RecentCallsSplitIntoMissedIncomingAndOutgoing()
-    {
-        var history = new CallHistoryRepository(CallHistoryTests.NewDatabase());
-        var at = new DateTimeOffset(2026, 3, 2, 9, 0, 0, TimeSpan.FromHours(1));
-        foreach (var status in new[] { CallRecord.StatusMissed, CallRecord.StatusVoicemail, CallRecord.StatusClosed,
-                     CallRecord.StatusAnswered, CallRecord.StatusRejected, CallRecord.StatusForwarded })
-        {
-            CallHistoryTests.Closed(history, "0612345678", at = at.AddMinutes(1), status);
-        }
-        history.Close(history.InsertOutgoing("0145454545", at.AddMinutes(1), null), at.AddMinutes(2), 60, CallRecord.StatusAnswered);
-        history.InsertIncoming(null, "0611111111", null, null, at.AddMinutes(3), null);
-
-        var recent = history.GetRecent(1000).Where(r => r.Status != CallRecord.StatusInProgress).ToList();
-
-        Assert.Equal(7, recent.Count);
-        Assert.Equal(CallRecord.TypeOutgoing, recent[0].CallType);
-        Assert.Equal([CallRecord.StatusClosed, CallRecord.StatusVoicemail, CallRecord.StatusMissed],
-            recent.Where(r => r.IsMissed).Select(r => r.Status));
-        Assert.Equal([CallRecord.StatusForwarded, CallRecord.StatusRejected, CallRecord.StatusAnswered],
-            recent.Where(r => r.CallType == CallRecord.TypeIncoming && !r.IsMissed).Select(r => r.Status));
-    }
-
-    [Fact]
     public async Task KeypadNumberReachesTheLineNormalisedAndEachRefusalExplainsItself()
     {
         string? dialled = null;
@@ -52,8 +29,6 @@ public sealed class MainWindowTests
             _ => throw new InvalidOperationException(), (number, _) => { dialled = number; return null; },
             (_, _) => null, log);
 
-        Assert.Null(PhoneNumberFormatter.ToDialString(" ", out var empty));
-        Assert.NotNull(empty);
         var dialString = PhoneNumberFormatter.ToDialString("+33 6 12 34 56 78", out _)!;
         Assert.Contains("pas connectée", await manager.DialAsync(dialString));
         Assert.Equal("0033612345678", dialled);

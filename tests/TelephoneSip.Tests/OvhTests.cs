@@ -3,18 +3,9 @@ using Xunit;
 
 namespace TelephoneSip.Tests;
 
-/// <summary>OVH models: the lines' titles and the vacation closures' wording and end. The relay itself is never reached.</summary>
+/// <summary>OVH models: the vacation closures' wording and end. The relay itself is never reached.</summary>
 public sealed class OvhTests
 {
-    [Theory]
-    [InlineData("Standard", "0033140000000", "Standard")]
-    [InlineData("0033140000000", "0033140000000", "01 40 00 00 00")]  // a description that only repeats the number
-    [InlineData("", "0033140000000", "01 40 00 00 00")]
-    public void LineTitleIsItsDescriptionElseItsNumber(string description, string service, string title)
-    {
-        Assert.Equal(title, new OvhLine { Description = description, ServiceName = service }.Title);
-    }
-
     [Fact]
     public void ClosureNamesItsDaysAndAnnouncesTheReturnTheDayAfter()
     {

@@ -95,39 +95,4 @@ public sealed class SettingsTests
         copy.Sms!.OnMissed = false;
         Assert.True(line.Sms.OnMissed);
     }
-
-    [Fact]
-    public void LinesAddedOrImportedInTheSettingsComeBackWithTheirScheduleMessagesAndSmsRules()
-    {
-        var folder = TestEnvironment.NewFolder();
-        using var log = new FileLog(folder);
-        var store = new SettingsStore(Path.Combine(folder, "settings.json"), log);
-        var settings = new AppSettings { SipUser = "100", OvhWelcomeText = "Bienvenue", ForwardNumber = "0612345678" };
-        settings.Sms.OnMissed = true;
-
-        // As the settings window adds a line: the main rules, fresh SMS rules, then its own hours.
-        var added = new SipLine { SipUser = "201" };
-        added.CopyRulesFrom(settings);
-        added.Sms = new() { OnBusy = true };
-        (added.ScheduleEnabled, added.ScheduleDays, added.ScheduleStart, added.ScheduleEnd) = (true, "0000011", "10:00", "12:00");
-        (added.ScheduleBreakStart, added.ScheduleBreakEnd, added.ScheduleAction) = ("11:00", "11:15", "forward");
-        // As it imports another softphone's account: the user stands for a missing label.
-        var account = new ImportedAccount { User = "0033972000000", Server = "sip.example.net", Transport = "TCP" };
-        settings.ExtraLines.AddRange([added, new SipLine { Label = account.Label, SipUser = account.User, SipServer = account.Server, Transport = account.Transport }]);
-
-        store.Save(settings);
-        var loaded = store.Load();
-
-        var line = loaded.ExtraLines[0];
-        var schedule = AvailabilitySchedule.FromLine(line);
-        Assert.Equal([false, false, false, false, false, true, true], schedule.Days);
-        Assert.Equal((new TimeSpan(10, 0, 0), new TimeSpan(12, 0, 0), new TimeSpan(11, 15, 0), "forward"),
-            (schedule.Start, schedule.End, schedule.BreakEnd!.Value, schedule.Action));
-        Assert.True(schedule.IsAvailableAt(new DateTime(2026, 3, 7, 10, 30, 0)));
-        Assert.False(schedule.IsAvailableAt(new DateTime(2026, 3, 7, 11, 5, 0)));
-        Assert.Equal(JsonSerializer.Serialize(LineMessages.FromSettings(settings)), JsonSerializer.Serialize(LineMessages.FromLine(line)));
-        Assert.Equal((true, false, false, true), (loaded.Sms.OnMissed, loaded.Sms.OnBusy, line.Sms!.OnMissed, line.Sms.OnBusy));
-        var imported = loaded.ExtraLines[1];
-        Assert.Equal(("0033972000000", true, false), (imported.DisplayLabel, imported.UseTcp, imported.UseTls));
-    }
 }

@@ -12,7 +12,7 @@ namespace TelephoneSip.Tests;
 /// (DPAPI is Windows-only), so a send takes the engine's own "no provider" path. The engine reads
 /// the contact directory and block list, hence this collection; sms.json is only its own.
 /// </summary>
-[Collection("ContactDirectory")]
+[Collection("AppData")]
 public sealed class SmsTests
 {
     private static readonly string StateFile = Path.Combine(AppPaths.DataDirectory, "sms.json");

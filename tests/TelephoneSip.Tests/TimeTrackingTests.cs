@@ -7,7 +7,7 @@ using Xunit;
 namespace TelephoneSip.Tests;
 
 /// <summary>Time to bill, as TimeView builds it from the history, the case rates and the billing rules.</summary>
-[Collection("ContactDirectory")]
+[Collection("AppData")]
 public sealed class TimeTrackingTests
 {
     private static readonly DateTime Day = new(2026, 3, 2);

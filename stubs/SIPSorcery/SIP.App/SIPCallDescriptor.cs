@@ -10,9 +10,7 @@ public class SIPCallDescriptor
         string content, IPAddress mangleIPAddress)
     {
         Uri = uri;
-        From = from;
     }
 
     public string Uri { get; set; }
-    public string From { get; set; }
 }

@@ -30,7 +30,7 @@ public class SIPRegistrationUserAgent
             if (_stopped) return;
             _transport.Bind(_aor);
             _transport.Trace("REGISTER " + _aor + " accepted");
-            RegistrationSuccessful?.Invoke(_aor, new SIPResponse(SIPResponseStatusCodesEnum.Ok, "OK"));
+            RegistrationSuccessful?.Invoke(_aor, new SIPResponse(SIPResponseStatusCodesEnum.Ok));
         });
     }
 

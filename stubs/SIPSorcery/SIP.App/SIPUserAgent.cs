@@ -42,12 +42,12 @@ public class SIPUserAgent : IDisposable
 
     public async Task<bool> Call(SIPCallDescriptor callDescriptor, IMediaSession mediaSession, int ringTimeout = 0)
     {
-        var party = new RemoteParty(SIPURI.ParseSIPURI(callDescriptor.Uri).User);
+        var party = new RemoteParty();
         _party = party;
         try
         {
             await Task.Delay(RingDelay, _dialing.Token).ConfigureAwait(false);
-            ClientCallRinging?.Invoke(null, new SIPResponse(SIPResponseStatusCodesEnum.Ringing, "Ringing"));
+            ClientCallRinging?.Invoke(null, new SIPResponse(SIPResponseStatusCodesEnum.Ringing));
             await Task.Delay(AnswerDelay, _dialing.Token).ConfigureAwait(false);
         }
         catch (OperationCanceledException)

@@ -10,12 +10,7 @@ public sealed class RemoteParty
     private readonly object _lock = new();
     private readonly StringBuilder _dtmf = new();
 
-    internal RemoteParty(string number) => Number = number;
-
     public string CallId { get; } = Guid.NewGuid().ToString("N");
-
-    /// <summary>The number this far end has: the caller's, or the one the program dialled.</summary>
-    public string Number { get; }
 
     /// <summary>Last status the program sent for the call (None before any, Ok once answered).</summary>
     public SIPResponseStatusCodesEnum LastStatus { get; private set; }

@@ -7,10 +7,8 @@ public class SIPFromHeader
     {
         FromName = fromName;
         FromURI = fromURI;
-        FromTag = fromTag;
     }
 
     public string FromName { get; set; }
     public SIPURI FromURI { get; set; }
-    public string FromTag { get; set; }
 }

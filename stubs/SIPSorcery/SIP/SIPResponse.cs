@@ -3,12 +3,7 @@ namespace SIPSorcery.SIP;
 
 public class SIPResponse
 {
-    internal SIPResponse(SIPResponseStatusCodesEnum status, string reasonPhrase)
-    {
-        Status = status;
-        ReasonPhrase = reasonPhrase;
-    }
+    internal SIPResponse(SIPResponseStatusCodesEnum status) => Status = status;
 
     public SIPResponseStatusCodesEnum Status { get; }
-    public string ReasonPhrase { get; }
 }

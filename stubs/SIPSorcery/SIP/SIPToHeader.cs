@@ -6,12 +6,10 @@ public class SIPToHeader
 {
     public SIPToHeader(string toName, SIPURI toURI, string toTag)
     {
-        ToName = toName;
         ToURI = toURI;
         ToTag = toTag;
     }
 
-    public string ToName { get; set; }
     public SIPURI ToURI { get; set; }
     public string ToTag { get; set; }
 }

@@ -43,7 +43,7 @@ public class SIPTransport
         SIPTransport transport;
         lock (Registered) Registered.TryGetValue(to.ToString(), out transport);
         if (transport is null) throw new InvalidOperationException("Nothing is registered at " + calledUri + ".");
-        var party = new RemoteParty(callerNumber);
+        var party = new RemoteParty();
         var from = SIPURI.ParseSIPURI("sip:" + (string.IsNullOrEmpty(callerNumber) ? "anonymous" : callerNumber) + "@caller.invalid");
         var invite = new SIPRequest(SIPMethodsEnum.INVITE,
             new SIPHeader(new SIPFromHeader(callerName, from, Guid.NewGuid().ToString("N")[..8]), new SIPToHeader(null, to, null), 1, party.CallId),
