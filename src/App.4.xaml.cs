@@ -46,6 +46,9 @@ public partial class App : System.Windows.Application
     {
         switch (_mainWindow.CurrentPage)
         {
+            case MainPage.Dial:
+                _mainViewModel.SearchText = query;
+                break;
             case MainPage.Contacts or MainPage.Companies:
                 _contactsView.SetSearch(query);
                 break;
@@ -550,7 +553,7 @@ public partial class App : System.Windows.Application
         _mainWindow.FocusDialField();
     }
 
-    /// <summary>Une seconde instance a été lancée : la fenêtre revient et compose le numéro du lien tel: qu'elle a laissé.</summary>
+    /// <summary>Une seconde instance a été lancée : la fenêtre revient et ouvre le clavier avec le numéro du lien tel: qu'elle a laissé.</summary>
     private void OnActivationRequested()
     {
         _mainWindow.ShowAndActivate();
@@ -568,7 +571,7 @@ public partial class App : System.Windows.Application
             _log.Warn(Category, "Numéro à composer illisible.", ex);
         }
         if (!string.IsNullOrEmpty(number))
-            _mainViewModel.Dial(number);
+            OpenDialPadWith(number);
     }
 
     /// <summary>Note d'un appel, avec son dossier et sa durée facturable quand le suivi du temps est actif.</summary>

@@ -1,4 +1,5 @@
 using System.Net;
+using System.Net.Sockets;
 using SIPSorcery.SIP;
 using SIPSorcery.SIP.App;
 using TelephoneSip.Core;
@@ -40,6 +41,7 @@ public sealed class SipService : IDisposable
     public void Start(SipAccount account, bool trace)
     {
         SIPRegistrationUserAgent registration;
+        var outboundProxy = account.OutboundProxy is { } proxy ? ResolveProxy(proxy, account) : null;
         lock (_lock)
         {
             StopCore();
@@ -49,10 +51,7 @@ public sealed class SipService : IDisposable
             transport.AddSIPChannel(account.UseTls ? new SIPTLSChannel(any)
                 : account.UseTcp ? new SIPTCPChannel(any) : new SIPUDPChannel(any));
             transport.SIPTransportRequestReceived += OnRequestReceived;
-            // A proxy given as a bare host gets the account's transport.
-            _outboundProxy = account.OutboundProxy is { } proxy
-                ? SIPEndPoint.ParseSIPEndPoint(SIPURI.TryParse(proxy, out _) ? proxy : "sip:" + proxy + account.TransportParameter)
-                : null;
+            _outboundProxy = outboundProxy;
             var aor = SIPURI.ParseSIPURI("sip:" + account.User + "@" + account.Server);
             registration = new SIPRegistrationUserAgent(transport, _outboundProxy, aor, account.AuthUser ?? account.User,
                 account.Password, null, account.RegistrarAddress, null, account.ExpirySeconds, null);
@@ -144,6 +143,32 @@ public sealed class SipService : IDisposable
     public void Dispose() => Stop();
 
     private string Name => LineLabel ?? "Ligne principale";
+
+    /// <summary>
+    /// Point d'entrée du proxy sortant ; un nom d'hôte est d'abord résolu, car la pile SIP ne prend
+    /// qu'une adresse IP. Null, et une alerte au journal, quand le proxy est inutilisable.
+    /// </summary>
+    private SIPEndPoint? ResolveProxy(string proxy, SipAccount account)
+    {
+        // A proxy given as a bare host gets the account's transport.
+        var text = SIPURI.TryParse(proxy, out _) ? proxy : "sip:" + proxy + account.TransportParameter;
+        try
+        {
+            if (SIPEndPoint.ParseSIPEndPoint(text) is { } endPoint) return endPoint;
+            var uri = SIPURI.ParseSIPURI(text);
+            var colon = uri.Host.LastIndexOf(':');
+            var address = Dns.GetHostAddresses(colon < 0 ? uri.Host : uri.Host[..colon])
+                .OrderBy(a => a.AddressFamily != AddressFamily.InterNetwork).First();
+            uri.Host = (address.AddressFamily == AddressFamily.InterNetworkV6 ? "[" + address + "]" : address.ToString())
+                + (colon < 0 ? "" : uri.Host[colon..]);
+            return SIPEndPoint.ParseSIPEndPoint(uri.ToString()) ?? throw new FormatException(uri.ToString());
+        }
+        catch (Exception ex)
+        {
+            _log.Warn(Category, $"{Name} : proxy sortant « {proxy} » inutilisable, connexion sans proxy.", ex);
+            return null;
+        }
+    }
 
     private string? DialUser(string? dial) =>
         dial is not null && _keepPlus && dial.StartsWith("00", StringComparison.Ordinal) ? "+" + dial[2..] : dial;

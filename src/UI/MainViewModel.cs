@@ -1120,6 +1120,7 @@ public sealed class MainViewModel : ObservableObject
             if (Set(ref _focusText, value))
             {
                 RaisePropertyChanged(nameof(DoNotDisturbBannerText));
+                RaisePropertyChanged(nameof(BannerDndText));
             }
         }
     }

@@ -207,6 +207,18 @@ public sealed class CallTests : IDisposable
         Assert.Equal((CallRecord.TypeOutgoing, "repondu", "0612345678"), (row.CallType, row.Status, row.CallerNumber));
     }
 
+    [Theory]
+    [InlineData("localhost:5070", "sip:127.0.0.1:5070")]
+    [InlineData("sip:localhost;transport=tcp", "sip:127.0.0.1;transport=tcp")]
+    [InlineData("proxy.invalid", null)]
+    public void AnOutboundProxyGivenByNameIsResolvedBeforeTheLineRegisters(string proxy, string? reached)
+    {
+        using var sip = new SipService(_log);
+        var aor = StartLine(sip, proxy);
+
+        Assert.Equal(reached, SIPTransport.PresentIncomingCall(aor, "0612345678", null).Proxy);
+    }
+
     [Fact]
     public async Task HoldAndResumeReachTheFarEnd()
     {
@@ -332,10 +344,10 @@ public sealed class CallTests : IDisposable
 
     private List<SmsTrigger> Sms { get { lock (_sms) return [.. _sms]; } }
 
-    private static string StartLine(SipService sip)
+    private static string StartLine(SipService sip, string? proxy = null)
     {
         var user = (100 + Interlocked.Increment(ref _lines)).ToString();
-        sip.Start(new SipAccount(user, "secret", "pbx.test", 5060, SipTransportKind.Udp, 300), trace: false);
+        sip.Start(new SipAccount(user, "secret", "pbx.test", 5060, SipTransportKind.Udp, 300, outboundProxy: proxy), trace: false);
         var deadline = DateTime.UtcNow.AddSeconds(5);
         while (sip.State != RegistrationState.Connected && DateTime.UtcNow < deadline) Thread.Sleep(10);
         Assert.Equal(RegistrationState.Connected, sip.State);

@@ -1,11 +1,13 @@
 // Stand-in for SIPSorcery's SIPRegistrationUserAgent (package SIPSorcery): the registrar always
-// accepts; the address of record is then reachable through SIPTransport.PresentIncomingCall.
+// accepts; the address of record is then reachable, through the outbound proxy when one is given,
+// by SIPTransport.PresentIncomingCall.
 namespace SIPSorcery.SIP.App;
 
 public class SIPRegistrationUserAgent
 {
     private readonly SIPTransport _transport;
     private readonly SIPURI _aor;
+    private readonly SIPEndPoint _outboundProxy;
     private volatile bool _stopped;
 
     public SIPRegistrationUserAgent(SIPTransport sipTransport, SIPEndPoint outboundProxy, SIPURI sipAccountAOR,
@@ -14,6 +16,7 @@ public class SIPRegistrationUserAgent
     {
         _transport = sipTransport;
         _aor = sipAccountAOR;
+        _outboundProxy = outboundProxy;
     }
 
     public event Action<SIPURI, SIPResponse> RegistrationSuccessful;
@@ -28,8 +31,8 @@ public class SIPRegistrationUserAgent
         _ = Task.Run(() =>
         {
             if (_stopped) return;
-            _transport.Bind(_aor);
-            _transport.Trace("REGISTER " + _aor + " accepted");
+            _transport.Bind(_aor, _outboundProxy);
+            _transport.Trace("REGISTER " + _aor + (_outboundProxy is null ? "" : " via " + _outboundProxy) + " accepted");
             RegistrationSuccessful?.Invoke(_aor, new SIPResponse(SIPResponseStatusCodesEnum.Ok));
         });
     }

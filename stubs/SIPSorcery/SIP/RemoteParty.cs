@@ -17,6 +17,9 @@ public sealed class RemoteParty
 
     public string RedirectTarget { get; private set; }
     public string TransferTarget { get; private set; }
+
+    /// <summary>Outbound proxy that the call came through (the one the line registered through), or null.</summary>
+    public string Proxy { get; internal set; }
     public bool OnHold { get; private set; }
     public bool HungUp { get; private set; }
     public bool IsCancelled { get; private set; }

@@ -11,6 +11,7 @@ public class SIPTransport
     private static readonly Dictionary<string, SIPTransport> Registered = new(StringComparer.OrdinalIgnoreCase);
     private readonly ILogger _logger = LogFactory.CreateLogger("SIPSorcery.SIPTransport");
     private bool _trace;
+    private SIPEndPoint _registeredThrough;
 
     public event SIPTransportRequestAsyncDelegate SIPTransportRequestReceived;
 
@@ -43,7 +44,7 @@ public class SIPTransport
         SIPTransport transport;
         lock (Registered) Registered.TryGetValue(to.ToString(), out transport);
         if (transport is null) throw new InvalidOperationException("Nothing is registered at " + calledUri + ".");
-        var party = new RemoteParty();
+        var party = new RemoteParty { Proxy = transport._registeredThrough?.ToString() };
         var from = SIPURI.ParseSIPURI("sip:" + (string.IsNullOrEmpty(callerNumber) ? "anonymous" : callerNumber) + "@caller.invalid");
         var invite = new SIPRequest(SIPMethodsEnum.INVITE,
             new SIPHeader(new SIPFromHeader(callerName, from, Guid.NewGuid().ToString("N")[..8]), new SIPToHeader(null, to, null), 1, party.CallId),
@@ -56,8 +57,9 @@ public class SIPTransport
         return party;
     }
 
-    internal void Bind(SIPURI aor)
+    internal void Bind(SIPURI aor, SIPEndPoint outboundProxy)
     {
+        _registeredThrough = outboundProxy;
         lock (Registered) Registered[aor.ToString()] = this;
     }
 
