@@ -303,7 +303,7 @@ public partial class App : System.Windows.Application
         pro.ShowDialog();
         // The licence settings open only when the Pro window was not opened from a settings
         // window; that window already shows its own licence category.
-        if (openLicence && owner is null)
+        if (openLicence && owner is not SettingsWindow)
             ShowSettings(licence: true);
     }
 

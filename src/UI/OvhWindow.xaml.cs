@@ -413,7 +413,7 @@ public partial class OvhWindow : Window
     /// </summary>
     public static readonly DependencyProperty BoundPasswordProperty = DependencyProperty.RegisterAttached(
         "BoundPassword", typeof(string), typeof(OvhWindow),
-        new FrameworkPropertyMetadata("", FrameworkPropertyMetadataOptions.BindsTwoWayByDefault, OnBoundPasswordChanged));
+        new FrameworkPropertyMetadata(null, FrameworkPropertyMetadataOptions.BindsTwoWayByDefault, OnBoundPasswordChanged));
     /// <summary>
     /// Marks a change that comes from the box itself, so OnBoundPasswordChanged does not write the
     /// same value back and move the caret.

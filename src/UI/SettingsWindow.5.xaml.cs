@@ -61,7 +61,7 @@ public partial class SettingsWindow : Window
     internal TextBox SmsOvhSenderBox = new() { Tag = "Expéditeur des SMS (facultatif)" };
     internal RadioButton SmsOvhRadio = new() { Content = "Envoyer les SMS par OVHcloud" };
     internal TextBlock OvhSyncText = new();
-    internal Button OvhSyncAddButton = new() { Content = "Ajouter les lignes manquantes" };
+    internal Button OvhSyncAddButton = new() { Content = "Ajouter les lignes manquantes", Visibility = Visibility.Collapsed };
     internal Button OvhSyncButton = new() { Content = "Relire mon compte OVHcloud" };
     internal Button OvhDisconnectButton = new() { Content = "Déconnecter OVHcloud" };
     internal Border TwilioPanel = new();
@@ -238,6 +238,9 @@ public partial class SettingsWindow : Window
     /// </summary>
     public void InitializeComponent()
     {
+        // The design size; SettingsWindow.2 then fits the height to the screen.
+        Width = 960;
+        Height = 900;
         var root = new Grid();
         root.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
         root.ColumnDefinitions.Add(new ColumnDefinition());
@@ -353,6 +356,8 @@ public partial class SettingsWindow : Window
         twilio.Children.Add(SmsTwilioFields);
         TwilioSidBox.TextChanged += OnTwilioChanged;
         SmsTwilioFields.Children.Add(TwilioSidBox);
+        // A PasswordBox shows no Tag hint, so it gets a label of its own.
+        Add(SmsTwilioFields, new TextBlock { Text = "Auth Token Twilio" });
         TwilioTokenInput.PasswordChanged += OnTwilioChanged;
         SmsTwilioFields.Children.Add(TwilioTokenInput);
         TwilioFromBox.TextChanged += OnTwilioChanged;
@@ -397,6 +402,7 @@ public partial class SettingsWindow : Window
         AccountsPanel.Children.Add(MainAccountPanel);
         MainAccountPanel.Children.Add(MainPageConnexion);
         MainPageConnexion.Children.Add(UserBox);
+        Add(MainPageConnexion, new TextBlock { Text = "Mot de passe SIP" });
         MainPageConnexion.Children.Add(PasswordInput);
         MainPageConnexion.Children.Add(PasswordHint);
         MainPageConnexion.Children.Add(ServerBox);
@@ -499,11 +505,14 @@ public partial class SettingsWindow : Window
     private void BuildAudioPage(Panel pages)
     {
         pages.Children.Add(Panel3);
+        Add(Panel3, new TextBlock { Text = "Micro" });
         Panel3.Children.Add(InputBox);
+        Add(Panel3, new TextBlock { Text = "Haut-parleur" });
         Panel3.Children.Add(OutputBox);
         AddButton(Panel3, MicTestButton, OnTestMicClick);
         Panel3.Children.Add(MicLevelBar);
         AddButton(Panel3, SpeakerTestButton, OnTestSpeakerClick);
+        Add(Panel3, new TextBlock { Text = "Volume du haut-parleur" });
         Panel3.Children.Add(VolumeText);
         // ValueChanged fires for every intermediate value while the slider is dragged, not only
         // when it is released.

@@ -279,6 +279,8 @@ public partial class SettingsWindow
         // Validation runs on a clone so a test send never changes the settings that will later be
         // saved.
         AppSettings candidate = _original.Clone();
+        // Clone is shallow: the lines are copied too, or SaveSms would write into the live ones.
+        candidate.ExtraLines = candidate.ExtraLines.Select(line => line.Clone()).ToList();
         if (!SaveSms(candidate)) return;
         SmsTestStatus.Text = "Envoi…";
         SmsRules rules = SmsRulesAt(_smsLineIndex);

@@ -157,6 +157,9 @@ public partial class SettingsWindow : Window
         MainOvhControlBox.IsChecked = line.OvhControl;
         MainMessages.LineName = DisplayNameBox.Text.Trim();
         MainMessages.AnnouncementOnly = !line.VoicemailEnabled;
+        // The OVH state comes before Load, so a greeting kept at OVH loads as "garder".
+        MainOvhClosedPanel.Visibility = !string.IsNullOrEmpty(_ovhKeyProtected) && IsOvhServer(line.SipServer)
+            ? Visibility.Visible : Visibility.Collapsed;
         RefreshMainMessagesAccess();
         MainMessages.Load(LineMessages.FromLine(line));
         // The toggle handlers run by hand so that the dependent fields are shown or hidden to

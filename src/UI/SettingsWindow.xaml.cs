@@ -251,7 +251,12 @@ public partial class SettingsWindow : Window
         // The index is clamped to 0..Count; only sub-lines are loaded into LineEditor, and the
         // main line uses the form fields directly.
         _accountIndex = Math.Clamp(index, 0, _lines.Count);
-        if (_accountIndex > 0) LineEditor.Load(_lines[_accountIndex - 1]);
+        // The OVH state comes before Load, so a greeting kept at OVH loads as "garder".
+        if (_accountIndex > 0)
+        {
+            LineEditor.SetOvhState(IsOvhServer(_lines[_accountIndex - 1].SipServer), !string.IsNullOrEmpty(_ovhKeyProtected));
+            LineEditor.Load(_lines[_accountIndex - 1]);
+        }
         FillAccounts();
     }
 
