@@ -141,12 +141,19 @@ namespace TelephoneSip
             _mainViewModel.ForwardingChanged += changed;
         }
 
-        private string CurrentStatusLabel() => LineStatus.Label(
-            _mainViewModel.IsOnVacation ? "vacation"
-            : _mainViewModel.IsClosed ? "closed"
-            : _mainViewModel.IsDoNotDisturb ? "dnd"
-            : _mainViewModel.IsForwarding ? "forward" : "available",
-            _mainViewModel.DoNotDisturbLabel);
+        private string CurrentStatusLabel()
+        {
+            if (_mainViewModel.IsOnVacation)
+            {
+                return "Fermeture exceptionnelle";
+            }
+            if (_mainViewModel.IsClosed)
+            {
+                return "Bureaux fermés";
+            }
+            return _mainViewModel.IsDoNotDisturb ? _mainViewModel.DoNotDisturbLabel
+                : _mainViewModel.IsForwarding ? "Renvoi d'appels" : "Disponible";
+        }
 
         private void InitializeFocus()
         {
@@ -159,9 +166,10 @@ namespace TelephoneSip
             // Priority numbers bypass do-not-disturb only while a focus meeting is applied, not
             // during do-not-disturb set by hand.
             _calls.DoNotDisturbException = number => _focusApplied != null && IsFocusPriority(number);
-            // When enabled, the SMS callback time is the end of the meeting the focus applied, in
+            // When enabled, the SMS callback time is the end of the next busy period converted to
             // local time; otherwise null.
-            SmsEngine.CallbackOverride = () => _settings.FocusCallbackEnabled ? FocusReturnAt() : null;
+            SmsEngine.CallbackOverride = () => _settings.FocusCallbackEnabled
+                ? _focus?.NextBusyEnd?.ToLocalTime() : null;
             // Reprendre la main pendant la réunion l'écarte du focus
             // jusqu'à sa fin, comme pour un statut de ligne principale rétabli à la main (note 2.23).
             _mainViewModel.DoNotDisturbChanged += enabled =>

@@ -3,13 +3,13 @@ using System.Windows.Controls;
 
 namespace TelephoneSip.UI;
 
-/// <summary>Affichage d'un etat vide.</summary>
+/// <summary>Affichage d'un état vide.</summary>
 public partial class EmptyState : UserControl
 {
     public static readonly DependencyProperty TextProperty =
         DependencyProperty.Register(nameof(Text), typeof(string), typeof(EmptyState), new PropertyMetadata(""));
 
-    /// <summary>Intitule affiche dans l'etat vide.</summary>
+    /// <summary>Intitulé affiché dans l'état vide.</summary>
     public string Text
     {
         get => (string)GetValue(TextProperty);
@@ -22,14 +22,14 @@ public partial class EmptyState : UserControl
     public static readonly DependencyProperty SubtitleProperty =
         DependencyProperty.Register(nameof(Subtitle), typeof(string), typeof(EmptyState), new PropertyMetadata(""));
 
-    /// <summary>Titre affiche au-dessus de l'intitule.</summary>
+    /// <summary>Titre affiché au-dessus de l'intitulé.</summary>
     public string Title
     {
         get => (string)GetValue(TitleProperty);
         set => SetValue(TitleProperty, value);
     }
 
-    /// <summary>Precision affichee sous l'intitule.</summary>
+    /// <summary>Précision affichée sous l'intitulé.</summary>
     public string Subtitle
     {
         get => (string)GetValue(SubtitleProperty);

@@ -10,7 +10,7 @@ public partial class InputWindow : Window
     /// Blocks until the dialog closes; returns the box text, possibly empty, only when OK set
     /// DialogResult, otherwise null.
     /// </summary>
-    public static string? Ask(Window? owner, string title, string label, string hint, string placeholder = "")
+    public static string? Ask(Window? owner, string title, string label, string hint = "", string placeholder = "", string initial = "")
     {
         var w = new InputWindow();
         // Owner de algo oculto (en tray) hace que el ZOrder no lo acepte
@@ -22,6 +22,8 @@ public partial class InputWindow : Window
         w.HintText.Text = hint;
         // Placeholder goes in Tag, so only a template or style reading Tag can show it.
         w.ValueBox.Tag = placeholder;
+        w.ValueBox.Text = initial;
+        w.ValueBox.SelectAll();
         // Focus waits for Loaded because the box cannot take focus before the window is shown.
         w.Loaded += (_, _) => w.ValueBox.Focus();
         return w.ShowDialog() == true ? w.ValueBox.Text : null;

@@ -652,7 +652,7 @@ public partial class TodoView : UserControl
     private void OnRenameListClick(object sender, RoutedEventArgs e)
     {
         if (ListOf(sender) is not { } list) return;
-        var name = InputWindow.Ask(Owner, "Renommer la liste", "Nouveau nom", "", placeholder: list.Name);
+        var name = InputWindow.Ask(Owner, "Renommer la liste", "Nouveau nom", initial: list.Name);
         if (string.IsNullOrWhiteSpace(name)) return;
         list.Name = name.Trim();
         _repository.SaveList(list);

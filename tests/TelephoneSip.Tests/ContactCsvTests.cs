@@ -16,7 +16,7 @@ public sealed class ContactCsvTests
             FirstName = "Jeanne", LastName = "Martin", Name = "Jeanne Martin", Number = "06 12 34 56 78", JobTitle = "Notaire",
             Numbers = [new ContactNumber { Number = "06 12 34 56 78" }, new ContactNumber { Label = ContactLabels.Direct, Number = "01 40 00 00 01" }],
             Emails = [new ContactEmail { Email = "jeanne@martin.fr" }],
-            Consent = "optin", ConsentAt = new DateTimeOffset(2025, 5, 2, 0, 0, 0, TimeSpan.Zero), Annotation = "=appel \"urgent\"",
+            Consent = "optin", ConsentAt = new DateTime(2025, 5, 2, 12, 0, 0), Annotation = "=appel \"urgent\"",
         });
         source.SetFavorite(id, true);
         source.Save(new Contact { Name = "Durand", Number = "+33145454545" });

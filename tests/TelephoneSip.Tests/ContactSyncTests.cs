@@ -29,7 +29,10 @@ public sealed class ContactSyncTests
     private List<string> Imported() => _contacts.GetAll().Where(c => c.Source == "google")
         .Select(c => c.Name + " " + c.Number).Order().ToList();
 
-    /// <summary>ContactSyncService.SyncAsync: a full result replaces the source's rows, an incremental one applies its changes.</summary>
+    /// <summary>
+    /// The repository side of ContactSyncService.SyncAsync, which needs a signed-in account: the
+    /// writes it makes for a result, ReplaceExternal for a full one and ApplyExternal for changes.
+    /// </summary>
     [Fact]
     public void FullThenIncrementalResultsKeepTheTableInStep()
     {

@@ -28,6 +28,10 @@ public sealed class SmsTests
 
     public SmsTests()
     {
+        // A sending window ends at 23:59 at the latest, and its end is exclusive: no window is
+        // open during a day's last minute, so near midnight the tests wait for the next day.
+        var left = DateTime.Today.AddDays(1) - DateTime.Now;
+        if (left < TimeSpan.FromMinutes(2)) Thread.Sleep(left + TimeSpan.FromSeconds(1));
         AppPaths.EnsureCreated();
         File.Delete(StateFile);
         BlockList.Load([]);

@@ -4,5 +4,4 @@ namespace SIPSorceryMedia.Abstractions;
 public enum AudioSamplingRatesEnum
 {
     Rate8KHz = 8000,
-    Rate16KHz = 16000,
 }

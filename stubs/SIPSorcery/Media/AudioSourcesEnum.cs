@@ -3,6 +3,5 @@ namespace SIPSorcery.Media;
 
 public enum AudioSourcesEnum
 {
-    None = 0,
     Silence = 1,
 }

@@ -3,7 +3,5 @@ namespace SIPSorcery.Net;
 
 public enum RtpSecureMediaOptionEnum
 {
-    None = 0,
-    DtlsSrtp = 1,
     SdesSrtp = 2,
 }

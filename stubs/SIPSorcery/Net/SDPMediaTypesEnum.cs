@@ -4,5 +4,4 @@ namespace SIPSorcery.Net;
 public enum SDPMediaTypesEnum
 {
     audio = 0,
-    video = 1,
 }

@@ -9,8 +9,5 @@ public class SIPCallDescriptor
         List<string> customHeaders, string authUsername, SIPCallDirection callDirection, string contentType,
         string content, IPAddress mangleIPAddress)
     {
-        Uri = uri;
     }
-
-    public string Uri { get; set; }
 }

@@ -12,7 +12,7 @@ public sealed class RemoteParty
 
     public string CallId { get; } = Guid.NewGuid().ToString("N");
 
-    /// <summary>Last status the program sent for the call (None before any, Ok once answered).</summary>
+    /// <summary>Last status the program sent for the call (0 before any, Ok once answered).</summary>
     public SIPResponseStatusCodesEnum LastStatus { get; private set; }
 
     public string RedirectTarget { get; private set; }

@@ -3,7 +3,5 @@ namespace SIPSorcery.SIP;
 
 public enum SIPCallDirection
 {
-    None = 0,
-    In = 1,
     Out = 2,
 }

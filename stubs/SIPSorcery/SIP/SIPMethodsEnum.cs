@@ -3,7 +3,6 @@ namespace SIPSorcery.SIP;
 
 public enum SIPMethodsEnum
 {
-    NONE = 0,
     INVITE = 3,
     INFO = 8,
 }

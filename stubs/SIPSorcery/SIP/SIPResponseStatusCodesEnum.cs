@@ -4,7 +4,6 @@ namespace SIPSorcery.SIP;
 
 public enum SIPResponseStatusCodesEnum
 {
-    None = 0,
     Ringing = 180,
     Ok = 200,
     MovedTemporarily = 302,
