@@ -123,17 +123,20 @@ public partial class RecordingsView : UserControl
         MessageList.ItemsSource = Filtered();
     }
 
-    private List<CallRecord> Filtered()
+    private List<CallRecord> Filtered() => Filter(_all, _query);
+
+    /// <summary>Les appels qui répondent à la recherche (nom, date ou numéro) ; la page Messagerie vocale filtre de même.</summary>
+    internal static List<CallRecord> Filter(List<CallRecord> all, string query)
     {
-        // An empty query returns _all itself, not a copy.
-        if (_query.Length == 0) return _all;
-        var digits = PhoneNumberFormatter.DigitsOnly(_query);
+        // An empty query returns the list itself, not a copy.
+        if (query.Length == 0) return all;
+        var digits = PhoneNumberFormatter.DigitsOnly(query);
         // A match is any of: name (case-insensitive), date text, or digits of the number. With
         // digits like "0612", a typed "06 12" still matches; the number check is skipped when the
         // query has no digits.
-        return _all.FindAll(r =>
-            r.DisplayText.Contains(_query, StringComparison.CurrentCultureIgnoreCase)
-            || r.DateTimeText.Contains(_query, StringComparison.Ordinal)
+        return all.FindAll(r =>
+            r.DisplayText.Contains(query, StringComparison.CurrentCultureIgnoreCase)
+            || r.DateTimeText.Contains(query, StringComparison.Ordinal)
             || (digits.Length > 0 && PhoneNumberFormatter.ToKey(r.CallerNumber).Contains(digits, StringComparison.Ordinal)));
     }
 

@@ -1,7 +1,6 @@
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Threading;
-using TelephoneSip.Core;
 using TelephoneSip.Data;
 using TelephoneSip.Licensing;
 
@@ -98,15 +97,7 @@ public partial class VoicemailView : UserControl
         MessageList.ItemsSource = Filtered();
     }
 
-    private List<CallRecord> Filtered()
-    {
-        if (_query.Length == 0) return _all;
-        var digits = PhoneNumberFormatter.DigitsOnly(_query);
-        return _all.FindAll(r =>
-            r.DisplayText.Contains(_query, StringComparison.CurrentCultureIgnoreCase)
-            || r.DateTimeText.Contains(_query, StringComparison.Ordinal)
-            || (digits.Length > 0 && PhoneNumberFormatter.ToKey(r.CallerNumber).Contains(digits, StringComparison.Ordinal)));
-    }
+    private List<CallRecord> Filtered() => RecordingsView.Filter(_all, _query);
 
     /// <summary>Reconstruit les rangées : CallRecord ne signale pas ses changements.</summary>
     private void RefreshRows()
