@@ -61,9 +61,9 @@ public partial class App : Application
                 : source.Text2 != null ? VoicemailGreeting.Synthesize(source.Text2, source.Voice) : null;
             bytes = VoicemailGreeting.ToWavBytes(Concat(first, second));
         }
-        if (source.Kind == "accueil" && !source.Raw)
+        if (isTone && !source.Raw)
         {
-            // The welcome message is built as WAV and then converted, so both welcome paths end up
+            // Tones are built as WAV and then converted, so every tone path ends up
             // as MP3.
             bytes = Mp3Encoder.FromWav(bytes);
         }
