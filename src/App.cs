@@ -297,7 +297,8 @@ namespace TelephoneSip
                         var option = _mainViewModel.Lines.FirstOrDefault(l => !l.IsAll && l.Id == id);
                         // An extra line is restored only if it still shows the status the focus
                         // gave it; a line changed by hand since then keeps that status.
-                        if (option != null && option.Status == _focusAppliedStatus)
+                        if (option != null && option.Status == (_focusAppliedStatus == "forward"
+                            && option.ForwardText != null ? "forward" : "dnd"))
                         {
                             SetExtraLineStatus(id, "available");
                         }
