@@ -381,7 +381,7 @@ public partial class App : Application
                     _mainViewModel.IsForwarding = true;
                 else if (mode.Mode == "conge" && !_mainViewModel.IsOnVacation)
                     _mainViewModel.IsOnVacation = true;
-                else if (mode.Mode != "renvoi" && _mainViewModel.IsDoNotDisturb)
+                else if (mode.Mode != "renvoi" && mode.Mode != "dnd" && _mainViewModel.IsDoNotDisturb)
                     _mainViewModel.IsDoNotDisturb = false;
             }
             else if (_lineRules.TryGetValue(lineKey, out var rule))
