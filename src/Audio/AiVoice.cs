@@ -441,6 +441,7 @@ public static class AiVoiceSetup
             // voices still queue in Wanted.
             if (_running is not null || DateTime.UtcNow - _lastFailure < TimeSpan.FromMinutes(10))
                 return;
+            Errors.Clear();
             _running = Task.Run(RunAsync);
         }
     }
