@@ -115,6 +115,9 @@ public sealed class CallRecorder : IDisposable
     /// <summary>Assure que le dossier existe, en réessayant plusieurs fois avant d'abandonner.</summary>
     public static void EnsureDirectory(string? directory)
     {
+        // No folder part means the current folder, which already exists.
+        if (string.IsNullOrEmpty(directory))
+            return;
         Exception? last = null;
         // Five attempts, sleeping 150, 300, 450, 600 and 750 ms after each failure, so up to 2.25
         // s in all. An attempt only counts as a success once the directory is seen to exist.
