@@ -118,8 +118,8 @@ public sealed class ConferenceBridge : IDisposable
         try
         {
             // Chacun reçoit le mixage des deux autres, pas son propre son.
-            _a.SendEncoded(G711.Encode(G711.Mix(micro, fromB, length), _a.NegotiatedALaw));
-            _b.SendEncoded(G711.Encode(G711.Mix(micro, fromA, length), _b.NegotiatedALaw));
+            try { _a.SendEncoded(G711.Encode(G711.Mix(micro, fromB, length), _a.NegotiatedALaw)); } catch { }
+            try { _b.SendEncoded(G711.Encode(G711.Mix(micro, fromA, length), _b.NegotiatedALaw)); } catch { }
 
             // L'opérateur entend les deux correspondants.
             var reply = G711.Encode(G711.Mix(fromA, fromB, length), aLaw: true);
