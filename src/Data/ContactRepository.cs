@@ -634,7 +634,8 @@ public sealed class ContactRepository
 		// The statements run in order and depend on it. Position 0 of numbers and e-mails is
 		// realigned with the flat columns, and lists with no rows get one. Missing companies are
 		// created before company_id is resolved, and company_id is resolved before the
-		// contact_companies link is added. Rows at other positions are never touched.
+		// contact_companies link is added; the link to a company the contact no longer names is
+		// dropped before that. Rows at other positions are never touched.
 		// min(trim(company)) picks one spelling per case-insensitive group, so "ACME" and "acme"
 		// create a single company.
 		command.CommandText =
@@ -655,6 +656,9 @@ public sealed class ContactRepository
 			  INSERT INTO companies (name, created_at, updated_at, created_by, updated_by)
 			    SELECT min(trim(company)), $now, $now, $user, $user FROM contacts c WHERE source = $source AND company IS NOT NULL AND trim(company) <> ''
 			    AND NOT EXISTS (SELECT 1 FROM companies k WHERE lower(trim(k.name)) = lower(trim(c.company))) GROUP BY lower(trim(company));
+			  DELETE FROM contact_companies WHERE EXISTS (SELECT 1 FROM contacts c WHERE c.id = contact_companies.contact_id AND c.source = $source
+			    AND c.company_id = contact_companies.company_id
+			    AND (c.company IS NULL OR trim(c.company) = '' OR c.company_id NOT IN (SELECT id FROM companies WHERE lower(trim(companies.name)) = lower(trim(c.company)))));
 			  UPDATE contacts SET company_id = (SELECT id FROM companies WHERE lower(trim(companies.name)) = lower(trim(contacts.company)) ORDER BY id LIMIT 1)
 			  WHERE source = $source AND company IS NOT NULL AND trim(company) <> ''
 			    AND (company_id IS NULL OR company_id NOT IN (SELECT id FROM companies WHERE lower(trim(companies.name)) = lower(trim(contacts.company))));

@@ -57,6 +57,18 @@ public sealed class ContactSyncTests
         Assert.Contains(_contacts.GetAll(), c => c.Name == "Paul Local" && c.Source is null);
     }
 
+    /// <summary>A company changed or cleared at the provider moves the contact's link with it.</summary>
+    [Fact]
+    public void AChangedCompanyReplacesTheOldLink()
+    {
+        ExternalContact Marie(string? company) => new() { PersonId = "people/1", Name = "Marie Dupont", Number = "0611111111", Company = company };
+        _contacts.ReplaceExternal("google", [Marie("Alpha")]);
+        _contacts.ApplyExternal("google", [Marie("Beta")], ["people/1"], []);
+        Assert.Equal(["Beta"], _contacts.GetAll().Single().CompanyRefs.Select(c => c.Name));
+        _contacts.ApplyExternal("google", [Marie(null)], ["people/1"], []);
+        Assert.Empty(_contacts.GetAll().Single().CompanyRefs);
+    }
+
     [Fact]
     public async Task WithoutAConnectedAccountSyncFailsOnTheAccountAndDisconnectKeepsTheContacts()
     {
