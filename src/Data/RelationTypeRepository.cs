@@ -31,6 +31,12 @@ public sealed class RelationTypeRepository(Database database)
         using var connection = database.Open();
         using var transaction = connection.BeginTransaction();
         var kept = new List<long>();
+        using (var snapshot = connection.CreateCommand())
+        {
+            snapshot.Transaction = transaction;
+            snapshot.CommandText = "CREATE TEMP TABLE old_relation_types AS SELECT id, name FROM relation_types;";
+            snapshot.ExecuteNonQuery();
+        }
         // Positions count only saved rows, so they stay contiguous: names "A", "", "B" get
         // positions 0 and 1.
         var position = 0;
@@ -45,8 +51,8 @@ public sealed class RelationTypeRepository(Database database)
             }
             using var command = connection.CreateCommand();
             command.Transaction = transaction;
-            // For an existing id, contacts are updated before the row itself, because the subquery
-            // has to read the old name.
+            // For an existing id, contacts are updated after the loop, from the names saved before
+            // it.
             if (type.Id == 0)
             {
                 command.CommandText = "INSERT INTO relation_types (name, color, position) VALUES ($name, $color, $position); SELECT last_insert_rowid();";
@@ -54,7 +60,7 @@ public sealed class RelationTypeRepository(Database database)
             else
             {
                 // Renommer : les contacts portant l'ancien nom suivent l'option.
-                command.CommandText = "UPDATE contacts SET relation_type = $name WHERE relation_type = (SELECT name FROM relation_types WHERE id = $id) AND relation_type IS NOT $name;\n                          UPDATE relation_types SET name = $name, color = $color, position = $position WHERE id = $id;\n                          SELECT $id;";
+                command.CommandText = "UPDATE relation_types SET name = $name, color = $color, position = $position WHERE id = $id;\n                          SELECT $id;";
                 command.Parameters.AddWithValue("$id", type.Id);
             }
             command.Parameters.AddWithValue("$name", name);
@@ -65,6 +71,13 @@ public sealed class RelationTypeRepository(Database database)
             // inserting.
             type.Id = id;
             kept.Add(id);
+        }
+        // One statement maps every old name at once, so names swapped in one save stay apart.
+        using (var command = connection.CreateCommand())
+        {
+            command.Transaction = transaction;
+            command.CommandText = "UPDATE contacts SET relation_type = (SELECT n.name FROM old_relation_types o JOIN relation_types n ON n.id = o.id WHERE o.name = contacts.relation_type AND n.name IS NOT o.name LIMIT 1) WHERE relation_type IN (SELECT o.name FROM old_relation_types o JOIN relation_types n ON n.id = o.id WHERE n.name IS NOT o.name); DROP TABLE old_relation_types;";
+            command.ExecuteNonQuery();
         }
         // Supprimer : les contacts qui portaient ces options perdent leur type.
         using (var command = connection.CreateCommand())

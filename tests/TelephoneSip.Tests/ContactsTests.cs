@@ -32,6 +32,23 @@ public sealed class ContactsTests
         Assert.Null(ContactDirectory.FindName("0699999999"));
     }
 
+    /// <summary>Two relation types that swap their names in one save keep their contacts apart.</summary>
+    [Fact]
+    public void RenamedRelationTypesTakeTheirContactsAlong()
+    {
+        var database = CallHistoryTests.NewDatabase();
+        var contacts = new ContactRepository(database);
+        var types = new RelationTypeRepository(database);
+        contacts.Save(new Contact { FirstName = "Jeanne", RelationType = "Client", Number = "0611111111" });
+        contacts.Save(new Contact { FirstName = "Luc", RelationType = "Prospect", Number = "0622222222" });
+
+        var all = types.GetAll();
+        (all[0].Name, all[1].Name) = (all[1].Name, all[0].Name);
+        types.SaveAll(all);
+
+        Assert.Equal(["Jeanne Prospect", "Luc Client"], contacts.GetAll().Select(c => c.FirstName + " " + c.RelationType).Order());
+    }
+
     [Fact]
     public void BlockedNumbersAreRefusedOnceAndMatchedByKey()
     {
