@@ -85,6 +85,8 @@ public sealed class TodoReminder
             return single > after ? single : null;
         }
         var day = StartDate.Date;
+        if (Frequency == Weekdays && (day.DayOfWeek == DayOfWeek.Saturday || day.DayOfWeek == DayOfWeek.Sunday))
+            day = NextWeekday(day);
         var guard = 0;
         // The guard caps the walk at 5000 steps. A daily series started more than about 13 years
         // earlier returns null even with no end date.

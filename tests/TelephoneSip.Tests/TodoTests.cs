@@ -89,6 +89,7 @@ public sealed class TodoTests
     [InlineData(TodoReminder.Monthly, "2025-01-29", null, "2025-02-26 08:00", "2025-01-29 09:00")]  // fifth → last
     [InlineData(TodoReminder.Yearly, "2024-02-29", null, "2025-02-28 08:00", "2024-03-01 00:00")]
     [InlineData(TodoReminder.Daily, "2025-03-10", "2025-03-12", null, "2025-03-12 09:00")]          // end date reached
+    [InlineData(TodoReminder.Weekdays, "2025-03-08", null, "2025-03-10 08:00", "2025-03-01 00:00")]  // Saturday start: Monday
     public void ReminderNextOccurrenceFollowsItsFrequency(string frequency, string start, string? end, string? expected, string after)
     {
         var reminder = new TodoReminder
