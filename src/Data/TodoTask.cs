@@ -255,10 +255,10 @@ public sealed class TodoTask
         var from = DueAt ?? now;
         var next = Shift(from, Recurrence);
         while (next < now && Recurrence != RecurNone) next = Shift(next, Recurrence);
-        // The full distance between the old and new due dates is applied to the reminder times.
-        // For example, a weekly task due on the 1st and rolled to the 15th moves its reminder by
-        // 14 days.
-        var delta = next - from;
+        // The local distance between the old and new due dates is applied to the reminder times,
+        // so they keep their local time across a daylight-saving change. For example, a weekly
+        // task due on the 1st and rolled to the 15th moves its reminder by 14 days.
+        var delta = next.LocalDateTime - from.LocalDateTime;
 
         var copy = new TodoTask
         {
@@ -268,7 +268,7 @@ public sealed class TodoTask
             Priority = Priority,
             Status = StatusTodo,
             DueAt = next,
-            RemindAt = RemindAt is { } r ? r + delta : null,
+            RemindAt = RemindAt is { } r ? new DateTimeOffset(r.LocalDateTime + delta) : null,
             Reminder = Reminder == null ? null : ShiftReminder(Reminder, delta),
             Recurrence = Recurrence
         };
@@ -299,10 +299,10 @@ public sealed class TodoTask
     /// </summary>
     private static DateTimeOffset Shift(DateTimeOffset date, string recurrence) => recurrence switch
     {
-        RecurDaily => date.AddDays(1),
-        RecurWeekly => date.AddDays(7),
-        RecurMonthly => date.AddMonths(1),
-        RecurYearly => date.AddYears(1),
+        RecurDaily => new DateTimeOffset(date.LocalDateTime.AddDays(1)),
+        RecurWeekly => new DateTimeOffset(date.LocalDateTime.AddDays(7)),
+        RecurMonthly => new DateTimeOffset(date.LocalDateTime.AddMonths(1)),
+        RecurYearly => new DateTimeOffset(date.LocalDateTime.AddYears(1)),
         _ => date
     };
 }

@@ -44,7 +44,7 @@ public sealed class TodoTests
         Assert.Null(todo.SetStatus(weekly, TodoTask.StatusDone));
         todo.SetStatus(cancelled, TodoTask.StatusCancelled);
         var saved = todo.GetTask(next.Id)!;
-        Assert.Equal((TodoTask.StatusTodo, due.AddDays(7), false), (saved.Status, saved.DueAt, saved.Checklist.Single().Done));
+        Assert.Equal((TodoTask.StatusTodo, new DateTimeOffset(due.LocalDateTime.AddDays(7)), false), (saved.Status, saved.DueAt, saved.Checklist.Single().Done));
         Assert.Equal(2, todo.GetTasks().Count(t => t.Title == weekly.Title));
 
         // Archiving takes the done and the cancelled task, not the open occurrence.
