@@ -164,6 +164,7 @@ public static class QuickAdd
             {
                 var day = int.Parse(m.Groups[1].Value);
                 var month = MonthIndex(m.Groups[2].Value);
+                if (day < 1) return null;
                 // The day is clamped to the month length, so "31 avril" gives 30 April.
                 var d = new DateTime(today.Year, month, Math.Min(day, DateTime.DaysInMonth(today.Year, month)));
                 return d < today ? d.AddYears(1) : d;

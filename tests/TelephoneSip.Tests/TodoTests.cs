@@ -68,6 +68,7 @@ public sealed class TodoTests
     [InlineData("Soldes 05/01 !urgente", "Soldes", "2026-01-05 00:00", 4, "none", false)]         // passed: next year
     [InlineData("Voir @Inconnu après-demain", "Voir @Inconnu", "2025-03-14 00:00", 2, "none", false)]
     [InlineData("Point mercredi", "Point", "2025-03-19 00:00", 2, "none", false)]                  // same weekday: next week
+    [InlineData("Livraison 0 mars", "Livraison 0 mars", null, 2, "none", false)]                    // day zero stays
     public void QuickAddReadsTitleDuePriorityRecurrenceAndList(string input, string title, string? due, int priority, string recurrence, bool inList)
     {
         var lists = new List<TodoList> { new() { Id = 7, Name = "Pro" } };
