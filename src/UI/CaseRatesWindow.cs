@@ -45,7 +45,7 @@ public partial class CaseRatesWindow : Window
             _rows.Add(new CaseRateRow
             {
                 Name = name,
-                RateText = rates.TryGetValue(name, out var amount) ? amount.ToString("0.##", French) : ""
+                RateText = _initial.TryGetValue(name, out var amount) ? amount.ToString("0.##", French) : ""
             });
         }
 
