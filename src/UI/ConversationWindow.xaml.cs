@@ -364,7 +364,9 @@ public partial class ConversationWindow : Window
             // Passes null for the transcript so that only the summary is written. An emptied
             // summary keeps the current status, or "transcrit" if there is none, and passes ""
             // rather than null, so the stored summary is cleared and not skipped.
-            _history.SetAi(_record.Id, edited.IsEmpty ? _record.AiStatus ?? "transcrit" : "resume", null, _record.SummaryJson ?? "");
+            var status = edited.IsEmpty ? _record.AiStatus ?? "transcrit" : "resume";
+            _history.SetAi(_record.Id, status, null, _record.SummaryJson ?? "");
+            _record.AiStatus = status;
             _changed = true;
             Changed?.Invoke();
         }
