@@ -57,7 +57,9 @@ public partial class ConversationsView : UserControl
             // On a read failure the list is emptied and the error text is shown, and Refresh still
             // runs so stale groups are cleared.
             _all = new List<ConversationCall>();
+            Refresh();
             CountText.Text = $"Lecture des conversations impossible : {ex.Message}";
+            return;
         }
         Refresh();
     }
