@@ -133,12 +133,13 @@ public partial class SettingsWindow : Window
         // These are set before the refresh so the status can show this source as connecting and
         // offer cancel.
         _contactsConnecting = source;
-        _contactsCancel = new CancellationTokenSource();
+        var cancel = new CancellationTokenSource();
+        _contactsCancel = cancel;
         RefreshContactsSyncStatus();
 
         try
         {
-            await sync.ConnectAsync(source, _contactsCancel.Token);
+            await sync.ConnectAsync(source, cancel.Token);
         }
         catch (OperationCanceledException)
         {
@@ -152,9 +153,12 @@ public partial class SettingsWindow : Window
         {
             // This reset runs on success, cancel and failure alike. Without it the button would
             // stay in its cancel state.
-            _contactsCancel.Dispose();
-            _contactsCancel = null;
-            _contactsConnecting = null;
+            cancel.Dispose();
+            if (_contactsCancel == cancel)
+            {
+                _contactsCancel = null;
+                _contactsConnecting = null;
+            }
             RefreshContactsSyncStatus();
         }
     }
