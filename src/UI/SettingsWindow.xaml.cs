@@ -294,6 +294,7 @@ public partial class SettingsWindow : Window
         if (_fillingAccounts || AccountBox.SelectedIndex < 0 || AccountBox.SelectedIndex == _accountIndex) return;
         var target = AccountBox.SelectedIndex;
         var countBefore = _lines.Count;
+        var indexBefore = _accountIndex;
         // On an invalid entry, the list goes back to the current account while _fillingAccounts is
         // set, so this handler does not run again.
         if (!CommitAccount())
@@ -305,7 +306,7 @@ public partial class SettingsWindow : Window
         }
         // If CommitAccount removed a blank line that sat before the target entry, every later
         // entry moved up one. For example, leaving blank entry 2 for entry 4 lands on entry 3.
-        if (_lines.Count < countBefore && target > _accountIndex) target--;   // removed entry above
+        if (_lines.Count < countBefore && target > indexBefore) target--;   // removed entry above
 
         ErrorText.Visibility = Visibility.Collapsed;
         SelectAccount(target);
