@@ -118,7 +118,7 @@ public partial class TimeView : UserControl
         var hideNonBillable = HideNonBillableBox.IsChecked == true;
 
         _shown = _all.Where(e =>
-            (client == AllClients || e.ClientText == client) &&
+            (client == AllClients || string.Equals(e.ClientText, client, StringComparison.OrdinalIgnoreCase)) &&
             (caseName == AllCases || string.Equals(e.Case, caseName, StringComparison.OrdinalIgnoreCase)) &&
             (!hideNonBillable || e.Billable)).ToList();
 
