@@ -24,8 +24,8 @@ public partial class SettingsWindow : Window
     {
         InitializeComponent();
         Title = "Paramètres";
-        // The text boxes built in .5 carry their label in Tag, which the HintBox style shows while
-        // a box is empty.
+        // The text boxes built in SettingsWindow.Layout carry their label in Tag, which the HintBox
+        // style shows while a box is empty.
         Resources.Add(typeof(TextBox), FindResource("HintBox"));
         var naturalHeight = Height;
         var work = SystemParameters.WorkArea;

@@ -238,7 +238,7 @@ public partial class SettingsWindow : Window
     /// </summary>
     public void InitializeComponent()
     {
-        // The design size; SettingsWindow.2 then fits the height to the screen.
+        // The design size; SettingsWindow.Load then fits the height to the screen.
         Width = 960;
         Height = 900;
         var root = new Grid();
