@@ -13,7 +13,7 @@ public partial class App : System.Windows.Application
     /// place, and the result is true only when the line or records changed.
     /// </summary>
     private async Task<bool> EnsureBusyGreetingAsync(TelephoneSip.Ovh.OvhClient ovh, TelephoneSip.Ovh.OvhLine line, List<TelephoneSip.Ovh.OvhSoundRecord> records, string mode, string text, string file, string? voice = null) {
-        TelephoneSip.Ovh.OvhSoundRecord? previous = records.FirstOrDefault((TelephoneSip.Ovh.OvhSoundRecord r) => r.Kind == "occupe");
+        TelephoneSip.Ovh.OvhSoundRecord? previous = records.FirstOrDefault(r => r.Kind == "occupe");
         // File mode with no file leaves the current greeting untouched rather than deleting it.
         if (mode == "fichier" && file is null) {
             _log.Warn(Category, "Ligne OVH " + line.ServiceName + " : le fichier du message de ligne occupée est introuvable, le message en place chez OVH est conservé.");
@@ -86,7 +86,7 @@ public partial class App : System.Windows.Application
     /// Fichier modifié en place (même chemin) : la taille ET la date décalées
     /// donnent une autre empreinte, donc une nouvelle téléversion.</summary>
     private static string SourceKeyOf(OvhMessageSource source) {
-        string recording2 = source.File2 is not null && File.Exists(source.File2)
+        string secondPartKey = source.File2 is not null && File.Exists(source.File2)
             ? "|2file:" + new System.IO.FileInfo(source.File2).Length + "|" + new System.IO.FileInfo(source.File2).LastWriteTimeUtc.Ticks
             : source.Text2 is not null
                 ? "|2tts:" + Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(System.Text.Encoding.UTF8.GetBytes(source.Text2))) + "|" + Audio.AiVoice.Signature(source.Voice)
@@ -95,8 +95,8 @@ public partial class App : System.Windows.Application
         // comes back later gives a new key.
         if (!string.IsNullOrWhiteSpace(source.File) && File.Exists(source.File)) {
             System.IO.FileInfo info = new System.IO.FileInfo(source.File);
-            return "file:" + info.FullName + "|" + info.Length + "|" + info.LastWriteTimeUtc.Ticks + (source.Kind == "accueil" || source.Raw ? "|tone" : "") + recording2;
+            return "file:" + info.FullName + "|" + info.Length + "|" + info.LastWriteTimeUtc.Ticks + (source.Kind == "accueil" || source.Raw ? "|tone" : "") + secondPartKey;
         }
-        return "tts:" + Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(System.Text.Encoding.UTF8.GetBytes(source.Text + (source.Recording ? "|enregistrement" : "") + (source.Kind == "accueil" ? "|tone" : "")))) + "|" + Audio.AiVoice.Signature(source.Voice) + recording2;
+        return "tts:" + Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(System.Text.Encoding.UTF8.GetBytes(source.Text + (source.Recording ? "|enregistrement" : "") + (source.Kind == "accueil" ? "|tone" : "")))) + "|" + Audio.AiVoice.Signature(source.Voice) + secondPartKey;
     }
 }

@@ -29,7 +29,7 @@ public partial class App : Application
     /// rendered from the chosen mode's text (its own text when set, the generic line otherwise) in the
     /// given voice. None when the mode is "aucun".
     /// </summary>
-    internal static short[]? BuildOvhHoldGreeting(string mode, string? text, string? file,
+    internal static short[]? BuildHoldGreeting(string mode, string? text, string? file,
         string? name, string fallback, string? voice) => mode switch
     {
         "aucun" => null,

@@ -695,9 +695,9 @@ public partial class App : Application
                 // A failure on one line is logged and the other lines are still prepared.
                 try
                 {
-                    _calls.HoldMessages[item.Id] = BuildOvhHoldGreeting(item.HoldMode, item.HoldText, item.HoldFile, item.Voice,
+                    _calls.HoldMessages[item.Id] = BuildHoldGreeting(item.HoldMode, item.HoldText, item.HoldFile, item.Voice,
                         "Nous vous remercions de votre appel. Afin de vous offrir le meilleur service, nous vous prions de bien vouloir patienter. Un conseiller va vous répondre dans quelques instants.", item.TtsVoice);
-                    _calls.TransferMessages[item.Id] = BuildOvhHoldGreeting(item.XferMode, item.XferText, item.XferFile, item.Voice,
+                    _calls.TransferMessages[item.Id] = BuildHoldGreeting(item.XferMode, item.XferText, item.XferFile, item.Voice,
                         "Nous vous remercions de votre patience. Votre appel est en cours de transfert vers un conseiller. Nous vous prions de bien vouloir rester en ligne, il va vous répondre dans quelques instants.", item.TtsVoice);
                 }
                 catch (Exception ex)

@@ -599,12 +599,12 @@ namespace TelephoneSip
             {
                 _calls.ApplyStatusToRingingCalls(rule.Line.Id);
             }
-            var currentLabel = _license.IsPro && rule.Line.VoicemailEnabled
+            var doNotDisturbLabel = _license.IsPro && rule.Line.VoicemailEnabled
                 && rule.Line.VoicemailOnDoNotDisturb ? "Répondeur" : "Ne pas déranger";
             _mainViewModel.SetLineStatus(rule.Line.Id, status,
-                LineStatus.Label(status, currentLabel),
+                LineStatus.Label(status, doNotDisturbLabel),
                 forwardTo != null ? PhoneNumberFormatter.Format(rule.Line.ForwardNumber) : null,
-                currentLabel);
+                doNotDisturbLabel);
             OnOvhLocalStatus(rule.Line.Id, status, rule.Line.ForwardNumber);
         }
 

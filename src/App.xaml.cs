@@ -412,12 +412,12 @@ public partial class App : Application
         // Runs after the flag is reset. Since _ovhSentMode already holds OVH's mode, the same
         // status is not sent again.
         if (lineKey == MainLineKey) OnOvhMainStatusChanged();
-        else if (_lineRules.TryGetValue(lineKey, out var r2))
+        else if (_lineRules.TryGetValue(lineKey, out var lineRule))
         {
             // A line that is no longer behind its schedule lets the schedule apply again right
             // away.
-            if (r2.ScheduleAvailable is null) ApplyLineSchedules();
-            ApplyLineStatus(r2);
+            if (lineRule.ScheduleAvailable is null) ApplyLineSchedules();
+            ApplyLineStatus(lineRule);
         }
     }
 

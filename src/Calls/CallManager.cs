@@ -104,7 +104,7 @@ public sealed class CallManager
     /// Returns (capture, playback) device indices; -1 is the default passed before any resolver is
     /// set.
     /// </summary>
-    public Func<(int capture, int playback)> AudioDeviceResolver { get; set; } = () => (-1, -1);
+    public Func<(int capture, int playback)> AudioDeviceResolver { get; set; } = () => (AudioDevices.DefaultIndex, AudioDevices.DefaultIndex);
     /// <summary>
     /// Filtre Ne pas déranger d'un correspondant isolé : renvoie true s'il a le droit de sonner
     /// malgré le mode (contacts prioritaires). Ne s'applique qu'à la politique principale.

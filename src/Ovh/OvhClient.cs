@@ -179,7 +179,7 @@ public sealed class OvhClient
         if (!string.IsNullOrWhiteSpace(sender)) body["sender"] = sender;
         else body["senderForResponse"] = true;
 
-        var (status, node) = await CallAsync($"POST", $"/sms/{Uri.EscapeDataString(service)}/jobs", body, token)
+        var (status, node) = await CallAsync("POST", $"/sms/{Uri.EscapeDataString(service)}/jobs", body, token)
                                  .ConfigureAwait(false);
         if (status != 200)
             throw new OvhException(ErrorText(node, "Envoi du SMS refusé par OVHcloud."));
@@ -301,13 +301,13 @@ public sealed class OvhClient
         for (var attempt = 0; attempt < 36 && taskId > 0 && taskStatus is not ("done" or "error"); attempt++)
         {
             await Task.Delay(5000, token).ConfigureAwait(false);
-            var (ts, tn) = await CallAsync("GET",
+            var (pollStatus, pollNode) = await CallAsync("GET",
                 $"/telephony/{Uri.EscapeDataString(billingAccount)}/task/{taskId}", null, token)
                 .ConfigureAwait(false);
-            taskStatus = ts == 200 ? (string?)tn?["status"] ?? taskStatus : taskStatus;
+            taskStatus = pollStatus == 200 ? (string?)pollNode?["status"] ?? taskStatus : taskStatus;
             if (taskStatus == "error")
                 throw new OvhException("Import du son refusé par OVHcloud : " +
-                                       ((string?)tn?["message"] ?? "sans détail"));
+                                       ((string?)pollNode?["message"] ?? "sans détail"));
         }
         // The document is deleted only when the import is known to be finished or no task was
         // returned; on a timeout it is kept, since the still-running import may need it.
