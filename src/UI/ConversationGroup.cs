@@ -68,10 +68,10 @@ public sealed class ConversationGroup : INotifyPropertyChanged
         {
             // The number is repeated under the title only when the title is a name. When the title
             // is already the number, it is not shown twice.
-            var parts = Title != Number ? $"{Number} · " : "";
+            var numberPrefix = Title != Number ? $"{Number} · " : "";
             var last  = Calls[0].Record.StartedAt.LocalDateTime
                 .ToString("d MMMM yyyy 'à' HH:mm", CultureInfo.GetCultureInfo("fr-FR"));
-            return $"{parts}dernier échange le {last}";
+            return $"{numberPrefix}dernier échange le {last}";
         }
     }
 

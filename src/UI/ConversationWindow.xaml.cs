@@ -300,14 +300,14 @@ public partial class ConversationWindow : Window
 
     void ShowSummary()
     {
-        var has = !_summary.IsEmpty;
+        var hasSummary = !_summary.IsEmpty;
         SummaryText.Text = _summary.Text;
         ActionsList.ItemsSource = _summary.Actions.Select(a => a.Text).ToList();
         ActionsTitle.Visibility = _summary.Actions.Count > 0 ? Visibility.Visible : Visibility.Collapsed;
         AttentionList.ItemsSource = _summary.Attention.ToList();
         AttentionTitle.Visibility = _summary.Attention.Count > 0 ? Visibility.Visible : Visibility.Collapsed;
-        NoSummaryText.Visibility = has ? Visibility.Collapsed : Visibility.Visible;
-        CopySummaryButton.Visibility = has ? Visibility.Visible : Visibility.Collapsed;
+        NoSummaryText.Visibility = hasSummary ? Visibility.Collapsed : Visibility.Visible;
+        CopySummaryButton.Visibility = hasSummary ? Visibility.Visible : Visibility.Collapsed;
         SummaryRead.Visibility = Visibility.Visible;
         SummaryEdit.Visibility = Visibility.Collapsed;
         EditSummaryButton.Visibility = Visibility.Visible;

@@ -69,7 +69,7 @@ public partial class DictationButton : UserControl
         {
             // Un extrait d'au moins une seconde sans parole : le micro est resté muet du début à la fin. Une dictée courte ne
             // doit pas faire parler pour rien.
-            if (extrait.Length >= 16000)
+            if (extrait.Length >= SpeechToText.SampleRate)
                 MessageWindow.Info(Window.GetWindow(this), "Aucune parole entendue",
                     "Le micro n'a capté que du silence. Vérifiez le micro choisi dans Paramètres, rubrique Audio (le bouton Tester le micro affiche le niveau capté).", warning: false);
             return;

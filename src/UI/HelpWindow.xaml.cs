@@ -180,10 +180,10 @@ public partial class HelpWindow : Window
         foreach (var guide in ProviderGuides.All)
         {
             var topic = "Configurer ma ligne · " + guide.Name;
-            hits.Add(new SearchHit(topic, guide.Intro, 0, guide));
-            foreach (var s in guide.Steps) hits.Add(new SearchHit(topic, s, 0, guide));
-            foreach (var f in guide.Fields) hits.Add(new SearchHit(topic, f.Label + " : " + f.Value, 0, guide));
-            foreach (var t in guide.Tips) hits.Add(new SearchHit(topic, t, 0, guide));
+            hits.Add(new SearchHit(topic, guide.Intro, ConfigTopic, guide));
+            foreach (var s in guide.Steps) hits.Add(new SearchHit(topic, s, ConfigTopic, guide));
+            foreach (var f in guide.Fields) hits.Add(new SearchHit(topic, f.Label + " : " + f.Value, ConfigTopic, guide));
+            foreach (var t in guide.Tips) hits.Add(new SearchHit(topic, t, ConfigTopic, guide));
         }
         return hits;
     }

@@ -108,13 +108,13 @@ public sealed class InfoTip : Button
 
         // A custom template is needed because the default ToolTip chrome ignores CornerRadius and
         // draws its own frame.
-        var style = new FrameworkElementFactory(typeof(Border));
-        style.SetValue(Border.BackgroundProperty, DarkBrush);
-        style.SetValue(Border.CornerRadiusProperty, new CornerRadius(12));
-        style.SetValue(Border.PaddingProperty, new Thickness(14, 10, 14, 10));
-        style.AppendChild(new FrameworkElementFactory(typeof(ContentPresenter)));
+        var border = new FrameworkElementFactory(typeof(Border));
+        border.SetValue(Border.BackgroundProperty, DarkBrush);
+        border.SetValue(Border.CornerRadiusProperty, new CornerRadius(12));
+        border.SetValue(Border.PaddingProperty, new Thickness(14, 10, 14, 10));
+        border.AppendChild(new FrameworkElementFactory(typeof(ContentPresenter)));
 
-        tip.Template = new ControlTemplate(typeof(ToolTip)) { VisualTree = style };
+        tip.Template = new ControlTemplate(typeof(ToolTip)) { VisualTree = border };
         return tip;
     }
 

@@ -52,10 +52,9 @@ public partial class MessageWindow : Window
     {
         var win = new MessageWindow();
         win.Prepare(owner, title, message);
-        var noButton = win.NoButton;
         // Info has a single button: No is hidden and Yes doubles as cancel, so Escape also closes
         // the window.
-        noButton.Visibility = Visibility.Collapsed;
+        win.NoButton.Visibility = Visibility.Collapsed;
         win.YesButton.Content = "OK";
         win.YesButton.IsCancel = true;
         // The warning flag picks the alert icon and amber colours; otherwise the info icon keeps

@@ -301,8 +301,7 @@ public partial class StatsView : System.Windows.Controls.UserControl, System.Win
         Microsoft.Win32.SaveFileDialog dialog = new Microsoft.Win32.SaveFileDialog();
         dialog.Filter = "Fichier CSV (*.csv)|*.csv";
         dialog.FileName = "allodesk-statistiques-" + System.DateTime.Today.ToString("yyyy-MM-dd") + ".csv";
-        Microsoft.Win32.SaveFileDialog dialog2 = dialog;
-        if (!dialog2.ShowDialog(System.Windows.Window.GetWindow(this)).GetValueOrDefault())
+        if (!dialog.ShowDialog(System.Windows.Window.GetWindow(this)).GetValueOrDefault())
         {
             return;
         }
@@ -322,8 +321,8 @@ public partial class StatsView : System.Windows.Controls.UserControl, System.Win
         {
             // Written with a UTF-8 byte-order mark so accented text opens correctly in spreadsheet
             // tools.
-            System.IO.File.WriteAllText(dialog2.FileName, builder.ToString(), new System.Text.UTF8Encoding(true));
-            CountText.Text = "Export enregistré : " + dialog2.FileName;
+            System.IO.File.WriteAllText(dialog.FileName, builder.ToString(), new System.Text.UTF8Encoding(true));
+            CountText.Text = "Export enregistré : " + dialog.FileName;
         }
         catch (System.Exception ex)
         {

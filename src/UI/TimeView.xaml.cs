@@ -8,7 +8,6 @@ using System.Windows.Input;
 using TelephoneSip.Core;
 using TelephoneSip.Data;
 using TelephoneSip.Licensing;
-using BillingEntry = TelephoneSip.Core.TimeEntry;
 
 namespace TelephoneSip.UI;
 
@@ -22,8 +21,8 @@ public partial class TimeView : UserControl
     private readonly LicenseManager _license;
     private readonly BillingRules _rules;
     private bool _loading;
-    private List<BillingEntry> _all = new();
-    private List<BillingEntry> _shown = new();
+    private List<TimeEntry> _all = new();
+    private List<TimeEntry> _shown = new();
 
     public TimeView(CallHistoryRepository history, LicenseManager license, BillingRules rules)
     {
@@ -216,13 +215,13 @@ public partial class TimeView : UserControl
 
     private void OnEditClick(object sender, RoutedEventArgs e)
     {
-        if ((sender as FrameworkElement)?.DataContext is BillingEntry entry)
+        if ((sender as FrameworkElement)?.DataContext is TimeEntry entry)
             EditRequested?.Invoke(entry.Record);
     }
 
     private void OnRowDoubleClick(object sender, MouseButtonEventArgs e)
     {
-        if (EntriesGrid.SelectedItem is not BillingEntry entry) return;
+        if (EntriesGrid.SelectedItem is not TimeEntry entry) return;
         // Only a double-click landing on the selected row's own content opens it; clicks on
         // headers or empty grid space keep a stale selection and are ignored here.
         if (e.OriginalSource is FrameworkElement fe && ReferenceEquals(fe.DataContext, entry))

@@ -171,10 +171,10 @@ public partial class TodoView : UserControl
         // priority 1.
         tasks = PriorityFilter.SelectedIndex switch
         {
-            1 => tasks.Where(t => t.Priority == 4),
-            2 => tasks.Where(t => t.Priority == 3),
-            3 => tasks.Where(t => t.Priority == 2),
-            4 => tasks.Where(t => t.Priority == 1),
+            1 => tasks.Where(t => t.Priority == TodoTask.PriorityUrgent),
+            2 => tasks.Where(t => t.Priority == TodoTask.PriorityHigh),
+            3 => tasks.Where(t => t.Priority == TodoTask.PriorityNormal),
+            4 => tasks.Where(t => t.Priority == TodoTask.PriorityLow),
             _ => tasks
         };
         if (applyStatus)
@@ -348,7 +348,7 @@ public partial class TodoView : UserControl
         {
             var day = start.AddDays(i);
             var inMonth = day.Month == _month.Month;
-            var today = day == DateTime.Today;
+            var isToday = day == DateTime.Today;
             // DueAt is never null here, because tasks without a due date were dropped when _shown
             // was built.
             var items = _shown.Where(r => r.Task.DueAt!.Value.LocalDateTime.Date == day).ToList();
@@ -359,8 +359,8 @@ public partial class TodoView : UserControl
                 Padding = new Thickness(6, 4, 6, 4),
                 CornerRadius = new CornerRadius(10),
                 Background = inMonth ? Brushes.White : (Brush)FindResource("PaperBrush"),
-                BorderBrush = (Brush)FindResource(today ? "AccentBrush" : "LineBrush"),
-                BorderThickness = new Thickness(today ? 2 : 1),
+                BorderBrush = (Brush)FindResource(isToday ? "AccentBrush" : "LineBrush"),
+                BorderThickness = new Thickness(isToday ? 2 : 1),
                 AllowDrop = true,
                 Tag = day,
                 Cursor = Cursors.Hand,
@@ -374,8 +374,8 @@ public partial class TodoView : UserControl
             {
                 Text = day.Day.ToString(),
                 FontSize = 12.5,
-                FontWeight = today ? FontWeights.Bold : FontWeights.Normal,
-                Foreground = (Brush)FindResource(today ? "AccentBrush" : inMonth ? "InkBrush" : "SubtleBrush"),
+                FontWeight = isToday ? FontWeights.Bold : FontWeights.Normal,
+                Foreground = (Brush)FindResource(isToday ? "AccentBrush" : inMonth ? "InkBrush" : "SubtleBrush"),
                 Margin = new Thickness(0, 0, 0, 3)
             };
             DockPanel.SetDock(dayNumber, Dock.Top);
