@@ -140,7 +140,7 @@ public partial class MessagesEditor : UserControl
         _ovh = ovh;
         _pro = pro;
         OvhBlocks.Visibility = ovh ? Visibility.Visible : Visibility.Collapsed;
-        OvhBlocks2.Visibility = ovh ? Visibility.Visible : Visibility.Collapsed;
+        OvhHoldMusicBlock.Visibility = ovh ? Visibility.Visible : Visibility.Collapsed;
         GreetingOvhItem.Visibility = ovh ? Visibility.Visible : Visibility.Collapsed;
         ClosedOvhItem.Visibility = ovh ? Visibility.Visible : Visibility.Collapsed;
         // With the OVH items hidden, a box left on index 0 would show a hidden choice, so it moves

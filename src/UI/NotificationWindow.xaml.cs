@@ -34,9 +34,9 @@ public partial class NotificationWindow : Window
         }
 
         // The same tone colours the banner, its disc, the kind label and the content disc.
-        var (tint, soft, icon2) = Palette(tone);
+        var (tint, soft, disc) = Palette(tone);
         Banner.Background = soft;
-        BannerDisc.Fill = icon2;
+        BannerDisc.Fill = disc;
         BannerGlyph.Foreground = tint;
         BannerGlyph.Data = (Geometry)FindResource(icon);
         KindText.Foreground = tint;

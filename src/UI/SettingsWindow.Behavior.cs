@@ -12,9 +12,9 @@ public partial class SettingsWindow
 {
     private void OnCategoryChanged(object sender, SelectionChangedEventArgs e)
     {
-        // Panel7 is null while loading; OriginalSource filters out SelectionChanged bubbling up
+        // SmsPage is null while loading; OriginalSource filters out SelectionChanged bubbling up
         // from child lists.
-        if (Panel7 == null
+        if (SmsPage == null
             || !Equals(e.OriginalSource, CategoryList))
             return;
         ShowCategory(CategoryList.SelectedIndex);
@@ -27,7 +27,7 @@ public partial class SettingsWindow
     {
         // The array position is the category index, so reordering it or the list remaps every
         // SelectedIndex used elsewhere.
-        FrameworkElement[] panels = { Panel0, PanelOps, Panel1, Panel2, Panel7, Panel6, Panel3, Panel4, Panel5 };
+        FrameworkElement[] panels = { GeneralPage, OperatorsPage, AccountsPage, CallsPage, SmsPage, LicencePage, AudioPage, ShortcutsPage, DataPage };
         for (var i = 0; i < panels.Length; i++)
             panels[i].Visibility = i == index ? Visibility.Visible : Visibility.Collapsed;
     }

@@ -33,7 +33,7 @@ public partial class SettingsWindow : Window
         HookProFrames();
     }
 
-    private void OnDisplayNameChanged(object a, TextChangedEventArgs b)
+    private void OnDisplayNameChanged(object sender, TextChangedEventArgs e)
     {
         MainMessages.LineName = DisplayNameBox.Text.Trim();
     }

@@ -5,8 +5,7 @@ using TelephoneSip.Sip;
 using Button = System.Windows.Controls.Button;
 using ComboBox = System.Windows.Controls.ComboBox;
 using MessageBox = System.Windows.MessageBox;
-using OpenFileDialog = Microsoft.Win32.OpenFolderDialog;
-using SaveFileDialog = Microsoft.Win32.SaveFileDialog;
+using OpenFolderDialog = Microsoft.Win32.OpenFolderDialog;
 using System.Windows.Forms;
 
 namespace TelephoneSip.UI;
@@ -15,7 +14,7 @@ public partial class SettingsWindow : Window
 {
     private void OnBrowseVoicemailFolderClick(object sender, RoutedEventArgs args)
     {
-        OpenFileDialog dialog = new()
+        OpenFolderDialog dialog = new()
         {
             Title = "Dossier des messages du répondeur",
             InitialDirectory = VoicemailFolderBox.Text.Trim().Length > 0
@@ -40,7 +39,7 @@ public partial class SettingsWindow : Window
 
     private void OnBrowseRecordFolderClick(object sender, RoutedEventArgs args)
     {
-        OpenFileDialog dialog = new()
+        OpenFolderDialog dialog = new()
         {
             Title = "Dossier des enregistrements d'appels",
             InitialDirectory = RecordFolderBox.Text.Trim().Length > 0
@@ -66,9 +65,9 @@ public partial class SettingsWindow : Window
         // account, so the error appears beside the field it concerns.
         SelectAccount(0);
         ShowAccountPage(page);
-        // Category 2 is the list entry holding the account pages; the list selection and the shown
-        // category must be set together to stay in step.
-        ShowError(message, 2);
+        // CatAccounts is the list entry holding the account pages; the list selection and the
+        // shown category must be set together to stay in step.
+        ShowError(message, CatAccounts);
     }
 
     private void ShowError(string message, int category)

@@ -30,10 +30,9 @@ public partial class SettingsWindow
     {
         // Kept in a field so the Loaded handler reads it when the window is shown.
         _offeredImport = sources;
-        // Index 2 is the Account entry in the category list, which maps to Panel1 in
-        // ShowCategory's order.
-        CategoryList.SelectedIndex = 2;
-        ShowCategory(2);
+        // The Account entry in the category list maps to AccountsPage in ShowCategory's order.
+        CategoryList.SelectedIndex = CatAccounts;
+        ShowCategory(CatAccounts);
         // Deferred until the window is on screen and idle, so the import runs after loading.
         Loaded += (_, _) => Dispatcher.BeginInvoke(() => RunImport(_offeredImport),
             System.Windows.Threading.DispatcherPriority.ApplicationIdle);
@@ -143,8 +142,8 @@ public partial class SettingsWindow
         ImportBannerText.Visibility = Visibility.Visible;
 
         // The account panel carries the import banner, so the operator sees the result there.
-        CategoryList.SelectedIndex = 2;
-        ShowCategory(2);
+        CategoryList.SelectedIndex = CatAccounts;
+        ShowCategory(CatAccounts);
         if (accounts.Count > 0)
         {
             SelectAccount(0);
@@ -158,9 +157,9 @@ public partial class SettingsWindow
     /// </summary>
     public void ShowCallsCategory()
     {
-        // Index 3 is Panel2 in ShowCategory's panel order.
-        CategoryList.SelectedIndex = 3;
-        ShowCategory(3);
+        // CatCalls is CallsPage in ShowCategory's panel order.
+        CategoryList.SelectedIndex = CatCalls;
+        ShowCategory(CatCalls);
     }
 
     /// <summary>
@@ -168,8 +167,8 @@ public partial class SettingsWindow
     /// </summary>
     public void ShowLicenceCategory()
     {
-        // Index 5 is Panel6 in ShowCategory's panel order.
-        CategoryList.SelectedIndex = 5;
-        ShowCategory(5);
+        // CatLicence is LicencePage in ShowCategory's panel order.
+        CategoryList.SelectedIndex = CatLicence;
+        ShowCategory(CatLicence);
     }
 }

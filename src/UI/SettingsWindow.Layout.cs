@@ -13,7 +13,7 @@ public partial class SettingsWindow : Window
     internal ListBox CategoryList = new() { Items = { "Général", "Opérateurs", "Comptes SIP", "Appels", "SMS", "Licence", "Audio", "Raccourcis", "Données" } };
     internal ScrollViewer ContentScroll = new();
 
-    internal StackPanel Panel0 = new();
+    internal StackPanel GeneralPage = new();
     internal CheckBox StartupBox = new() { Content = "Démarrer avec Windows" };
     internal CheckBox MenuCompactBox = new() { Content = "Menu latéral compact (icônes seules)" };
     internal StackPanel StartupLinePanel = new();
@@ -51,7 +51,7 @@ public partial class SettingsWindow : Window
     internal WrapPanel FocusLinesPanel = new();
     internal TextBox FocusPriorityBox = new() { Tag = "Numéros prioritaires, qui sonnent quand même (séparés par des virgules)" };
 
-    internal StackPanel PanelOps = new();
+    internal StackPanel OperatorsPage = new();
     internal StackPanel SmsOvhFields = new();
     internal TextBlock SmsOvhStatus = new();
     internal Button SmsOvhConnectButton = new() { Content = "Connecter mon compte OVHcloud" };
@@ -73,7 +73,7 @@ public partial class SettingsWindow : Window
     internal RadioButton SmsTwilioRadio = new() { Content = "Envoyer les SMS par Twilio" };
     internal RadioButton SmsNoneRadio = new() { Content = "Pas d'envoi de SMS" };
 
-    internal StackPanel Panel1 = new();
+    internal StackPanel AccountsPage = new();
     internal StackPanel NoAccountPanel = new();
     internal Button NoAccountOvhButton = new() { Content = "Ajouter une ligne OVH" };
     internal StackPanel AccountsPanel = new();
@@ -139,7 +139,7 @@ public partial class SettingsWindow : Window
     internal Button DeleteAccountButton = new() { Content = "Supprimer cette ligne" };
     internal TextBlock AccountHint = new() { Text = "Les changements s'appliquent quand vous cliquez sur Enregistrer." };
 
-    internal StackPanel Panel2 = new();
+    internal StackPanel CallsPage = new();
     internal ComboBox PlusBox = new() { Items = { "Numéros internationaux composés en 00 (+33 devient 0033)", "Numéros internationaux composés avec le +" } };
     internal ComboBox DtmfBox = new() { Items = { "Touches envoyées en RTP (RFC 2833)", "Touches envoyées en SIP INFO", "Touches envoyées dans le son" } };
     internal CheckBox CallerMessagesBox = new() { Content = "Messages à l'appelant pendant l'attente et le transfert" };
@@ -163,7 +163,7 @@ public partial class SettingsWindow : Window
     internal TextBlock AiModelStatus = new();
     internal ProgressBar AiModelProgress = new();
 
-    internal StackPanel Panel3 = new();
+    internal StackPanel AudioPage = new();
     internal ComboBox InputBox = new();
     internal ComboBox OutputBox = new();
     internal Button MicTestButton = new() { Content = "Tester le micro" };
@@ -181,14 +181,14 @@ public partial class SettingsWindow : Window
     internal CheckBox NoiseBox = new() { Content = "Filtre anti-bruit du micro" };
     internal TextBlock NoiseHint = new() { Text = "Atténue les bruits de fond captés par le micro pendant les appels." };
 
-    internal StackPanel Panel4 = new();
+    internal StackPanel ShortcutsPage = new();
     internal CheckBox ShortcutsBox = new() { Content = "Raccourcis clavier globaux (Ctrl+Maj), actifs dans les autres applications" };
 
-    internal StackPanel Panel5 = new();
+    internal StackPanel DataPage = new();
     internal CheckBox VerboseBox = new() { Content = "Journal SIP détaillé (diagnostic)" };
     internal TextBlock DataInfoText = new();
 
-    internal StackPanel Panel6 = new();
+    internal StackPanel LicencePage = new();
     internal TextBlock LicencePlanText = new();
     internal TextBlock LicenceStatusText = new();
     internal TextBlock LicenceDetailText = new();
@@ -210,7 +210,7 @@ public partial class SettingsWindow : Window
     internal Button ReleaseButton = new() { Content = "Libérer ce poste" };
     internal StackPanel ProInfoPanel = new();
 
-    internal StackPanel Panel7 = new();
+    internal StackPanel SmsPage = new();
     internal Border SmsLock = new();
     internal StackPanel SmsPanel = new();
     internal DockPanel SmsProviderNotice = new();
@@ -267,8 +267,8 @@ public partial class SettingsWindow : Window
         BuildAccountsPage(pages);
         BuildCallsPage(pages);
         BuildAudioPage(pages);
-        pages.Children.Add(Panel4);
-        Panel4.Children.Add(ShortcutsBox);
+        pages.Children.Add(ShortcutsPage);
+        ShortcutsPage.Children.Add(ShortcutsBox);
         BuildDataPage(pages);
         BuildLicencePage(pages);
         BuildSmsPage(pages);
@@ -278,19 +278,19 @@ public partial class SettingsWindow : Window
 
     private void BuildGeneralPage(Panel pages)
     {
-        pages.Children.Add(Panel0);
-        Panel0.Children.Add(StartupBox);
-        Panel0.Children.Add(MenuCompactBox);
-        Add(Panel0, StartupLinePanel).Children.Add(StartupLineBox);
+        pages.Children.Add(GeneralPage);
+        GeneralPage.Children.Add(StartupBox);
+        GeneralPage.Children.Add(MenuCompactBox);
+        Add(GeneralPage, StartupLinePanel).Children.Add(StartupLineBox);
         StartupLineBox.SelectionChanged += OnStartupLineChanged;
-        Add(Panel0, AutoUpdatePanel).Children.Add(AutoUpdateBox);
-        Panel0.Children.Add(CompanyLogosBox);
-        Panel0.Children.Add(AddressSuggestionsBox);
-        Panel0.Children.Add(NotifyPopupBox);
-        Panel0.Children.Add(NotifyWindowsBox);
-        Panel0.Children.Add(TimeTrackingBox);
+        Add(GeneralPage, AutoUpdatePanel).Children.Add(AutoUpdateBox);
+        GeneralPage.Children.Add(CompanyLogosBox);
+        GeneralPage.Children.Add(AddressSuggestionsBox);
+        GeneralPage.Children.Add(NotifyPopupBox);
+        GeneralPage.Children.Add(NotifyWindowsBox);
+        GeneralPage.Children.Add(TimeTrackingBox);
 
-        var google = Frame(Panel0, GoogleFrame);
+        var google = Frame(GeneralPage, GoogleFrame);
         // The lock frame holds only its info button. ContactsSyncPanel is added as a sibling, not
         // inside the lock, so covering or hiding the lock does not hide the sync controls.
         AddButton(Frame(google, ContactsSyncLock), new Button { Content = "Fonction Pro : en savoir plus" }, OnProInfoClick);
@@ -311,7 +311,7 @@ public partial class SettingsWindow : Window
         AddButton(microsoftCalendar, MicrosoftCalendarButton, OnCalendarGrantClick);
         microsoftCalendar.Children.Add(MicrosoftCalendarStatus);
 
-        var focus = Frame(Panel0, FocusFrame);
+        var focus = Frame(GeneralPage, FocusFrame);
         AddToggle(focus, FocusBox, OnFocusToggled);
         focus.Children.Add(FocusPanel);
         FocusPanel.Children.Add(FocusDndRadio);
@@ -327,8 +327,8 @@ public partial class SettingsWindow : Window
 
     private void BuildOperatorsPage(Panel pages)
     {
-        pages.Children.Add(PanelOps);
-        PanelOps.Children.Add(SmsOvhFields);
+        pages.Children.Add(OperatorsPage);
+        OperatorsPage.Children.Add(SmsOvhFields);
         SmsOvhFields.Children.Add(SmsOvhStatus);
         AddButton(SmsOvhFields, SmsOvhConnectButton, OnSmsOvhConnectClick);
         SmsOvhFields.Children.Add(SmsOvhAccount);
@@ -339,7 +339,7 @@ public partial class SettingsWindow : Window
         SmsOvhAccount.Children.Add(SmsOvhCredits);
         SmsOvhAccount.Children.Add(SmsOvhSenderBox);
         // All three provider radios share this group name on purpose. They sit in different parent
-        // panels (SmsOvhAccount, the Twilio frame and PanelOps), and without a shared GroupName
+        // panels (SmsOvhAccount, the Twilio frame and OperatorsPage), and without a shared GroupName
         // WPF would group them only by parent, so more than one could be checked at once.
         SmsOvhRadio.GroupName = "SmsProvider";
         // Only Checked is wired, not Unchecked. Switching provider therefore raises
@@ -352,7 +352,7 @@ public partial class SettingsWindow : Window
         AddButton(SmsOvhAccount, OvhSyncButton, OnOvhResyncClick);
         AddButton(SmsOvhAccount, OvhDisconnectButton, OnOvhDisconnectClick);
 
-        var twilio = Frame(PanelOps, TwilioPanel);
+        var twilio = Frame(OperatorsPage, TwilioPanel);
         twilio.Children.Add(SmsTwilioFields);
         TwilioSidBox.TextChanged += OnTwilioChanged;
         SmsTwilioFields.Children.Add(TwilioSidBox);
@@ -369,20 +369,20 @@ public partial class SettingsWindow : Window
 
         SmsNoneRadio.GroupName = "SmsProvider";
         SmsNoneRadio.Checked += OnSmsProviderChanged;
-        PanelOps.Children.Add(SmsNoneRadio);
+        OperatorsPage.Children.Add(SmsNoneRadio);
     }
 
     private void BuildAccountsPage(Panel pages)
     {
-        pages.Children.Add(Panel1);
-        Panel1.Children.Add(NoAccountPanel);
-        // NoAccountPanel and AccountsPanel are both children of Panel1. Each offers its own way to
+        pages.Children.Add(AccountsPage);
+        AccountsPage.Children.Add(NoAccountPanel);
+        // NoAccountPanel and AccountsPanel are both children of AccountsPage. Each offers its own way to
         // create an account.
         AddButton(NoAccountPanel, NoAccountOvhButton, OnOvhConnectClick);
         AddButton(NoAccountPanel, new Button { Content = "Ajouter une ligne SIP manuellement" }, OnAddManualClick);
         AddButton(NoAccountPanel, new Button { Content = "Importer un compte SIP (MicroSIP, Zoiper…)" }, OnImportClick);
 
-        Panel1.Children.Add(AccountsPanel);
+        AccountsPage.Children.Add(AccountsPanel);
         AddButton(AccountsPanel, AddAccountButton, OnAddAccountClick);
         AccountBox.SelectionChanged += OnAccountChanged;
         AccountsPanel.Children.Add(AccountBox);
@@ -465,18 +465,18 @@ public partial class SettingsWindow : Window
 
     private void BuildCallsPage(Panel pages)
     {
-        pages.Children.Add(Panel2);
-        Panel2.Children.Add(PlusBox);
-        Panel2.Children.Add(DtmfBox);
-        Panel2.Children.Add(CallerMessagesBox);
-        Panel2.Children.Add(DeclineBox);
+        pages.Children.Add(CallsPage);
+        CallsPage.Children.Add(PlusBox);
+        CallsPage.Children.Add(DtmfBox);
+        CallsPage.Children.Add(CallerMessagesBox);
+        CallsPage.Children.Add(DeclineBox);
 
         // The recording lock holds both the info button and RecordLockText. RecordPanel stays a
         // sibling of the lock, not a child of it.
-        var recordLock = Frame(Panel2, RecordLock);
+        var recordLock = Frame(CallsPage, RecordLock);
         AddButton(recordLock, new Button { Content = "Fonction Pro : en savoir plus" }, OnProInfoClick);
         recordLock.Children.Add(RecordLockText);
-        Panel2.Children.Add(RecordPanel);
+        CallsPage.Children.Add(RecordPanel);
         RecordPanel.Children.Add(RecordAllBox);
         RecordPanel.Children.Add(RecordFolderBox);
         AddButton(RecordPanel, new Button { Content = "Choisir le dossier des enregistrements…" }, OnBrowseRecordFolderClick);
@@ -485,10 +485,10 @@ public partial class SettingsWindow : Window
         AddButton(RecordPanel, new Button { Content = "Choisir le dossier du répondeur…" }, OnBrowseVoicemailFolderClick);
         AddButton(RecordPanel, new Button { Content = "Ouvrir le dossier du répondeur" }, OnOpenVoicemailFolderClick);
 
-        var aiLock = Frame(Panel2, AiLock);
+        var aiLock = Frame(CallsPage, AiLock);
         AddButton(aiLock, new Button { Content = "Fonction Pro : en savoir plus" }, OnProInfoClick);
         aiLock.Children.Add(AiLockText);
-        Panel2.Children.Add(AiPanel);
+        CallsPage.Children.Add(AiPanel);
         // Transcription and summary share OnAiToggled, and each fires on both check and uncheck.
         // AiIdleBox is added without any handler.
         AddToggle(AiPanel, AiTranscriptionBox, OnAiToggled);
@@ -504,50 +504,50 @@ public partial class SettingsWindow : Window
 
     private void BuildAudioPage(Panel pages)
     {
-        pages.Children.Add(Panel3);
-        Add(Panel3, new TextBlock { Text = "Micro" });
-        Panel3.Children.Add(InputBox);
-        Add(Panel3, new TextBlock { Text = "Haut-parleur" });
-        Panel3.Children.Add(OutputBox);
-        AddButton(Panel3, MicTestButton, OnTestMicClick);
-        Panel3.Children.Add(MicLevelBar);
-        AddButton(Panel3, SpeakerTestButton, OnTestSpeakerClick);
-        Add(Panel3, new TextBlock { Text = "Volume du haut-parleur" });
-        Panel3.Children.Add(VolumeText);
+        pages.Children.Add(AudioPage);
+        Add(AudioPage, new TextBlock { Text = "Micro" });
+        AudioPage.Children.Add(InputBox);
+        Add(AudioPage, new TextBlock { Text = "Haut-parleur" });
+        AudioPage.Children.Add(OutputBox);
+        AddButton(AudioPage, MicTestButton, OnTestMicClick);
+        AudioPage.Children.Add(MicLevelBar);
+        AddButton(AudioPage, SpeakerTestButton, OnTestSpeakerClick);
+        Add(AudioPage, new TextBlock { Text = "Volume du haut-parleur" });
+        AudioPage.Children.Add(VolumeText);
         // ValueChanged fires for every intermediate value while the slider is dragged, not only
         // when it is released.
         VolumeSlider.ValueChanged += OnVolumeSliderChanged;
-        Panel3.Children.Add(VolumeSlider);
-        AddButton(Panel3, new Button { Content = "Tester la sonnerie" }, OnTestRingtoneClick);
-        Panel3.Children.Add(AudioTestText);
-        Panel3.Children.Add(AiSpeedBox);
-        Panel3.Children.Add(AiPauseBox);
-        AddButton(Panel3, AiVoiceTestButton, OnTestAiVoiceClick);
-        Panel3.Children.Add(AiVoiceStatus);
-        AddButton(Frame(Panel3, NoiseLock), new Button { Content = "Fonction Pro : en savoir plus" }, OnProInfoClick);
-        Panel3.Children.Add(NoisePanel);
+        AudioPage.Children.Add(VolumeSlider);
+        AddButton(AudioPage, new Button { Content = "Tester la sonnerie" }, OnTestRingtoneClick);
+        AudioPage.Children.Add(AudioTestText);
+        AudioPage.Children.Add(AiSpeedBox);
+        AudioPage.Children.Add(AiPauseBox);
+        AddButton(AudioPage, AiVoiceTestButton, OnTestAiVoiceClick);
+        AudioPage.Children.Add(AiVoiceStatus);
+        AddButton(Frame(AudioPage, NoiseLock), new Button { Content = "Fonction Pro : en savoir plus" }, OnProInfoClick);
+        AudioPage.Children.Add(NoisePanel);
         NoisePanel.Children.Add(NoiseBox);
         NoisePanel.Children.Add(NoiseHint);
     }
 
     private void BuildDataPage(Panel pages)
     {
-        pages.Children.Add(Panel5);
-        Panel5.Children.Add(VerboseBox);
-        AddButton(Panel5, new Button { Content = "Effacer l'historique des appels" }, OnClearHistoryClick);
-        AddButton(Panel5, new Button { Content = "Effacer les journaux" }, OnClearLogsClick);
-        Panel5.Children.Add(DataInfoText);
+        pages.Children.Add(DataPage);
+        DataPage.Children.Add(VerboseBox);
+        AddButton(DataPage, new Button { Content = "Effacer l'historique des appels" }, OnClearHistoryClick);
+        AddButton(DataPage, new Button { Content = "Effacer les journaux" }, OnClearLogsClick);
+        DataPage.Children.Add(DataInfoText);
     }
 
     private void BuildLicencePage(Panel pages)
     {
-        pages.Children.Add(Panel6);
-        Panel6.Children.Add(LicencePlanText);
-        Panel6.Children.Add(LicenceStatusText);
-        Panel6.Children.Add(LicenceDetailText);
-        Panel6.Children.Add(LicenceServerText);
+        pages.Children.Add(LicencePage);
+        LicencePage.Children.Add(LicencePlanText);
+        LicencePage.Children.Add(LicenceStatusText);
+        LicencePage.Children.Add(LicenceDetailText);
+        LicencePage.Children.Add(LicenceServerText);
 
-        Panel6.Children.Add(ActivatePanel);
+        LicencePage.Children.Add(ActivatePanel);
         ActivatePanel.Children.Add(EmailStep);
         AddButton(EmailStep, SendCodeButton, OnSendCodeClick);
         EmailStep.Children.Add(LicenceEmailBox);
@@ -564,20 +564,20 @@ public partial class SettingsWindow : Window
         KeyPanel.Children.Add(LicenceKeyBox);
         ActivatePanel.Children.Add(LicenceMessageText);
 
-        Panel6.Children.Add(TrialPanel);
+        LicencePage.Children.Add(TrialPanel);
         AddButton(TrialPanel, new Button { Content = "Essai gratuit de 14 jours…" }, OnProInfoClick);
-        Panel6.Children.Add(ReleasePanel);
+        LicencePage.Children.Add(ReleasePanel);
         AddButton(ReleasePanel, new Button { Content = "Gérer ma licence en ligne" }, OnManageOnlineClick);
         AddButton(ReleasePanel, ReleaseButton, OnReleaseClick);
-        Panel6.Children.Add(ProInfoPanel);
+        LicencePage.Children.Add(ProInfoPanel);
         AddButton(ProInfoPanel, new Button { Content = "Découvrir les fonctions Pro" }, OnProInfoClick);
     }
 
     private void BuildSmsPage(Panel pages)
     {
-        pages.Children.Add(Panel7);
-        AddButton(Frame(Panel7, SmsLock), new Button { Content = "Fonction Pro : en savoir plus" }, OnProInfoClick);
-        Panel7.Children.Add(SmsPanel);
+        pages.Children.Add(SmsPage);
+        AddButton(Frame(SmsPage, SmsLock), new Button { Content = "Fonction Pro : en savoir plus" }, OnProInfoClick);
+        SmsPage.Children.Add(SmsPanel);
 
         SmsPanel.Children.Add(SmsProviderNotice);
         // The docked button must be added before SmsProviderText. A DockPanel gives its remaining

@@ -186,10 +186,10 @@ public partial class SettingsWindow : Window
         DisplayNameBox.TextChanged += (_, _) => FillAccounts();
         UserBox.TextChanged += (_, _) => FillAccounts();
         RefreshLines();
-        // An incomplete configuration opens directly on the third category, index 2; any other
-        // opens on the first, so that one page shows rather than all of them.
+        // An incomplete configuration opens directly on the accounts category; any other opens
+        // on the first, so that one page shows rather than all of them.
         if (!current.IsComplete)
-            CategoryList.SelectedIndex = 2;
+            CategoryList.SelectedIndex = CatAccounts;
         else
             CategoryList.SelectedIndex = 0;
         VolumeSlider.Value = current.OutputVolume;

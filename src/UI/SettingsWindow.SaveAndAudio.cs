@@ -216,9 +216,8 @@ public partial class SettingsWindow
         result.FocusAction = FocusForwardRadio.IsChecked == true ? "forward" : "dnd";
         result.FocusGoogle = FocusGoogleBox.IsChecked == true;
         result.FocusMicrosoft = FocusMicrosoftBox.IsChecked == true;
-        var focusLines = FocusLinesPanel.Children.OfType<System.Windows.Controls.CheckBox>()
+        result.FocusLines = FocusLinesPanel.Children.OfType<System.Windows.Controls.CheckBox>()
             .Where(c => c.IsChecked == true).Select(c => (string)c.Tag!).ToList();
-        result.FocusLines = focusLines;
         var priority = FocusPriorityBox.Text.Trim();
         result.FocusPriorityNumbers = priority.Length == 0 ? null : priority;
         result.AiTranscription = AiTranscriptionBox.IsChecked == true;
@@ -252,7 +251,7 @@ public partial class SettingsWindow
         TestRingtoneRequested?.Invoke();
 
     /// <summary>The device index of the selected item, or -1 when none is selected.</summary>
-    private static int SelectedIndex(System.Windows.Controls.ComboBox box) =>
+    private static int DeviceIndex(System.Windows.Controls.ComboBox box) =>
         box.SelectedItem is AudioDevice d ? d.Index : -1;
 
     private async void OnTestMicClick(object sender, RoutedEventArgs e)
@@ -269,7 +268,7 @@ public partial class SettingsWindow
                 MicLevelBar.Value = 0;
                 return;
             }
-            await _audioTester.StartMicrophoneAsync(SelectedIndex(InputBox));
+            await _audioTester.StartMicrophoneAsync(DeviceIndex(InputBox));
             MicTestButton.Content = "Arrêter le test";
         }
         catch (Exception ex)
@@ -287,7 +286,7 @@ public partial class SettingsWindow
         SpeakerTestButton.IsEnabled = false;
         try
         {
-            var index = SelectedIndex(OutputBox);
+            var index = DeviceIndex(OutputBox);
             // Applies the slider volume first, so the tone plays at the level that will be saved.
             TelephoneSip.Audio.AudioDevices.SetOutputVolume(index, (int)Math.Round(VolumeSlider.Value));
             await _audioTester.PlayTestToneAsync(index);

@@ -29,7 +29,7 @@ public partial class SettingsWindow
         string? rulesError = MainSmsEditor.Save(SmsRulesAt(_smsLineIndex));
         if (rulesError is not null)
         {
-            ShowError(rulesError, 4);
+            ShowError(rulesError, CatSms);
             return false;
         }
         result.Sms = _mainSms.Clone();
@@ -51,12 +51,12 @@ public partial class SettingsWindow
         // 08:30, is refused.
         if (start is null || end is null || end <= start)
         {
-            ShowError("SMS : indiquez une plage d'envoi valide, par exemple 08:30 et 20:00.", 4);
+            ShowError("SMS : indiquez une plage d'envoi valide, par exemple 08:30 et 20:00.", CatSms);
             return false;
         }
         if (!int.TryParse(SmsMaxBox.Text.Trim(), out int hours) || hours is < 1 or > 720)
         {
-            ShowError("SMS : le délai entre deux SMS au même numéro doit être compris entre 1 et 720 heures.", 4);
+            ShowError("SMS : le délai entre deux SMS au même numéro doit être compris entre 1 et 720 heures.", CatSms);
             return false;
         }
         // A provider is only required when SMS is on and at least one line actually has its SMS
@@ -65,7 +65,7 @@ public partial class SettingsWindow
         {
             if (result.SmsProvider == "")
             {
-                ShowError("SMS : choisissez le fournisseur qui enverra les SMS (OVHcloud ou Twilio).", 1);
+                ShowError("SMS : choisissez le fournisseur qui enverra les SMS (OVHcloud ou Twilio).", CatOperators);
                 return false;
             }
         }
@@ -73,12 +73,12 @@ public partial class SettingsWindow
         // complete credentials.
         if (result.SmsProvider == "ovh" && (result.OvhConsumerKeyProtected is null || result.OvhSmsService is null))
         {
-            ShowError("SMS : connectez votre compte OVHcloud et indiquez le compte SMS à utiliser.", 1);
+            ShowError("SMS : connectez votre compte OVHcloud et indiquez le compte SMS à utiliser.", CatOperators);
             return false;
         }
         if (result.SmsProvider == "twilio" && (result.TwilioAccountSid is null || result.TwilioFrom is null || result.TwilioAuthTokenProtected is null))
         {
-            ShowError("SMS : indiquez l'Account SID, l'Auth Token et le numéro d'envoi Twilio.", 1);
+            ShowError("SMS : indiquez l'Account SID, l'Auth Token et le numéro d'envoi Twilio.", CatOperators);
             return false;
         }
         result.SmsWindowStart = AvailabilitySchedule.Format(start.Value);
@@ -164,7 +164,7 @@ public partial class SettingsWindow
             _fillingSmsLines = true;
             SmsLineBox.SelectedIndex = _smsLineIndex + 1;
             _fillingSmsLines = false;
-            ShowError(error, 4);
+            ShowError(error, CatSms);
             return;
         }
         _smsLineIndex = index;

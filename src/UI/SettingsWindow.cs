@@ -203,8 +203,8 @@ public partial class SettingsWindow : Window
     /// <summary>Lien « connectez votre compte OVHcloud » sous la case : saute à la rubrique.</summary>
     private void OnOpenOperatorsClick(object sender, RoutedEventArgs e)
     {
-        CategoryList.SelectedIndex = 1;
-        ShowCategory(1);
+        CategoryList.SelectedIndex = CatOperators;
+        ShowCategory(CatOperators);
     }
 
     /// <summary>Test d'un vrai message d'accueil prononcé par une voix d'IA locale.</summary>
@@ -482,8 +482,7 @@ public partial class SettingsWindow : Window
             // La liste des comptes SMS est relue en même temps que les lignes.
             try
             {
-                var services = await client.GetSmsServicesAsync();
-                _ovhSmsServices = services;
+                _ovhSmsServices = await client.GetSmsServicesAsync();
             }
             catch (Ovh.OvhException) { /* sans droit SMS : on garde les expéditeurs lus avant */ }
             ShowOvhSenders();
@@ -514,8 +513,8 @@ public partial class SettingsWindow : Window
 
     private void OnOvhSyncAddClick(object sender, RoutedEventArgs e)
     {
-        CategoryList.SelectedIndex = 2;
-        ShowCategory(2);
+        CategoryList.SelectedIndex = CatAccounts;
+        ShowCategory(CatAccounts);
         OvhSyncAddButton.Visibility = Visibility.Collapsed;
         // The SIP accounts section is opened first, so that the lines added through the OVH window
         // appear on that page.

@@ -37,14 +37,14 @@ public partial class SettingsWindow : Window
     private string? _ovhKeyProtected;
     private string? _twilioTokenProtected;
     private SmsRules _mainSms = new();
-    private int _smsLineIndex;     // 0 = principale · i+1 = line _lines[i]
+    private int _smsLineIndex;     // -1 = principale · i = line _lines[i]
     private bool _fillingSmsLines;
     private List<OvhSmsService> _ovhSmsServices = new();
     private bool _updatingSms;
     private string _ovhServiceName = "";
     private bool _fillingOvhServices;
 
-    // Indices colonne CategoryList (XAML)
+    // Indices colonne CategoryList (SettingsWindow.Layout)
     private const int CatOperators = 1, CatAccounts = 2, CatSms = 4, CatCalls = 3, CatLicence = 5;
 
     // ----- Accounts ------------------------------------------------------------
@@ -150,9 +150,9 @@ public partial class SettingsWindow : Window
             days.Append(box.IsChecked == true ? '1' : '0');
         int.TryParse(PortBox.Text.Trim(), out var port);
         int.TryParse(VoicemailDelayBox.Text.Trim(), out var delay);
-        MainMessages.Save(out var main);
+        MainMessages.Save(out var messages);
 
-        var main2 = new SipLine
+        var mainLine = new SipLine
         {
             Label = DisplayNameBox.Text.Trim(),
             SipUser = UserBox.Text.Trim(),
@@ -185,8 +185,8 @@ public partial class SettingsWindow : Window
         };
         // Messages saved from the main editor are applied last, so their values override the
         // fields set above on the new line.
-        main.ApplyTo(main2, false);
-        return main2;
+        messages.ApplyTo(mainLine, false);
+        return mainLine;
     }
 
     /// <summary>"Définir comme principale": the selected sub-line becomes the main
@@ -280,8 +280,8 @@ public partial class SettingsWindow : Window
         var error = LineEditor.Save(line);
         if (error is not null)
         {
-            CategoryList.SelectedIndex = 2;
-            ShowCategory(2);
+            CategoryList.SelectedIndex = CatAccounts;
+            ShowCategory(CatAccounts);
             ShowAccountPage(LineEditor.ErrorPage);
             ShowError(error);
             return false;
