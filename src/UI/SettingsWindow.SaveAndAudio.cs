@@ -80,7 +80,7 @@ public partial class SettingsWindow
         var forward = ForwardNumberBox.Text.Trim();
         if (forward.Length > 0 && PhoneNumberFormatter.ToDialString(forward, out var forwardError) is null)
         {
-            ShowMainError($"Numéro de renvoi : {forwardError ?? "numéro invalide."}", 1);
+            ShowMainError($"Numéro de renvoi : {forwardError ?? "numéro invalide."}", 2);
             return;
         }
 
