@@ -23,7 +23,7 @@ public sealed class AudioTester : IDisposable
         // Restarting always closes any previous capture first, so only one microphone is open.
         await StopMicrophoneAsync().ConfigureAwait(false);
         var mic = new WindowsAudioEndPoint(new AudioEncoder(false, false),
-            -1, inputDeviceIndex, false, false);
+            AudioDevices.DefaultIndex, inputDeviceIndex, false, false);
         // Capture is restricted to PCMU so each sample byte can be decoded with MuLawDecode below.
         mic.RestrictFormats(f => f.Codec == AudioCodecsEnum.PCMU);
         var formats = mic.GetAudioSourceFormats();
@@ -66,7 +66,7 @@ public sealed class AudioTester : IDisposable
     public async Task PlayTestToneAsync(int outputDeviceIndex)
     {
         var speaker = new WindowsAudioEndPoint(new AudioEncoder(false, false),
-            outputDeviceIndex, -1, false, false);
+            outputDeviceIndex, AudioDevices.DefaultIndex, false, false);
         speaker.RestrictFormats(f => f.Codec == AudioCodecsEnum.PCMU);
         var formats = speaker.GetAudioSinkFormats();
         if (formats.Count == 0) throw new InvalidOperationException("Aucun format audio disponible pour cette sortie.");

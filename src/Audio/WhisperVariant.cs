@@ -43,8 +43,7 @@ public sealed class WhisperVariant
         {
             try
             {
-                var path = FilePath;
-                var info = new FileInfo(path);
+                var info = new FileInfo(FilePath);
                 // Only the file size is compared here; the SHA-256 is not checked.
                 return info.Exists && info.Length == FileSize;
             }

@@ -96,9 +96,9 @@ public static class AddressSuggest
         var results = new List<AddressSuggestion>();
 
         // Respect du débit imposé : au moins 1,1 s entre deux requêtes.
-        var wait = DateTime.UtcNow - _lastNominatim;
-        if (wait < TimeSpan.FromSeconds(1.1))
-            await Task.Delay(TimeSpan.FromSeconds(1.1) - wait, token).ConfigureAwait(false);
+        var elapsed = DateTime.UtcNow - _lastNominatim;
+        if (elapsed < TimeSpan.FromSeconds(1.1))
+            await Task.Delay(TimeSpan.FromSeconds(1.1) - elapsed, token).ConfigureAwait(false);
         _lastNominatim = DateTime.UtcNow;
 
         // countrycodes restreint la recherche au pays choisi ; plus rapide s'il est connu.

@@ -21,7 +21,7 @@ public static class FlagSprite
     private static BitmapSource? _sheet;
 
     // (position horizontale, hauteur utile) de chaque drapeau dans la sprite.
-    private static readonly Dictionary<string, (int CropY, int CropH)> Positions = new(StringComparer.OrdinalIgnoreCase)
+    private static readonly Dictionary<string, (int CropX, int CropH)> Positions = new(StringComparer.OrdinalIgnoreCase)
     {
         ["AC"] = (0, 10), ["AD"] = (22, 14), ["AE"] = (44, 10), ["AF"] = (66, 14), ["AG"] = (88, 14), ["AI"] = (110, 10),
         ["AL"] = (132, 15), ["AM"] = (154, 10), ["AO"] = (176, 14), ["AQ"] = (198, 14), ["AR"] = (220, 13), ["AS"] = (242, 10),
@@ -90,7 +90,7 @@ public static class FlagSprite
                     _sheet ??= new BitmapImage(new Uri("pack://application:,,,/Assets/flags@2x.png"));
                     // The slot is 20 px wide at 1x, so it is 40 px on the sheet. For "FR" (1731,
                     // 14) the rectangle is x=3462, y=0, 40×28.
-                    var cropped = new CroppedBitmap(_sheet, new Int32Rect(pos.CropY * 2, 0, 40, pos.CropH * 2));
+                    var cropped = new CroppedBitmap(_sheet, new Int32Rect(pos.CropX * 2, 0, 40, pos.CropH * 2));
                     // Freezing lets the image be used from threads other than the one that created
                     // it.
                     cropped.Freeze();

@@ -93,11 +93,11 @@ public sealed class CallRecord
         {
             // The prefix depends on direction: an outgoing call was placed from this number, an
             // incoming one arrived on it.
-            var a = string.IsNullOrWhiteSpace(CalledNumber) ? "" : (CallType == TypeOutgoing ? "Émis depuis " : "Reçu sur ") + CalledLabel;
-            if (!HasLineLabel) return a;
+            var numberPart = string.IsNullOrWhiteSpace(CalledNumber) ? "" : (CallType == TypeOutgoing ? "Émis depuis " : "Reçu sur ") + CalledLabel;
+            if (!HasLineLabel) return numberPart;
             // LineLabel is not null here because HasLineLabel has just been checked.
-            var b = LineText(LineLabel!);
-            return a.Length == 0 ? b : $"{a} · {b}";
+            var linePart = LineText(LineLabel!);
+            return numberPart.Length == 0 ? linePart : $"{numberPart} · {linePart}";
         }
     }
     /// <summary>Nom du contact suivi du numéro formaté entre parenthèses s'il est connu, sinon le numéro formaté seul (vide sans numéro).</summary>
@@ -238,8 +238,7 @@ public sealed class CallRecord
         get
         {
             var local = StartedAt.LocalDateTime;
-            var laDate = local.Date;
-            return laDate == DateTime.Today ? local.ToString("HH:mm") : local.ToString("dd/MM HH:mm");
+            return local.Date == DateTime.Today ? local.ToString("HH:mm") : local.ToString("dd/MM HH:mm");
         }
     }
     public string SummaryText
@@ -248,8 +247,7 @@ public sealed class CallRecord
         {
             if (!AnsweredAt.HasValue)
             {
-                var motif = $" · {StatusText}";
-                var s = $"{TypeText}{motif}";
+                var s = $"{TypeText} · {StatusText}";
                 return ContactName.Length > 0 ? $"{NumberText} · {s}" : s;
             }
             else

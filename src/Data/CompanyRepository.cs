@@ -333,6 +333,6 @@ public sealed class CompanyRepository(Database database)
     {
         // Written with the "o" format; a value that does not parse reads as null instead of
         // throwing.
-        return reader.IsDBNull(index) || !DateTimeOffset.TryParse(reader.GetString(index), null, DateTimeStyles.RoundtripKind, out var date) ? null : (DateTimeOffset?)date;
+        return reader.IsDBNull(index) || !DateTimeOffset.TryParse(reader.GetString(index), null, DateTimeStyles.RoundtripKind, out var date) ? null : date;
     }
 }

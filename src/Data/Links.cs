@@ -64,9 +64,9 @@ public static class LinkStore
         command.Parameters.AddWithValue("$id", ownerId);
         // Parameters are created once and only their values change per row, so one command serves
         // every insert.
-        var p = command.Parameters.Add("$label", SqliteType.Text);
-        var u = command.Parameters.Add("$url", SqliteType.Text);
-        var o = command.Parameters.Add("$position", SqliteType.Integer);
+        var labelParameter = command.Parameters.Add("$label", SqliteType.Text);
+        var urlParameter = command.Parameters.Add("$url", SqliteType.Text);
+        var positionParameter = command.Parameters.Add("$position", SqliteType.Integer);
         // Positions are renumbered from 0 over the kept links only. Links are written in the given
         // order, with no gaps left by skipped entries.
         var position = 0;
@@ -76,9 +76,9 @@ public static class LinkStore
         {
             // A blank label is stored as "other"; the column's own default of "web" never applies
             // here because a value is always bound.
-            p.Value = string.IsNullOrWhiteSpace(link.Label) ? "other" : link.Label.Trim();
-            u.Value = link.Url.Trim();
-            o.Value = position++;
+            labelParameter.Value = string.IsNullOrWhiteSpace(link.Label) ? "other" : link.Label.Trim();
+            urlParameter.Value = link.Url.Trim();
+            positionParameter.Value = position++;
             command.ExecuteNonQuery();
         }
     }

@@ -4,7 +4,7 @@ using TelephoneSip.Core;
 namespace TelephoneSip.Data;
 
 /// <summary>
-/// Annuaire des contacts : chargé depuis la base SQLite (<see cref="SettingsDb"/>) puis tenu en
+/// Annuaire des contacts : chargé depuis la base SQLite (<see cref="Database"/>) puis tenu en
 /// mémoire pour interroger sans accès disque.
 /// </summary>
 public static class ContactDirectory

@@ -180,7 +180,7 @@ public sealed class TodoReminder
     {
         // The hh format shows hours of the day only. It is not meant for values of 24 hours or
         // more.
-        var slot = AllDay ? "toute la journée" : (AvailabilitySlot(From) + "-" + AvailabilitySlot(To));
+        var slot = AllDay ? "toute la journée" : (TimeText(From) + "-" + TimeText(To));
         var first = Frequency == Once
             ? TodoTask.Relative(new DateTimeOffset(StartDate.Date + RingTime))
             : "Du " + StartDate.ToString("dd/MM/yyyy")
@@ -191,5 +191,5 @@ public sealed class TodoReminder
         return first + " · " + char.ToLowerInvariant(freq[0]) + freq[1..];
     }
 
-    private static string AvailabilitySlot(TimeSpan time) => time.ToString("hh\\:mm", System.Globalization.CultureInfo.InvariantCulture);
+    private static string TimeText(TimeSpan time) => time.ToString("hh\\:mm", System.Globalization.CultureInfo.InvariantCulture);
 }

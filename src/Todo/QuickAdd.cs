@@ -57,7 +57,7 @@ public static class QuickAdd
             var v = pr.Groups[1].Value.ToLowerInvariant();
             // Named and numeric levels share one scale: urgente or 4 is 4, haute or 3 is 3, basse
             // or 1 is 1, anything else is 2.
-            task.Priority = v.StartsWith("u") || v == "4" ? 4 : v.StartsWith("h") || v == "3" ? 3 : v.StartsWith("b") || v == "1" ? 1 : 2;
+            task.Priority = v.StartsWith("u") || v == "4" ? TodoTask.PriorityUrgent : v.StartsWith("h") || v == "3" ? TodoTask.PriorityHigh : v.StartsWith("b") || v == "1" ? TodoTask.PriorityLow : TodoTask.PriorityNormal;
             // Each matched token is replaced by a space, not removed, so the words on either side
             // stay apart for later matches.
             s = s.Remove(pr.Index, pr.Length).Insert(pr.Index, " ");

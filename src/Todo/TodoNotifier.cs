@@ -157,7 +157,7 @@ public sealed class TodoNotifier
         var open = _repository.GetTasks().Where(x => !x.IsArchived && !x.IsDeleted && x.IsOpen).ToList();
         var overdue = open.Where(x => x.IsOverdue).OrderBy(x => x.DueAt).ToList();
         var due = open.Where(x => !x.IsOverdue && x.DueAt != null && x.DueAt.Value.LocalDateTime.Date < end).OrderBy(x => x.DueAt).ToList();
-        var important = open.Where(x => x.DueAt == null && x.Priority >= 3).ToList();
+        var important = open.Where(x => x.DueAt == null && x.Priority >= TodoTask.PriorityHigh).ToList();
 
         var title = weekly ? "Récapitulatif de la semaine" : "Récapitulatif du jour";
         var lines = new List<string>();
