@@ -25,7 +25,7 @@ namespace TelephoneSip;
 
 public partial class App : System.Windows.Application
 {
-    private readonly List<string> _focusAppliedLines = new();
+    private readonly List<(string Id, string Status)> _focusAppliedLines = new();
     private readonly Dictionary<string, LineRule> _lineRules = new();
     private readonly UI.NotificationPopups _notifications = new();
     private readonly DateTime _notificationsStartedAt = DateTime.Now;

@@ -292,13 +292,12 @@ namespace TelephoneSip
                     }
                     // ToList copies the applied lines because SetExtraLineStatus can reach
                     // handlers that change state while the loop is running.
-                    foreach (var id in _focusAppliedLines.ToList())
+                    foreach (var (id, status) in _focusAppliedLines.ToList())
                     {
                         var option = _mainViewModel.Lines.FirstOrDefault(l => !l.IsAll && l.Id == id);
                         // An extra line is restored only if it still shows the status the focus
                         // gave it; a line changed by hand since then keeps that status.
-                        if (option != null && option.Status == (_focusAppliedStatus == "forward"
-                            && option.ForwardText != null ? "forward" : "dnd"))
+                        if (option != null && option.Status == status)
                         {
                             SetExtraLineStatus(id, "available");
                         }
@@ -320,7 +319,7 @@ namespace TelephoneSip
             // Any setting other than "forward" counts as do-not-disturb.
             var action = _settings.FocusAction == "forward" ? "forward" : "dnd";
             var appliedMain = false;
-            var applied = new List<string>();
+            var applied = new List<(string Id, string Status)>();
             _focusChanging = true;
             try
             {
@@ -357,7 +356,7 @@ namespace TelephoneSip
                     // do-not-disturb, even when the action is "forward".
                     var lineAction = action == "forward" && option.ForwardText != null ? "forward" : "dnd";
                     SetExtraLineStatus(id, lineAction);
-                    applied.Add(id);
+                    applied.Add((id, lineAction));
                 }
             }
             finally
