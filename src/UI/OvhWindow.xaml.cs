@@ -276,6 +276,7 @@ public partial class OvhWindow : Window
                 {
                     SmsBox.Visibility = Visibility.Collapsed; // coché automatiquement
                     SmsBox.IsChecked = true;
+                    MainButton.Visibility = Visibility.Visible;
                     MainButton.Content = "Utiliser ce compte SMS";
                     MainButton.Tag = FindResource("Icon.Check");
                 }
@@ -363,8 +364,9 @@ public partial class OvhWindow : Window
             var client = new OvhClient(_consumerKey);
 
             // Passwords are changed online one line at a time. If one fails, lines already changed
-            // keep their new password, but the dialog stays open and ChosenLines keeps the earlier
-            // entries.
+            // keep their new password as the one to use, so a retry does not change it again, and
+            // the dialog stays open; ChosenLines is filled afresh on each try.
+            ChosenLines.Clear();
             foreach (var choice in chosen)
             {
                 var password = choice.Password;
@@ -372,6 +374,8 @@ public partial class OvhWindow : Window
                 {
                     password = GeneratePassword();
                     await client.ChangePasswordAsync(choice.Line, password, _cancel.Token);
+                    choice.Password = password;
+                    choice.KeepPassword = true;
                 }
                 ChosenLines.Add(new OvhChosenLine { Line = choice.Line, Password = password });
             }
